@@ -1,0 +1,305 @@
+// Stand-in for Unity (UnityEngine): the player loop, stepped by the host.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    internal enum Callback { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationFocus, OnApplicationPause }
+
+    // host: the frame loop and its hooks.
+    public static class Engine
+    {
+        public static event Action<float> PhysicsStep;
+        public static event Action BeforeGUI, AfterGUI, FrameEnded;
+        public static Action<string> Log = Console.WriteLine;
+
+        internal static readonly List<MonoBehaviour> behaviours = new();
+        internal static readonly List<Coroutine> coroutines = new();
+        internal static readonly List<(Object obj, float at)> pendingDestroy = new();
+        static readonly Dictionary<Type, MethodInfo[]> methods = new();
+        static readonly int callbackCount = Enum.GetValues<Callback>().Length;
+
+        public static void Step(float deltaTime)
+        {
+            Time.Advance(deltaTime);
+            RunStarts();
+            while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-6f)
+            {
+                Time.BeginFixed();
+                Each(Callback.FixedUpdate);
+                PhysicsStep?.Invoke(Time.fixedDeltaTime);
+                Time.EndFixed();
+            }
+            RunStarts();
+            Each(Callback.Update);
+            RunCoroutines();
+            Each(Callback.LateUpdate);
+            BeforeGUI?.Invoke();
+            Each(Callback.OnGUI);
+            AfterGUI?.Invoke();
+            FlushDestroys();
+            FrameEnded?.Invoke();
+            Time.frameCount++;
+        }
+
+        public static void LoadScene(string name)
+        {
+            var roots = new List<GameObject>();
+            foreach (var o in Object.Live.Values)
+                if (o is GameObject g && g.transform.parentT is null && !g.asset && !g.keepOnLoad) roots.Add(g);
+            foreach (var g in roots) Object.DestroyImmediate(g);
+            SceneManager.Switch(name);
+        }
+
+        public static void SetFocus(bool focused)
+        {
+            Application.isFocused = focused;
+            Each(Callback.OnApplicationFocus, focused);
+        }
+        public static void SetPause(bool paused) => Each(Callback.OnApplicationPause, paused);
+
+        internal static void Register(MonoBehaviour mb)
+        {
+            var attr = mb.GetType().GetCustomAttribute<DefaultExecutionOrder>(true);
+            mb.order = attr?.order ?? 0;
+            int i = behaviours.Count;
+            while (i > 0 && behaviours[i - 1].order > mb.order) i--;
+            behaviours.Insert(i, mb);
+        }
+
+        internal static void Sync(GameObject go)
+        {
+            foreach (var c in go.components.ToArray()) if (c is MonoBehaviour mb) Sync(mb);
+            foreach (var child in go.transform.children.ToArray()) Sync(child.gameObject);
+        }
+
+        internal static void Sync(MonoBehaviour mb)
+        {
+            if (mb.destroyed) return;
+            if (!mb.awoken && mb.gameObject.activeInHierarchy)
+            {
+                mb.awoken = true;
+                Call(mb, Callback.Awake);
+            }
+            if (mb.destroyed) return;
+            if (mb.awoken && mb.enabledField && mb.gameObject.activeInHierarchy)
+            {
+                if (!mb.onEnabled) { mb.onEnabled = true; Call(mb, Callback.OnEnable); }
+            }
+            else Disable(mb);
+        }
+
+        internal static void Disable(MonoBehaviour mb)
+        {
+            if (mb.onEnabled) { mb.onEnabled = false; Call(mb, Callback.OnDisable); }
+            if (mb.destroyed || !mb.gameObject.activeInHierarchy) mb.StopAllCoroutines();
+        }
+
+        internal static void Call(MonoBehaviour mb, Callback cb, object arg = null)
+        {
+            var m = Method(mb.GetType(), cb);
+            if (m is null) return;
+            try
+            {
+                var result = m.Invoke(mb, arg is null ? null : new[] { arg });
+                if (result is IEnumerator routine) mb.StartCoroutine(routine);
+            }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        static MethodInfo Method(Type type, Callback cb)
+        {
+            if (!methods.TryGetValue(type, out var table))
+            {
+                table = new MethodInfo[callbackCount];
+                for (int i = 0; i < callbackCount; i++)
+                {
+                    string n = ((Callback)i).ToString();
+                    int args = i >= (int)Callback.OnApplicationFocus ? 1 : 0;
+                    for (var t = type; t != typeof(MonoBehaviour) && table[i] is null; t = t.BaseType)
+                        foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (m.Name == n && m.GetParameters().Length == args && !m.IsAbstract) { table[i] = m; break; }
+                }
+                methods[type] = table;
+            }
+            return table[(int)cb];
+        }
+
+        static void RunStarts()
+        {
+            foreach (var mb in behaviours.ToArray())
+                if (!mb.started && mb.isActiveAndEnabled && mb.awoken) { mb.started = true; Call(mb, Callback.Start); }
+        }
+
+        static void Each(Callback cb, object arg = null)
+        {
+            behaviours.RemoveAll(b => b.destroyed);
+            foreach (var mb in behaviours.ToArray())
+            {
+                if (!mb.isActiveAndEnabled || !mb.awoken) continue;
+                if (!mb.started && cb != Callback.OnApplicationFocus && cb != Callback.OnApplicationPause)
+                {
+                    mb.started = true;
+                    Call(mb, Callback.Start);
+                    if (!mb.isActiveAndEnabled) continue;
+                }
+                Call(mb, cb, arg);
+            }
+        }
+
+        static void RunCoroutines()
+        {
+            coroutines.RemoveAll(c => c.done);
+            foreach (var co in coroutines.ToArray())
+            {
+                if (co.done) continue;
+                if (!co.owner || !co.owner.gameObject.activeInHierarchy) { co.done = true; continue; }
+                if (co.Ready) co.Advance();
+            }
+        }
+
+        static void FlushDestroys()
+        {
+            for (int guard = 0; guard < 16 && pendingDestroy.Count > 0; guard++)
+            {
+                var due = pendingDestroy.FindAll(p => p.at <= Time.time);
+                if (due.Count == 0) break;
+                pendingDestroy.RemoveAll(p => p.at <= Time.time);
+                foreach (var (obj, _) in due) if (obj) obj.DestroyNow();
+            }
+        }
+    }
+
+    public static class Time
+    {
+        static float scaledDelta, fixedDelta = 0.02f;
+        static bool inFixed;
+        static float scaledTime;
+        public static float timeScale = 1f;
+        public static int frameCount { get; internal set; }
+        public static float time => inFixed ? fixedTime : scaledTime;
+        public static float deltaTime => inFixed ? fixedDelta : scaledDelta;
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup => unscaledTime;
+        public static float fixedTime { get; private set; }
+        public static float fixedDeltaTime { get => fixedDelta; set => fixedDelta = value; }
+
+        internal static void Advance(float dt)
+        {
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+            scaledDelta = dt * timeScale;
+            scaledTime += scaledDelta;
+        }
+        internal static void BeginFixed() { fixedTime += fixedDelta; inFixed = true; }
+        internal static void EndFixed() => inFixed = false;
+    }
+
+    public static class Random
+    {
+        static uint x, y, z, w;
+        static Random() => InitState(1234);
+        public static void InitState(int seed)
+        {
+            x = (uint)seed; y = x * 1812433253u + 1; z = y * 1812433253u + 1; w = z * 1812433253u + 1;
+        }
+        static uint Next()
+        {
+            uint t = x ^ (x << 11);
+            x = y; y = z; z = w;
+            return w = w ^ (w >> 19) ^ t ^ (t >> 8);
+        }
+        public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+        public static int Range(int minInclusive, int maxExclusive) =>
+            maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
+        public static Vector2 insideUnitCircle
+        {
+            get { float a = value * 2 * MathF.PI, r = MathF.Sqrt(value); return new(MathF.Cos(a) * r, MathF.Sin(a) * r); }
+        }
+        public static Vector3 onUnitSphere
+        {
+            get { float zz = value * 2 - 1, a = value * 2 * MathF.PI, r = MathF.Sqrt(1 - zz * zz); return new(MathF.Cos(a) * r, MathF.Sin(a) * r, zz); }
+        }
+        public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Engine.Log(message?.ToString() ?? "Null");
+        public static void LogWarning(object message) => Engine.Log("Warning: " + message);
+        public static void LogError(object message) => Engine.Log("Error: " + message);
+        public static void LogException(Exception exception) => Engine.Log("Exception: " + exception);
+    }
+
+    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
+
+    public static class Application
+    {
+        public static bool isFocused { get; internal set; } = true;
+        public static bool isPlaying => true;
+        public static bool microphoneAuthorized = true; // host: whether the user allowed the microphone
+        public static bool HasUserAuthorization(UserAuthorization mode) => mode != UserAuthorization.Microphone || microphoneAuthorized;
+    }
+
+    public static class Resources
+    {
+        static readonly Dictionary<string, Object> assets = new();
+        // host: registers an asset; a GameObject becomes a prefab (not in the scene, no callbacks).
+        public static void Register(string path, Object obj)
+        {
+            assets[path] = obj;
+            if (obj is GameObject go) { go.asset = true; Engine.Sync(go); }
+        }
+        public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out var o) && o ? o as T : null;
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) => this.order = order;
+        public int order { get; }
+    }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
+    }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        internal int id;
+        internal string sceneName;
+        public int handle => id;
+        public string name => sceneName;
+        public bool IsValid() => id != 0;
+        public static bool operator ==(Scene a, Scene b) => a.id == b.id;
+        public static bool operator !=(Scene a, Scene b) => a.id != b.id;
+        public override bool Equals(object o) => o is Scene s && s.id == id;
+        public override int GetHashCode() => id;
+    }
+
+    public static class SceneManager
+    {
+        static int lastHandle = 1;
+        static Scene active = new() { id = 1, sceneName = "Main" };
+        public static event Action<Scene, Scene> activeSceneChanged;
+        public static Scene GetActiveScene() => active;
+        internal static void Switch(string name)
+        {
+            var old = active;
+            active = new Scene { id = ++lastHandle, sceneName = name };
+            activeSceneChanged?.Invoke(old, active);
+        }
+    }
+}

@@ -1,0 +1,105 @@
+// Stand-in for Unity (UnityEngine): Transform hierarchy with local and world math.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Vector3 localPos, localScl = Vector3.one;
+        internal Quaternion localRot = Quaternion.identity;
+        internal Transform parentT;
+        internal readonly List<Transform> children = new();
+
+        internal Transform() { }
+
+        public Vector3 localPosition { get => localPos; set => localPos = value; }
+        public Quaternion localRotation { get => localRot; set => localRot = value; }
+        public Vector3 localScale { get => localScl; set => localScl = value; }
+        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => parentT is null ? localPos : parentT.TransformPoint(localPos);
+            set => localPos = parentT is null ? value : parentT.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => parentT is null ? localRot : parentT.rotation * localRot;
+            set => localRot = parentT is null ? value : Quaternion.Inverse(parentT.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => parentT is null ? localScl : Vector3.Scale(parentT.lossyScale, localScl);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { localPos = localPosition; localRot = localRotation; }
+        public void LookAt(Transform target) => LookAt(target.position);
+        public void LookAt(Vector3 worldPosition) { var d = worldPosition - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
+        public void Translate(Vector3 translation) => position += rotation * translation;
+        public void Rotate(Vector3 eulers) => localRot = localRot * Quaternion.Euler(eulers);
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            var local = localPos + localRot * Vector3.Scale(localScl, p);
+            return parentT is null ? local : parentT.TransformPoint(local);
+        }
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            if (parentT is not null) p = parentT.InverseTransformPoint(p);
+            return Vector3.Scale(Quaternion.Inverse(localRot) * (p - localPos), Inv(localScl));
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
+        static Vector3 Inv(Vector3 s) => new(s.x == 0 ? 0 : 1 / s.x, s.y == 0 ? 0 : 1 / s.y, s.z == 0 ? 0 : 1 / s.z);
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Transform parent { get => parentT; set => SetParent(value); }
+        public Transform root { get { var t = this; while (t.parentT is not null) t = t.parentT; return t; } }
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+        public int GetSiblingIndex() => parentT is null ? 0 : parentT.children.IndexOf(this);
+        public bool IsChildOf(Transform p) { for (var t = this; t is not null; t = t.parentT) if (t == p) return true; return false; }
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform hit = null;
+                foreach (var c in t.children) if (c.gameObject.name == part) { hit = c; break; }
+                if (hit is null) return null;
+                t = hit;
+            }
+            return t;
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p is not null && p.IsChildOf(this)) { Debug.LogError("Cannot parent a transform to its own child."); return; }
+            if (p == parentT) return;
+            Vector3 pos = position, scl = lossyScale;
+            Quaternion rot = rotation;
+            SetParentRaw(p);
+            if (worldPositionStays)
+            {
+                rotation = rot; position = pos;
+                localScl = p is null ? scl : Vector3.Scale(scl, Inv(p.lossyScale));
+            }
+            Engine.Sync(gameObject);
+        }
+        internal void SetParentRaw(Transform p)
+        {
+            parentT?.children.Remove(this);
+            parentT = p;
+            p?.children.Add(this);
+        }
+    }
+}
