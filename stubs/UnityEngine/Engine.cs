@@ -26,7 +26,7 @@ namespace UnityEngine
         {
             Time.Advance(deltaTime);
             RunStarts();
-            while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-6f)
+            while (Time.FixedDue)
             {
                 Time.BeginFixed();
                 Each(Callback.FixedUpdate);
@@ -175,27 +175,28 @@ namespace UnityEngine
 
     public static class Time
     {
+        static double scaledTime, unscaled, fixedT;
         static float scaledDelta, fixedDelta = 0.02f;
         static bool inFixed;
-        static float scaledTime;
-        public static float timeScale = 1f;
+        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float time => inFixed ? fixedTime : scaledTime;
+        public static float time => inFixed ? fixedTime : (float)scaledTime;
         public static float deltaTime => inFixed ? fixedDelta : scaledDelta;
-        public static float unscaledTime { get; private set; }
+        public static float unscaledTime => (float)unscaled;
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float fixedTime { get; private set; }
+        public static float realtimeSinceStartup => (float)unscaled;
+        public static float fixedTime => (float)fixedT;
         public static float fixedDeltaTime { get => fixedDelta; set => fixedDelta = value; }
 
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
-            unscaledTime += dt;
+            unscaled += dt;
             scaledDelta = dt * timeScale;
             scaledTime += scaledDelta;
         }
-        internal static void BeginFixed() { fixedTime += fixedDelta; inFixed = true; }
+        internal static bool FixedDue => fixedT + fixedDelta <= scaledTime + 1e-9;
+        internal static void BeginFixed() { fixedT += fixedDelta; inFixed = true; }
         internal static void EndFixed() => inFixed = false;
     }
 
@@ -272,34 +273,4 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
     }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene
-    {
-        internal int id;
-        internal string sceneName;
-        public int handle => id;
-        public string name => sceneName;
-        public bool IsValid() => id != 0;
-        public static bool operator ==(Scene a, Scene b) => a.id == b.id;
-        public static bool operator !=(Scene a, Scene b) => a.id != b.id;
-        public override bool Equals(object o) => o is Scene s && s.id == id;
-        public override int GetHashCode() => id;
-    }
-
-    public static class SceneManager
-    {
-        static int lastHandle = 1;
-        static Scene active = new() { id = 1, sceneName = "Main" };
-        public static event Action<Scene, Scene> activeSceneChanged;
-        public static Scene GetActiveScene() => active;
-        internal static void Switch(string name)
-        {
-            var old = active;
-            active = new Scene { id = ++lastHandle, sceneName = name };
-            activeSceneChanged?.Invoke(old, active);
-        }
-    }
 }
