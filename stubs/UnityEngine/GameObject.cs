@@ -27,7 +27,8 @@ namespace UnityEngine
 
         public bool activeSelf => selfActive;
         internal bool ActiveChain => selfActive && (transform.parentT is null || transform.parentT.gameObject.ActiveChain);
-        public bool activeInHierarchy => ActiveChain && !transform.root.gameObject.asset && !destroyed;
+        internal bool InAsset { get { for (var t = transform; t is not null; t = t.parentT) if (t.gameObject.asset) return true; return false; } }
+        public bool activeInHierarchy => ActiveChain && !InAsset && !destroyed;
         public void SetActive(bool value)
         {
             if (selfActive == value) return;

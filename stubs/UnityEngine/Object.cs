@@ -67,7 +67,7 @@ namespace UnityEngine
         {
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
             if (go is null) return true;
-            return !go.transform.root.gameObject.asset && (includeInactive || go.activeInHierarchy);
+            return !go.InAsset && (includeInactive || go.activeInHierarchy);
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
