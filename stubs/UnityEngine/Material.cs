@@ -1,0 +1,117 @@
+// Stand-in for Unity (UnityEngine): Material and MaterialPropertyBlock as property data.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed class Material : Object
+    {
+        internal readonly Dictionary<int, object> values = new();
+        private Shader shaderValue;
+        private int queue = -1;
+
+        public Material(Shader shader) => shaderValue = shader;
+
+        public Material(Material source)
+        {
+            name = source.name;
+            shaderValue = source.shaderValue;
+            queue = source.queue;
+            enableInstancing = source.enableInstancing;
+            CopyPropertiesFromMaterial(source);
+        }
+
+        public Shader shader { get => shaderValue; set => shaderValue = value; }
+        public bool enableInstancing { get; set; }
+
+        public int renderQueue
+        {
+            get => queue >= 0 ? queue : shaderValue ? shaderValue.renderQueue : 2000;
+            set => queue = value;
+        }
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+
+        public bool HasProperty(int nameID) =>
+            values.ContainsKey(nameID) || shaderValue && shaderValue.properties.Contains(nameID);
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+
+        public void CopyPropertiesFromMaterial(Material source)
+        {
+            values.Clear();
+            foreach (KeyValuePair<int, object> pair in source.values) values[pair.Key] = pair.Value;
+        }
+
+        public void SetFloat(int nameID, float value) => values[nameID] = value;
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
+        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
+        public void SetColor(int nameID, Color value) => values[nameID] = value;
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
+        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+
+        public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public int GetInt(int nameID) => (int)GetFloat(nameID);
+        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
+        public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Vector4 GetVector(int nameID) => PropertyValues.Vector(values, nameID);
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<int, object> values = new();
+
+        public bool isEmpty => values.Count == 0;
+        public void Clear() => values.Clear();
+
+        public void SetFloat(int nameID, float value) => values[nameID] = value;
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
+        public void SetColor(int nameID, Color value) => values[nameID] = value;
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
+        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+
+        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
+        public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Vector4 GetVector(int nameID) => PropertyValues.Vector(values, nameID);
+
+        internal void CopyFrom(MaterialPropertyBlock source)
+        {
+            values.Clear();
+            if (source == null) return;
+            foreach (KeyValuePair<int, object> pair in source.values) values[pair.Key] = pair.Value;
+        }
+    }
+
+    internal static class PropertyValues
+    {
+        internal static float Float(Dictionary<int, object> values, int id) =>
+            values.TryGetValue(id, out object v) && v is float f ? f : 0f;
+
+        internal static Color Color(Dictionary<int, object> values, int id)
+        {
+            if (!values.TryGetValue(id, out object v)) return default;
+            if (v is Color c) return c;
+            return v is Vector4 x ? new Color(x.x, x.y, x.z, x.w) : default;
+        }
+
+        internal static Vector4 Vector(Dictionary<int, object> values, int id)
+        {
+            if (!values.TryGetValue(id, out object v)) return default;
+            if (v is Vector4 x) return x;
+            return v is Color c ? new Vector4(c.r, c.g, c.b, c.a) : default;
+        }
+    }
+}
