@@ -73,7 +73,7 @@ namespace UnityEngine
         {
             Vector3 a = matrix.MultiplyPoint3x4(new Vector3(origin.x + position.xMin, origin.y + position.yMin, 0f));
             Vector3 b = matrix.MultiplyPoint3x4(new Vector3(origin.x + position.xMax, origin.y + position.yMax, 0f));
-            Rect screen = Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
+            var screen = new Rect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Abs(b.x - a.x), Mathf.Abs(b.y - a.y));
             Drawn.Add(new GUIDrawn(kind, screen, text ?? "", enabled));
             return screen;
         }
