@@ -63,7 +63,6 @@ namespace UnityEngine
 
         public AnimatorControllerParameter[] parameters =>
             controller ? (AnimatorControllerParameter[])controller.parameters.Clone() : new AnimatorControllerParameter[0];
-        public int parameterCount => controller ? controller.parameters.Length : 0;
         public int layerCount => layerWeights.Length;
 
         public static int StringToHash(string name)

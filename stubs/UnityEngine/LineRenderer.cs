@@ -6,7 +6,6 @@ namespace UnityEngine
         private Vector3[] points = new Vector3[0];
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -38,13 +37,6 @@ namespace UnityEngine
             Vector3[] next = (Vector3[])points.Clone();
             System.Array.Copy(positions, next, Mathf.Min(positions.Length, next.Length));
             points = next;
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int count = Mathf.Min(positions.Length, points.Length);
-            System.Array.Copy(points, positions, count);
-            return count;
         }
 
         public override Bounds bounds

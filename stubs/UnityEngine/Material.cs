@@ -74,18 +74,12 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
         public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => PropertyValues.Vector(values, nameID);
 
         internal void CopyFrom(MaterialPropertyBlock source)
         {

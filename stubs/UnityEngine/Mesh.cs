@@ -41,8 +41,6 @@ namespace UnityEngine
             set => subMeshes = new List<int[]> { (int[])value.Clone() };
         }
 
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
-
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)

@@ -88,8 +88,6 @@ namespace UnityEngine
             return result;
         }
 
-        public bool HasPropertyBlock() => block != null || indexBlocks.Count > 0;
-
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(block);
 
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>
