@@ -1,0 +1,51 @@
+// Stand-in for Photon PUN: the network state of this peer and photon views.
+using System;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace Photon.Pun
+{
+    public static class PhotonNetwork
+    {
+        public static Room CurrentRoom { get; private set; }
+        public static Player LocalPlayer { get; private set; } = new(-1, "");
+        public static bool InRoom => CurrentRoom != null;
+        public static bool IsMasterClient => InRoom && LocalPlayer.IsMasterClient;
+        public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
+        public static string NickName { get => LocalPlayer.NickName; set => LocalPlayer.NickName = value; }
+        public static double Time => HostTime;
+
+        // host: the clock all peers share, set by the driver each frame.
+        public static double HostTime;
+        // host: an event leaving this peer: (event name, content, ReceiverGroup).
+        public static Action<string, object, int> HostSend;
+
+        // host: this peer joins a room whose members are the actors (the local one included).
+        public static void HostJoin(string room, int localActor, int[] actors, string[] names, int masterActor)
+        {
+            CurrentRoom = new Room(room) { MasterClientId = masterActor };
+            for (int i = 0; i < actors.Length; i++) CurrentRoom.Add(new Player(actors[i], names[i]));
+            LocalPlayer = CurrentRoom.GetPlayer(localActor);
+        }
+
+        // host: an actor left the room; the master's role passes to the lowest remaining actor.
+        public static void HostLeave(int actor)
+        {
+            if (CurrentRoom == null) return;
+            if (actor == LocalPlayer.ActorNumber)
+            {
+                CurrentRoom = null;
+                return;
+            }
+            CurrentRoom.Remove(actor);
+        }
+    }
+
+    public class PhotonView : MonoBehaviour
+    {
+        public int ViewID;
+        public int OwnerActorNr; // host: set by whoever builds the owning object
+        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
+        public bool IsMine => !PhotonNetwork.InRoom || OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
+    }
+}
