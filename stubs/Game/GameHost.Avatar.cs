@@ -50,7 +50,7 @@ public static partial class GameHost
         if (multiplayer)
         {
             avatar.photonView = go.AddComponent<PhotonView>();
-            avatar.photonView.HostSetOwner(index + 1);
+            avatar.photonView.OwnerActorNr = index + 1;
         }
         CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
         capsule.center = Vector3.up * 0.9f;

@@ -42,7 +42,7 @@ public static partial class GameHost
         CursorManager.instance = managers.AddComponent<CursorManager>();
         MenuManager.instance = managers.AddComponent<MenuManager>();
         MenuCursor.instance = managers.AddComponent<MenuCursor>();
-        Aim.instance = managers.AddComponent<Aim>();
+        global::Aim.instance = managers.AddComponent<global::Aim>();
         AudioManager.instance = managers.AddComponent<AudioManager>();
         AudioManager.instance.MicrophoneSoundGroup = MixerGroup("Microphone");
         AudioManager.instance.TTSSoundGroup = MixerGroup("TTS");
@@ -70,7 +70,6 @@ public static partial class GameHost
 
         level = new GameObject("Level " + ordinal);
         GameObject floor = Box(level, "Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), false);
-        floor.isStatic = true;
         NavMesh.AddFloor(new Rect(-20f, -20f, 40f, 40f), 0f);
         Vector3[] points = { new Vector3(-12f, 0f, -12f), new Vector3(12f, 0f, -12f), new Vector3(-12f, 0f, 12f),
             new Vector3(12f, 0f, 12f), new Vector3(0f, 0f, 16f), new Vector3(0f, 0f, -17f) };
@@ -110,7 +109,6 @@ public static partial class GameHost
     {
         GameObject wall = Box(level, "Wall", new Vector3((x1 + x2) * 0.5f, 1.5f, (z1 + z2) * 0.5f),
             new Vector3(Mathf.Max(0.2f, Mathf.Abs(x2 - x1)), 3f, Mathf.Max(0.2f, Mathf.Abs(z2 - z1))), false);
-        wall.isStatic = true;
         return wall;
     }
 
