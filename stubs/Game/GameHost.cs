@@ -33,8 +33,7 @@ public static partial class GameHost
         RunManager.instance = managers.AddComponent<RunManager>();
         GameDirector.instance = managers.AddComponent<GameDirector>();
         StatsManager.instance = managers.AddComponent<StatsManager>();
-        typeof(StatsManager).GetField("saveFileCurrent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(StatsManager.instance, save ?? "");
+        StatsManager.instance.HostLoadSave(save);
         DataDirector.instance = managers.AddComponent<DataDirector>();
         SessionManager.instance = managers.AddComponent<SessionManager>();
         SessionManager.instance.HostSelectMicrophone(Microphone.devices.Length > 0 ? Microphone.devices[0] : "");
@@ -205,9 +204,7 @@ public static partial class GameHost
     public static void Say(int p, float[] samples, int rate, int channels)
     {
         if (p != LocalPlayer || !SessionManager.instance) return;
-        string device = typeof(SessionManager).GetField("micDeviceCurrent",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(SessionManager.instance) as string;
-        Microphone.HostSay(device, samples, rate, channels);
+        Microphone.HostSay(SessionManager.instance.MicrophoneDevice, samples, rate, channels);
     }
 
     public static void Say(int p, short[] samples, int rate, int channels)

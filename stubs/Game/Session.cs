@@ -67,6 +67,9 @@ public partial class StatsManager : MonoBehaviour
     private string saveFileCurrent = "";
     public Dictionary<string, int> playerUpgradeHealth = new Dictionary<string, int>();
 
+    // host: the save the run plays.
+    public void HostLoadSave(string save) => saveFileCurrent = save ?? "";
+
     public int GetPlayerMaxHealth(string playerName) =>
         playerUpgradeHealth.TryGetValue(playerName, out int upgrades) ? upgrades * 20 : 0;
 }
@@ -97,6 +100,8 @@ public partial class SessionManager : MonoBehaviour
 
     // host: the microphone the player picked in the settings.
     public void HostSelectMicrophone(string device) => micDeviceCurrent = device ?? "";
+
+    public string MicrophoneDevice => micDeviceCurrent;
 }
 
 public static partial class SemiFunc
