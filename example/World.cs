@@ -1,0 +1,123 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BepInEx.Bootstrap;
+using FalseFriend;
+using Photon.Pun;
+using REPOLib.Modules;
+using UnityEngine;
+
+namespace Example;
+
+// One peer's world, inside that peer's own load context; the driver reaches it only through Command, Step and Deliver.
+public sealed class World
+{
+    private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    private readonly int actor, count;
+
+    public World(int actor, int count, Action<string> log, Action<string, object, int> send)
+    {
+        this.actor = actor;
+        this.count = count;
+        Engine.Log = log;
+        PhotonNetwork.HostSend = send;
+        Chainloader.Load(typeof(REPOLib.Plugin).Assembly, typeof(FalseFriend.Plugin).Assembly);
+        if (count > 1)
+        {
+            var actors = Enumerable.Range(1, count).ToArray();
+            PhotonNetwork.HostJoin("False Friend", actor, actors, actors.Select(a => "p" + a).ToArray(), 1);
+        }
+        Game.Players(count, actor);
+    }
+
+    public void Step(float deltaTime, double clock)
+    {
+        PhotonNetwork.HostTime = clock;
+        Game.Step(deltaTime);
+    }
+
+    public void Deliver(string name, int sender, object content) => NetworkedEvent.HostDeliver(name, sender, content);
+
+    public string Command(string line)
+    {
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string rest = string.Join(' ', words.Skip(1));
+        switch (words[0])
+        {
+            case "status": return Status();
+            case "query": return Query(words[1]);
+            case "pose": Game.Pose(Int(words, 1), F(words, 2), F(words, 3), F(words, 4), F(words, 5), F(words, 6)); return "";
+            case "left":
+                PhotonNetwork.HostLeave(Int(words, 1));
+                Game.Left(Int(words, 1));
+                return "";
+            case "key":
+                if (!Enum.TryParse(words[1], true, out KeyCode key)) return Game.Key(words[1]) ? "" : "error: no key " + words[1];
+                Input.HostPress(key);
+                return "";
+            case "click":
+                return GameHost.Click(rest) ? "" : "error: no button \"" + rest + "\" drawn";
+            case "say":
+                var (samples, rate, channels) = rest.StartsWith("speech:", StringComparison.Ordinal) || Path.GetFileName(rest).StartsWith("speech:", StringComparison.Ordinal)
+                    ? (Wav.Speech(float.Parse(rest[(rest.LastIndexOf(':') + 1)..], CultureInfo.InvariantCulture), 48000, actor), 48000, 1)
+                    : Wav.Read(rest);
+                Game.Say(samples, rate, channels);
+                return "";
+            default:
+                return Game.Run(words) ? "" : "error: unknown command " + words[0];
+        }
+    }
+
+    private string Query(string what) => what switch
+    {
+        "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
+        "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
+        "pose" => count > 1 ? Game.PoseOf(actor) : "",
+        "hurts" => Game.Hurts(),
+        _ => "error: no query " + what,
+    };
+
+    private static MonoBehaviour Mimic =>
+        Get(typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null), "Active") is MonoBehaviour active && active ? active : null;
+
+    private string Status()
+    {
+        var text = new StringBuilder();
+        var mimic = Mimic;
+        if (mimic)
+        {
+            var visual = Get(mimic, "Visual");
+            var teeth = Get(visual, "biteTeeth");
+            text.Append($"mimic: {Get(mimic, "State")} at {V(mimic.transform.position)} yaw {mimic.transform.eulerAngles.y:0}");
+            text.Append($" target {Game.Name(Get(mimic, "target"))} wears {Game.Name(Get(visual, "Source"))} health {Get(mimic, "Health")}");
+            text.Append($" renderers {(Get(visual, "renderers") as ICollection)?.Count ?? 0} teeth {(teeth is UnityEngine.Object t && t && Get(teeth, "visible") is true ? "showing" : "hidden")}\n");
+            foreach (var field in new[] { "voiceSource", "attackVoiceSource", "robotSource" })
+                if (Get(mimic, field) is AudioSource source && source)
+                    text.Append($"  {field}: {(source.isPlaying ? "plays " + source.clip?.name : "silent")}\n");
+        }
+        else text.Append("mimic: none\n");
+        text.Append(Game.Status());
+        foreach (var drawn in GUI.Drawn)
+            text.Append($"panel: {drawn.Kind} \"{drawn.Text?.Replace("\n", " / ")}\"{(drawn.Kind == "Button" ? drawn.Enabled ? " enabled" : " disabled" : "")}\n");
+        text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
+        return text.ToString();
+    }
+
+    internal static object Get(object target, string name)
+    {
+        for (var type = target?.GetType(); type != null; type = type.BaseType)
+        {
+            if (type.GetField(name, Members | BindingFlags.DeclaredOnly) is { } field) return field.GetValue(target);
+            if (type.GetProperty(name, Members | BindingFlags.DeclaredOnly) is { } property) return property.GetValue(target);
+        }
+        return null;
+    }
+
+    internal static string V(Vector3 v) => string.Create(CultureInfo.InvariantCulture, $"({v.x:0.00}, {v.y:0.00}, {v.z:0.00})");
+    private static int Int(string[] words, int index) => int.Parse(words[index], CultureInfo.InvariantCulture);
+    private static float F(string[] words, int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
+}
