@@ -13,17 +13,13 @@ public static partial class GameHost
     private static void BuildPrefabs()
     {
         Shader.Register("Standard", "_Color", "_AlbedoColor", "_EmissionColor", "_OffsetX", "_ColorOverlayAmount");
-        prefabs = new GameObject("Prefabs");
-        prefabs.transform.position = new Vector3(0f, -1000f, 0f);
-        Object.DontDestroyOnLoad(prefabs);
-
-        GameObject tts = Child(prefabs, "TTS Voice", Vector3.zero);
+        GameObject tts = new GameObject("TTS Voice");
         TTSVoice ttsVoice = tts.AddComponent<TTSVoice>();
         ttsVoice.audioSource = tts.AddComponent<AudioSource>();
         ttsVoice.audioSource.maxDistance = 20f;
         AudioLowPassLogic ttsFilter = tts.AddComponent<AudioLowPassLogic>();
 
-        voicePrefab = Child(prefabs, "Voice", Vector3.zero);
+        voicePrefab = new GameObject("Voice");
         AudioSource voiceSource = voicePrefab.AddComponent<AudioSource>();
         voiceSource.maxDistance = 20f;
         PlayerVoiceChat voiceChat = voicePrefab.AddComponent<PlayerVoiceChat>();
@@ -32,6 +28,7 @@ public static partial class GameHost
         voiceChat.lowPassLogicTTS = ttsFilter;
         voiceChat.mixerMicrophoneSound = AudioManager.instance.MicrophoneSoundGroup;
         voiceChat.mixerTTSSound = AudioManager.instance.TTSSoundGroup;
+        Resources.Register("TTS Voice", tts);
         Resources.Register("Voice", voicePrefab);
     }
 

@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 public static partial class GameHost
 {
     public const string MimicName = "False Friend — Mimic";
-    private static GameObject managers, prefabs, level, voicePrefab;
+    private static GameObject managers, level, voicePrefab;
     private static readonly List<PlayerAvatar> players = new List<PlayerAvatar>();
     private static int playerCount = 1, localIndex;
     private static bool multiplayer;
@@ -25,7 +25,8 @@ public static partial class GameHost
     public static void StartRun(string save)
     {
         if (managers) Object.DestroyImmediate(managers);
-        if (prefabs) Object.DestroyImmediate(prefabs);
+        if (voicePrefab) Object.DestroyImmediate(voicePrefab.GetComponent<PlayerVoiceChat>().TTSprefab);
+        if (voicePrefab) Object.DestroyImmediate(voicePrefab);
         managers = new GameObject("Game Managers");
         Object.DontDestroyOnLoad(managers);
         GameManager.instance = managers.AddComponent<GameManager>();
