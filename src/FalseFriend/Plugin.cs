@@ -41,7 +41,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony?.UnpatchAll(harmony.Id);
+        harmony?.UnpatchSelf();
         Director = null;
     }
 }
