@@ -25,7 +25,6 @@ namespace UnityEngine
         {
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water";
             Names[5] = "UI"; Names[8] = "Player"; Names[9] = "Enemy"; Names[10] = "RoomVolume";
-            Names[11] = "PhysGrabObject";
         }
 
         public static implicit operator int(LayerMask mask) => mask.value;
@@ -57,8 +56,9 @@ namespace UnityEngine
         {
             bool triggers = query == QueryTriggerInteraction.Collide ||
                 query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            foreach (Collider c in Object.FindObjectsOfType<Collider>())
-                if (c && c.enabled && (!c.isTrigger || triggers) && (layerMask & (1 << c.gameObject.layer)) != 0)
+            Collider.All.RemoveAll(c => !c);
+            foreach (Collider c in Collider.All.ToArray())
+                if (c && c.enabled && c.gameObject.activeInHierarchy && (!c.isTrigger || triggers) && (layerMask & (1 << c.gameObject.layer)) != 0)
                     yield return c;
         }
 

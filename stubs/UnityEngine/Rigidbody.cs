@@ -156,16 +156,24 @@ namespace UnityEngine
                 if ((constraints & (RigidbodyConstraints)(16 << i)) != 0) angularVelocity = Box.Set(angularVelocity, i, 0f);
             }
             var now = new List<Collider>();
-            foreach (int axis in new[] { 1, 0, 2 }) MoveAxis(axis, Box.Get(velocity, axis) * dt, dt, now);
+            bool grounded = false;
+            foreach (int axis in new[] { 1, 0, 2 }) grounded |= MoveAxis(axis, Box.Get(velocity, axis) * dt, now);
+            if (grounded)
+            {
+                Vector3 flat = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), Vector3.zero, Friction * dt);
+                velocity = new Vector3(flat.x, velocity.y, flat.z);
+                angularVelocity = Vector3.MoveTowards(angularVelocity, Vector3.zero, Friction * dt);
+            }
             if (angularVelocity.sqrMagnitude > 1e-8f)
                 transform.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * dt * Mathf.Rad2Deg, angularVelocity.normalized) *
                     transform.rotation;
             touching = now.ToArray();
         }
 
-        private void MoveAxis(int axis, float delta, float dt, List<Collider> now)
+        // Moves along one axis up to the nearest collider ahead; true when it came to rest on something below.
+        private bool MoveAxis(int axis, float delta, List<Collider> now)
         {
-            if (Mathf.Abs(delta) < 1e-7f) return;
+            if (Mathf.Abs(delta) < 1e-7f) return false;
             List<Collider> parts = detectCollisions ? Parts() : new List<Collider>();
             float travel = Mathf.Abs(delta), sign = Mathf.Sign(delta);
             Collider hit = null, mine = null;
@@ -187,16 +195,11 @@ namespace UnityEngine
                 }
             }
             transform.position += Box.Set(Vector3.zero, axis, sign * travel);
-            if (hit == null) return;
+            if (hit == null) return false;
             now.Add(hit);
             if (Array.IndexOf(touching, hit) < 0) Enter(mine, hit, hitBox, Box.Set(Vector3.zero, axis, -sign));
             velocity = Box.Set(velocity, axis, 0f);
-            if (axis == 1 && sign < 0f)
-            {
-                Vector3 flat = new Vector3(velocity.x, 0f, velocity.z);
-                flat = Vector3.MoveTowards(flat, Vector3.zero, Friction * dt);
-                velocity = new Vector3(flat.x, 0f, flat.z);
-            }
+            return axis == 1 && sign < 0f;
         }
 
         private static bool Across(Box a, Box b, int axis)
