@@ -55,13 +55,16 @@ namespace UnityEngine.AI
 
         private static readonly List<Floor> floors = new();
 
-        // host: declares a walkable rectangle at height a.y between the corners a and b (x, z).
-        public static void AddFloor(Vector3 a, Vector3 b) => floors.Add(new Floor
+        static NavMesh() { SceneManagement.SceneManager.activeSceneChanged += (_, _) => floors.Clear(); }
+
+        // host: declares a walkable rectangle (x, z in the Rect's x, y) at height y; a new scene starts with none.
+        public static void AddFloor(Rect xz, float y) => floors.Add(new Floor
         {
-            X0 = Mathf.Min(a.x, b.x), X1 = Mathf.Max(a.x, b.x), Z0 = Mathf.Min(a.z, b.z), Z1 = Mathf.Max(a.z, b.z), Y = a.y
+            X0 = Mathf.Min(xz.xMin, xz.xMax), X1 = Mathf.Max(xz.xMin, xz.xMax),
+            Z0 = Mathf.Min(xz.yMin, xz.yMax), Z1 = Mathf.Max(xz.yMin, xz.yMax), Y = y
         });
 
-        // host: forgets every floor (a new level).
+        // host: forgets every floor.
         public static void ClearFloors() => floors.Clear();
 
         private static bool Linked(Floor a, Floor b) =>
