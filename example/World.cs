@@ -62,8 +62,8 @@ public sealed class World
             case "click":
                 return GameHost.Click(rest) ? "" : "error: no button \"" + rest + "\" drawn";
             case "say":
-                var (samples, rate, channels) = rest.StartsWith("speech:", StringComparison.Ordinal) || Path.GetFileName(rest).StartsWith("speech:", StringComparison.Ordinal)
-                    ? (Wav.Speech(float.Parse(rest[(rest.LastIndexOf(':') + 1)..], CultureInfo.InvariantCulture), 48000, actor), 48000, 1)
+                var (samples, rate, channels) = rest.StartsWith("speech:", StringComparison.Ordinal)
+                    ? (Wav.Speech(float.Parse(rest[7..], CultureInfo.InvariantCulture), 48000, actor), 48000, 1)
                     : Wav.Read(rest);
                 Game.Say(samples, rate, channels);
                 return "";
@@ -72,17 +72,22 @@ public sealed class World
         }
     }
 
+    // mimic, health, pose, hurts, or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
+        _ when what.StartsWith("mimic.") => Get(Mimic, what[6..])?.ToString() ?? "",
+        _ when what.StartsWith("visual.") => Get(Get(Mimic, "Visual"), what[7..])?.ToString() ?? "",
+        _ when what.StartsWith("director.") => Get(Director, what[9..])?.ToString() ?? "",
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
         _ => "error: no query " + what,
     };
 
-    private static MonoBehaviour Mimic =>
-        Get(typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null), "Active") is MonoBehaviour active && active ? active : null;
+    private static object Director => typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null);
+
+    private static MonoBehaviour Mimic => Get(Director, "Active") is MonoBehaviour active && active ? active : null;
 
     private string Status()
     {
