@@ -68,7 +68,7 @@ namespace UnityEngine
         {
             if (!recordings.TryGetValue(device, out Recording recording)) return null;
             AudioClip clip = recording.Clip;
-            if (!clip)
+            if (!clip || System.Array.IndexOf(devices, device) < 0)
             {
                 recordings.Remove(device);
                 return null;
