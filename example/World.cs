@@ -81,6 +81,11 @@ public sealed class World
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
+        "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
+            ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
+        "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
+            .Select(HarmonyLib.Harmony.GetPatchInfo).SelectMany(info => info.Prefixes.Concat(info.Postfixes))
+            .Select(patch => patch.PatchMethod.DeclaringType.Name).Distinct()),
         _ => "error: no query " + what,
     };
 
