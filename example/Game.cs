@@ -30,6 +30,7 @@ internal static class Game
     {
         switch (w[0])
         {
+            case "screen": Screen.SetResolution(I(w, 1), I(w, 2), true); break;
             case "save": GameHost.StartRun(w.Length > 1 ? string.Join(' ', w.Skip(1)) : ""); break;
             case "level":
                 if (!RunManager.instance) GameHost.StartRun("");
@@ -60,10 +61,10 @@ internal static class Game
         return true;
     }
 
-    public static bool Key(string name)
+    public static bool Key(string name, bool? hold)
     {
         if (!System.Enum.TryParse(name, true, out InputKey key) || !InputManager.instance) return false;
-        InputManager.instance.HostPress(key);
+        if (hold is bool down) InputManager.instance.HostHold(key, down); else InputManager.instance.HostPress(key);
         return true;
     }
 

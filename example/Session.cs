@@ -65,7 +65,7 @@ public sealed class Session
                 Leave(PeerOf(words[1]));
                 return "";
             case "save": case "level": case "menu": case "at": case "walk": case "wall": case "room":
-            case "kill": case "hurt": case "throw":
+            case "kill": case "hurt": case "throw": case "screen":
                 EnsureStarted();
                 if (words.Length > 1 && words[0] is "at" or "walk" or "kill") words[1] = PeerOf(words[1]).Actor.ToString();
                 string joined = string.Join(' ', words);

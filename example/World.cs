@@ -55,8 +55,9 @@ public sealed class World
                 Game.Left(Int(words, 1));
                 return "";
             case "key":
-                if (!Enum.TryParse(words[1], true, out KeyCode key)) return Game.Key(words[1]) ? "" : "error: no key " + words[1];
-                Input.HostPress(key);
+                bool? hold = words.Length > 2 ? words[2] == "on" : null;
+                if (!Enum.TryParse(words[1], true, out KeyCode key)) return Game.Key(words[1], hold) ? "" : "error: no key " + words[1];
+                if (hold is bool down) Input.HostHold(key, down); else Input.HostPress(key);
                 return "";
             case "click":
                 return GameHost.Click(rest) ? "" : "error: no button \"" + rest + "\" drawn";
@@ -111,7 +112,14 @@ public sealed class World
         else text.Append("mimic: none\n");
         text.Append(Game.Status());
         foreach (var drawn in GUI.Drawn)
-            text.Append($"panel: {drawn.Kind} \"{drawn.Text?.Replace("\n", " / ")}\"{(drawn.Kind == "Button" ? drawn.Enabled ? " enabled" : " disabled" : "")}\n");
+        {
+            string state = drawn.Kind == "Window" ? string.Create(CultureInfo.InvariantCulture, $" at {drawn.Rect.x:0},{drawn.Rect.y:0} {drawn.Rect.width:0}x{drawn.Rect.height:0}")
+                : drawn.Kind == "Button" ? drawn.Enabled ? " enabled" : " disabled" : "";
+            text.Append($"panel: {drawn.Kind} \"{drawn.Text?.Replace("\n", " / ")}\"{state}\n");
+        }
+        if (InputManager.instance && InputManager.instance.GetMovement() is var move)
+            text.Append(string.Create(CultureInfo.InvariantCulture,
+                $"input: held {string.Join(' ', Enum.GetValues<InputKey>().Where(InputManager.instance.KeyHold))}; move {move.x:0.00} {move.y:0.00}\n"));
         text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
         return text.ToString();
     }
