@@ -65,7 +65,7 @@ namespace UnityEngine
         // Sweeps a box of the given extents (zero for a ray). Shapes that start inside a collider
         // report it at distance 0 unless skipInside.
         internal static List<RaycastHit> Cast(Vector3 origin, Vector3 extents, Vector3 direction, float maxDistance,
-            int layerMask, QueryTriggerInteraction query, bool skipInside, Rigidbody self = null)
+            int layerMask, QueryTriggerInteraction query, bool skipInside, Rigidbody self = null, bool round = false)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f || float.IsNaN(maxDistance) || maxDistance < 0f) return hits;
@@ -74,8 +74,13 @@ namespace UnityEngine
             {
                 if (self != null && c.attachedRigidbody == self) continue;
                 Box box = c.WorldBox();
-                if (!box.Grow(extents).Ray(origin, direction, out float enter, out Vector3 normal) || enter > maxDistance)
-                    continue;
+                Box grown = box.Grow(extents);
+                float enter;
+                Vector3 normal;
+                bool struck = round && c.Round(box)
+                    ? grown.Cylinder(origin, direction, box.Extents.x + extents.x, out enter, out normal)
+                    : grown.Ray(origin, direction, out enter, out normal);
+                if (!struck || enter > maxDistance) continue;
                 if (enter < 0f)
                 {
                     if (skipInside) continue;
@@ -110,29 +115,30 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Nearest(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true), out hitInfo);
+            Nearest(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true, null, true), out hitInfo);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+            Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true, null, true).ToArray();
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
+            Fill(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true, null, true), results);
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, Vector3.one * radius, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
+            Cast(origin, Vector3.one * radius, direction, maxDistance, layerMask, queryTriggerInteraction, false, null, true).ToArray();
 
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction,
             RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             Box shape = CapsuleBox(point1, point2, radius);
-            return Fill(Cast(shape.Center, shape.Extents, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
+            return Fill(Cast(shape.Center, shape.Extents, direction, maxDistance, layerMask, queryTriggerInteraction, false,
+                null, Upright(point1, point2)), results);
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
@@ -144,21 +150,53 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        private static List<Collider> OverlapBox(Box shape, int layerMask, QueryTriggerInteraction query)
+        private static bool Upright(Vector3 a, Vector3 b) => Mathf.Abs(a.x - b.x) < 1e-4f && Mathf.Abs(a.z - b.z) < 1e-4f;
+
+        // Overlap depth and the direction that separates a from b; round pairs meet as upright cylinders.
+        internal static bool Separation(Box a, bool aRound, Box b, bool bRound, out Vector3 direction, out float depth)
+        {
+            direction = Vector3.zero;
+            depth = 0f;
+            if (!a.Overlaps(b)) return false;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                if (aRound && bRound && i != 1) continue;
+                float d = Mathf.Min(Box.Get(a.Hi, i) - Box.Get(b.Lo, i), Box.Get(b.Hi, i) - Box.Get(a.Lo, i));
+                if (axis < 0 || d < depth) { axis = i; depth = d; }
+            }
+            direction = Box.Set(Vector3.zero, axis, Box.Get(a.Center, axis) >= Box.Get(b.Center, axis) ? 1f : -1f);
+            if (!aRound || !bRound) return true;
+            Vector3 away = a.Center - b.Center;
+            away.y = 0f;
+            float radial = a.Extents.x + b.Extents.x - away.magnitude;
+            if (radial <= 0f) return false;
+            if (radial < depth)
+            {
+                depth = radial;
+                direction = away.sqrMagnitude > 1e-10f ? away.normalized : Vector3.right;
+            }
+            return true;
+        }
+
+        private static List<Collider> OverlapBox(Box shape, bool round, int layerMask, QueryTriggerInteraction query)
         {
             var found = new List<Collider>();
             foreach (Collider c in Candidates(layerMask, query))
-                if (c.WorldBox().Overlaps(shape)) found.Add(c);
+            {
+                Box box = c.WorldBox();
+                if (Separation(shape, round, box, c.Round(box), out _, out _)) found.Add(c);
+            }
             return found;
         }
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapBox(CapsuleBox(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
+            OverlapBox(CapsuleBox(point0, point1, radius), Upright(point0, point1), layerMask, queryTriggerInteraction).ToArray();
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapBox(CapsuleBox(point0, point1, radius), layerMask, queryTriggerInteraction), results);
+            Fill(OverlapBox(CapsuleBox(point0, point1, radius), Upright(point0, point1), layerMask, queryTriggerInteraction), results);
 
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA,
             Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
@@ -167,15 +205,7 @@ namespace UnityEngine
             distance = 0f;
             if (colliderA == null || colliderB == null) return false;
             Box a = colliderA.WorldBox(positionA, rotationA), b = colliderB.WorldBox(positionB, rotationB);
-            if (!a.Overlaps(b)) return false;
-            int axis = -1;
-            for (int i = 0; i < 3; i++)
-            {
-                float depth = Mathf.Min(Box.Get(a.Hi, i) - Box.Get(b.Lo, i), Box.Get(b.Hi, i) - Box.Get(a.Lo, i));
-                if (axis < 0 || depth < distance) { axis = i; distance = depth; }
-            }
-            direction = Box.Set(Vector3.zero, axis, Box.Get(a.Center, axis) >= Box.Get(b.Center, axis) ? 1f : -1f);
-            return true;
+            return Separation(a, colliderA.Round(a), b, colliderB.Round(b), out direction, out distance);
         }
     }
 }
