@@ -44,6 +44,8 @@ internal static class Game
             case "wall": GameHost.Wall(F(w, 1), F(w, 2), F(w, 3), F(w, 4)); break;
             case "door": GameHost.Door(F(w, 1), F(w, 2), F(w, 3), F(w, 4)); break;
             case "room": GameHost.Room(w[1], F(w, 2), F(w, 3), F(w, 4), F(w, 5)); break;
+            case "colour": GameHost.Colour(I(w, 1), new Color(F(w, 2), F(w, 3), F(w, 4))); break;
+            case "nomodel": GameHost.NoModel(I(w, 1)); break;
             case "kill": GameHost.Kill(I(w, 1)); break;
             case "damage": GameHost.Damage(I(w, 1), I(w, 2)); break;
             case "hurt":

@@ -65,9 +65,9 @@ public sealed class Session
                 Leave(PeerOf(words[1]));
                 return "";
             case "save": case "level": case "menu": case "at": case "walk": case "wall": case "room":
-            case "kill": case "hurt": case "throw":
+            case "kill": case "hurt": case "throw": case "colour": case "nomodel":
                 EnsureStarted();
-                if (words.Length > 1 && words[0] is "at" or "walk" or "kill") words[1] = PeerOf(words[1]).Actor.ToString();
+                if (words.Length > 1 && words[0] is "at" or "walk" or "kill" or "colour" or "nomodel") words[1] = PeerOf(words[1]).Actor.ToString();
                 string joined = string.Join(' ', words);
                 foreach (var peer in Live) Check(peer.Command(joined));
                 return "";

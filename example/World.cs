@@ -81,6 +81,7 @@ public sealed class World
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
+        "disguise" => Disguise(),
         "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
@@ -114,6 +115,30 @@ public sealed class World
             text.Append($"panel: {drawn.Kind} \"{drawn.Text?.Replace("\n", " / ")}\"{(drawn.Kind == "Button" ? drawn.Enabled ? " enabled" : " disabled" : "")}\n");
         text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
         return text.ToString();
+    }
+
+    // The copied look: "owned A/B body R G B health OFFSET R G B jaw DEG leg DEG"; A of the B copied materials are the copy's own.
+    private static string Disguise()
+    {
+        if (Get(Mimic, "Visual") is not { } visual || Get(visual, "renderers") is not IList pairs) return "none";
+        int owned = 0, total = 0;
+        Material body = null, health = null;
+        foreach (var pair in pairs)
+        {
+            Material[] sources = ((Renderer)Get(pair, "Source")).sharedMaterials, copies = ((Renderer)Get(pair, "Copy")).sharedMaterials;
+            for (int i = 0; i < sources.Length; i++, total++)
+            {
+                if (copies[i] && copies[i] != sources[i] && copies[i].shader == sources[i].shader) owned++;
+                if (sources[i].name.StartsWith("Player Avatar - Body")) body = copies[i];
+                if (sources[i].name.StartsWith("Player Avatar - Health")) health = copies[i];
+            }
+        }
+        float Angle(object transform) => transform is Transform t && t ? Mathf.DeltaAngle(0f, t.localEulerAngles.x) : 0f;
+        string C(Color c) => string.Create(CultureInfo.InvariantCulture, $"{c.r:0.00} {c.g:0.00} {c.b:0.00}");
+        var leg = ((Component)visual).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "ANIM LEG L TOP");
+        return string.Create(CultureInfo.InvariantCulture, $"owned {owned}/{total} body {(body ? C(body.GetColor("_AlbedoColor")) : "none")} ")
+            + string.Create(CultureInfo.InvariantCulture, $"health {(health ? health.GetFloat("_OffsetX") : 0f):0.00} {(health ? C(health.GetColor("_AlbedoColor")) : "none")} ")
+            + string.Create(CultureInfo.InvariantCulture, $"jaw {Angle(Get(visual, "jaw")):0.0} leg {Angle(leg):0.0}");
     }
 
     internal static object Get(object target, string name)

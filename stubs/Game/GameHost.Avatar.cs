@@ -113,6 +113,25 @@ public static partial class GameHost
         return avatar;
     }
 
+    // host: the player picks another colour in the game's menu (the albedo of its body material).
+    public static void Colour(int p, Color colour)
+    {
+        PlayerAvatar avatar = Player(p);
+        if (!avatar) return;
+        foreach (Renderer renderer in avatar.playerAvatarVisuals.GetComponentsInChildren<Renderer>(true))
+            foreach (Material material in renderer.sharedMaterials)
+                if (material && material.name == "Player Avatar - Body") material.SetColor("_AlbedoColor", colour);
+    }
+
+    // host: the player's model has not loaded (its visual rig holds no renderers).
+    public static void NoModel(int p)
+    {
+        PlayerAvatar avatar = Player(p);
+        if (!avatar) return;
+        foreach (Renderer renderer in avatar.playerAvatarVisuals.GetComponentsInChildren<Renderer>(true))
+            Object.DestroyImmediate(renderer);
+    }
+
     private static PlayerAvatarVisuals BuildVisuals(GameObject avatarObject, PlayerAvatar avatar, Color colour)
     {
         Material body = new Material(Shader.Find("Standard")) { name = "Player Avatar - Body" };
