@@ -81,7 +81,6 @@ public sealed class World
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
-        "disguise" => Disguise(),
         "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
@@ -105,6 +104,7 @@ public sealed class World
             text.Append($"mimic: {Get(mimic, "State")} at {V(mimic.transform.position)} yaw {mimic.transform.eulerAngles.y:0}");
             text.Append($" target {Game.Name(Get(mimic, "target"))} wears {Game.Name(Get(visual, "Source"))} health {Get(mimic, "Health")}");
             text.Append($" renderers {(Get(visual, "renderers") as ICollection)?.Count ?? 0} teeth {(teeth is UnityEngine.Object t && t && Get(teeth, "visible") is true ? "showing" : "hidden")}\n");
+            text.Append("  copy: " + Disguise() + "\n");
             foreach (var field in new[] { "voiceSource", "attackVoiceSource", "robotSource" })
                 if (Get(mimic, field) is AudioSource source && source)
                     text.Append($"  {field}: {(source.isPlaying ? "plays " + source.clip?.name : "silent")}\n");
@@ -117,7 +117,7 @@ public sealed class World
         return text.ToString();
     }
 
-    // The copied look: "owned A/B body R G B health OFFSET R G B jaw DEG leg DEG"; A of the B copied materials are the copy's own.
+    // The copied look: "owned A/B body R G B health OFFSET R G B jaw DEG leg DEG"; A of the B copied materials are its own.
     private static string Disguise()
     {
         if (Get(Mimic, "Visual") is not { } visual || Get(visual, "renderers") is not IList pairs) return "none";

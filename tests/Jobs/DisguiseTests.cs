@@ -22,18 +22,18 @@ public class DisguiseTests
         session.RunScript("peers 1\nlevel 1\nwait 1\np1 say speech:2.5\nwait 4" + string.Format(Spawn, 1) + "\np1 follow 1.5");
         var p1 = session.Peers[0];
         Assert.Contains("wears p1 health 90 renderers 12 teeth hidden", session.Status());
-        Assert.Matches(@"^owned (\d+)/\1 body 0\.90 0\.30 0\.20 health -0\.50 ", session.Query(p1, "disguise"));
+        Assert.Matches(@"copy: owned (\d+)/\1 body 0\.90 0\.30 0\.20 health -0\.50 ", session.Status());
         session.Run("colour p1 0.1 0.2 0.3");
         session.Step(0.6f);
-        Assert.Contains("body 0.10 0.20 0.30", session.Query(p1, "disguise"));
+        Assert.Contains("body 0.10 0.20 0.30", session.Status());
 
         var frames = new List<(string State, float X, float Z, float Jaw, float Leg, bool Speaking, bool Teeth, bool Jumping)>();
         for (int i = 0; i < 90 * 30 && !(frames.Count > 0 && frames[^1].State == "Attack" && session.Query(p1, "mimic") != "Attack"); i++)
         {
             session.Step(2 * Session.Frame);
-            string status = session.Status(), disguise = session.Query(p1, "disguise");
+            string status = session.Status();
             var at = Regex.Match(status, @"mimic: (\w+) at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
-            var pose = Regex.Match(disguise, @"jaw ([-\d.]+) leg ([-\d.]+)");
+            var pose = Regex.Match(status, @"jaw ([-\d.]+) leg ([-\d.]+)");
             frames.Add((at.Groups[1].Value, F(at.Groups[2].Value), F(at.Groups[3].Value), F(pose.Groups[1].Value), F(pose.Groups[2].Value),
                 Regex.IsMatch(status, @"Source: plays"), status.Contains("teeth showing"),
                 F(session.Query(p1, "mimic.JumpElapsed")) >= 0f));
@@ -53,7 +53,7 @@ public class DisguiseTests
         session.Run(string.Create(CultureInfo.InvariantCulture, $"hurt {last.X} {last.Z} 30 stun 1"));
         session.Step(0.3f);
         Assert.Contains(" health 60 ", session.Status());
-        Assert.Contains("health 0.33 0.47 0.70 0.23", session.Query(p1, "disguise"));
+        Assert.Contains("health 0.33 0.47 0.70 0.23", session.Status());
     }
 
     // Four peers, p1 leaves: p2 hosts p2, p3, p4 in walled rooms A, B, C; p2's test mimic wears p2, then p2 dies.
@@ -81,6 +81,8 @@ public class DisguiseTests
         string[] worn = Worn(session);
         Assert.Contains(worn[0], new[] { "p3", "p4" });
         Assert.All(worn, look => Assert.Equal(worn[0], look));
+        string colour = worn[0] == "p3" ? "body 0.30 0.80 0.30" : "body 0.90 0.80 0.20";
+        Assert.All(session.Peers.Where(peer => !peer.Left), peer => Assert.Contains(colour, peer.Command("status")));
     }
 
     [Fact]
