@@ -253,7 +253,7 @@ public sealed class Peer(string name, int actor)
 
     public string Command(string line) => command(line);
     internal void Step(float deltaTime, double clock) => step(deltaTime, clock);
-    internal void Deliver(string name, int sender, object content) => deliver(name, sender, content);
+    public void Deliver(string name, int sender, object content) => deliver(name, sender, content);
 }
 
 // One peer's own copy of the stand-ins, the plug-in and the world code; Lib.Harmony stays shared in the default context.

@@ -118,6 +118,7 @@ public sealed class World
 
     internal static object Get(object target, string name)
     {
+        if (name.Contains('.')) return name.Split('.').Aggregate(target, Get);
         for (var type = target?.GetType(); type != null; type = type.BaseType)
         {
             if (type.GetField(name, Members | BindingFlags.DeclaredOnly) is { } field) return field.GetValue(target);
