@@ -53,6 +53,7 @@ internal static class Game
             case "throw": GameHost.Throw(F(w, 1), F(w, 2), F(w, 3), F(w, 4), F(w, 5), F(w, 6), F(w, 7)); break;
             case "aim": GameHost.Aim(local, F(w, 1), F(w, 2), F(w, 3)); break;
             case "grab": GameHost.Grab(local, w[1] == "on"); break;
+            case "scroll": if (InputManager.instance) InputManager.instance.HostScroll(F(w, 1)); break;
             case "jump": GameHost.Jump(local); break;
             case "follow": GameHost.Follow(local, F(w, 1)); break;
             default: return false;

@@ -71,7 +71,7 @@ public sealed class World
         }
     }
 
-    // mimic, health, pose, hurts, or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
+    // mimic, health, pose, hurts, grab (aim state, game grab), or mimic.MEMBER[.MEMBER] / director.MEMBER / visual.MEMBER read from the plug-in's objects.
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
@@ -81,6 +81,7 @@ public sealed class World
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
+        "grab" => $"{(global::Aim.instance ? global::Aim.instance.currentState : default)} {(PhysGrabber.instance && PhysGrabber.instance.grabbed)}",
         "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
@@ -112,12 +113,14 @@ public sealed class World
         text.Append(Game.Status());
         foreach (var drawn in GUI.Drawn)
             text.Append($"panel: {drawn.Kind} \"{drawn.Text?.Replace("\n", " / ")}\"{(drawn.Kind == "Button" ? drawn.Enabled ? " enabled" : " disabled" : "")}\n");
+        text.Append($"aim and game grab: {Query("grab")}\n");
         text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
         return text.ToString();
     }
 
     internal static object Get(object target, string name)
     {
+        if (name.Contains('.')) return name.Split('.').Aggregate(target, Get);
         for (var type = target?.GetType(); type != null; type = type.BaseType)
         {
             if (type.GetField(name, Members | BindingFlags.DeclaredOnly) is { } field) return field.GetValue(target);
