@@ -64,7 +64,7 @@ public sealed class Session
             case "leave":
                 Leave(PeerOf(words[1]));
                 return "";
-            case "save": case "level": case "menu": case "at": case "walk": case "wall": case "room":
+            case "save": case "level": case "menu": case "at": case "walk": case "wall": case "door": case "room":
             case "kill": case "hurt": case "throw":
                 EnsureStarted();
                 if (words.Length > 1 && words[0] is "at" or "walk" or "kill") words[1] = PeerOf(words[1]).Actor.ToString();

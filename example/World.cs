@@ -118,6 +118,8 @@ public sealed class World
 
     internal static object Get(object target, string name)
     {
+        int dot = name.IndexOf('.');
+        if (dot > 0) return Get(Get(target, name[..dot]), name[(dot + 1)..]);
         for (var type = target?.GetType(); type != null; type = type.BaseType)
         {
             if (type.GetField(name, Members | BindingFlags.DeclaredOnly) is { } field) return field.GetValue(target);
