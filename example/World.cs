@@ -71,7 +71,7 @@ public sealed class World
         }
     }
 
-    // mimic, health, pose, hurts, grab (aim state, game grab), or mimic.MEMBER[.MEMBER] / director.MEMBER / visual.MEMBER read from the plug-in's objects.
+    // mimic, health, pose, hurts, grab (aim state, game grab), or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
@@ -120,7 +120,8 @@ public sealed class World
 
     internal static object Get(object target, string name)
     {
-        if (name.Contains('.')) return name.Split('.').Aggregate(target, Get);
+        int dot = name.IndexOf('.');
+        if (dot > 0) return Get(Get(target, name[..dot]), name[(dot + 1)..]);
         for (var type = target?.GetType(); type != null; type = type.BaseType)
         {
             if (type.GetField(name, Members | BindingFlags.DeclaredOnly) is { } field) return field.GetValue(target);
