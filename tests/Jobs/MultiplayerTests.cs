@@ -114,4 +114,76 @@ public class MultiplayerTests
         Assert.Equal("1", Q(3, "director.Network.phrases.Count"));
         Assert.Equal(Q(1, $"mimic.{source}.clip.samples"), Q(3, $"mimic.{source}.clip.samples"));
     }
+
+    [Fact]
+    public void J10d_ClientGrabReachesTheHostWhichMovesTheMimic()
+    {
+        s.RunScript("peers 2\nsave duo\nlevel 1\nat p1 -10 -10 0\nat p2 -10 -5 180\nwait 0.5" + Spawn + "wait 0.2");
+        var aim = V(2);
+        s.RunScript(string.Create(CultureInfo.InvariantCulture, $"p2 aim {aim[0]} 1 {aim[2]}\np2 grab on"));
+        Until(() => Q(1, "mimic") == "Grabbed", 0.3f, "the host's mimic is grabbed");
+        var held = V(1);
+        float[] player = { -10, 0, -5 };
+        s.Step(1);
+        Assert.Equal("Grabbed", Q(1, "mimic"));
+        Assert.True(Distance(V(1), player) < Distance(held, player) - 0.3f, "pulled toward the client");
+        s.RunScript("p2 grab off");
+        Until(() => Q(1, "mimic.grabInteraction.HostHeld") == "False", 0.2f, "the release reaches the host");
+    }
+
+    [Fact]
+    public void J10e_WhenTheHostLeavesTheClientsMimicTakesOverAndKeepsHunting()
+    {
+        s.RunScript("peers 2\nsave duo\nlevel 1\nat p2 6 0 180\nwait 0.5" + Spawn + "wait 2");
+        Assert.Equal("False", Q(2, "mimic.Authority"));
+        s.RunScript("leave p1\nwait 0.1");
+        Assert.Equal("True", Q(2, "mimic.Authority"));
+        Assert.Equal("True", Q(2, "mimic.NavigationReady"));
+        Assert.Contains(s.Log, line => line.StartsWith("p2 | ") && line.Contains("Expedition 1: mimic absent"));
+        var before = V(2);
+        s.Step(4);
+        Assert.True(Distance(V(2), before) > 1.5f, "the mimic walks on its own navigation");
+        Assert.Equal("2", Q(2, "mimic.PursuitTargetActor"));
+        Assert.Contains(Q(2, "mimic"), new[] { "Approach", "Lure", "Windup", "Chase", "Attack" });
+    }
+
+    [Fact]
+    public void MimicNetworkIgnoresPacketsFromNonMastersOtherLevelsOldSequencesAndMalformed()
+    {
+        s.RunScript("peers 3\nsave duo\nlevel 1\nwait 0.2");
+        var client = s.Peers[1];
+        object[] State(int level, int sequence, int health) => new object[] { "FalseFriend/1", 0, level, 1, 3f, 0f, 3f, 90f, 0, sequence, true,
+            -1, 0f, 0, -1f, 0, false, -1, -1f, false, s.Clock, 1, health, false };
+        void Send(int sender, object[] packet) { client.Deliver("FalseFriend/1", sender, packet); s.Step(Session.Frame); }
+        object[] With(object[] packet, int index, object value) { var copy = (object[])packet.Clone(); copy[index] = value; return copy; }
+
+        Send(3, State(1, 10, 80));
+        Send(1, State(2, 10, 80));
+        foreach (var malformed in new[] { With(State(1, 10, 80), 0, "FalseFriend/0"), With(State(1, 10, 80), 8, 99), With(State(1, 10, 80), 4, float.NaN),
+            With(State(1, 10, 80), 4, 3.0), With(State(1, 10, 80), 22, 91), State(1, 10, 80)[..23], With(State(1, 10, 80), 20, s.Clock + 60), new object[] { "FalseFriend/1" } })
+            Send(1, malformed);
+        Assert.Equal("none", s.Query(client, "mimic"));
+        Send(1, State(1, 10, 80));
+        Assert.Equal("80", s.Query(client, "mimic.Health"));
+        Send(1, State(1, 9, 50));
+        Send(1, State(1, 10, 50));
+        Send(3, State(1, 11, 50));
+        Assert.Equal("80", s.Query(client, "mimic.Health"));
+        Send(1, new object[] { "FalseFriend/1", 1, 1, 10 });
+        Send(3, new object[] { "FalseFriend/1", 1, 1, 20 });
+        Send(1, new object[] { "FalseFriend/1", 1, 2, 20 });
+        Assert.Equal("Approach", s.Query(client, "mimic"));
+        Send(1, new object[] { "FalseFriend/1", 1, 1, 11 });
+        Assert.Equal("none", s.Query(client, "mimic"));
+
+        object[] Voice(int kind, int actor, string id) => new object[] { "FalseFriend/1", kind, 1, actor, id, 0, 1, 16000, 1, new byte[8000] };
+        string id = new string('a', 32);
+        Send(3, Voice(2, 2, id));
+        Send(3, Voice(4, 3, id));
+        Send(3, Voice(2, 3, id.ToUpperInvariant()));
+        Send(3, With(Voice(2, 3, id), 5, 1));
+        Assert.Equal("0", s.Query(client, "director.Network.phrases.Count"));
+        Send(3, Voice(2, 3, id));
+        Assert.Equal("1", s.Query(client, "director.Network.phrases.Count"));
+    }
 }
