@@ -64,10 +64,10 @@ public sealed class Session
             case "leave":
                 Leave(PeerOf(words[1]));
                 return "";
-            case "save": case "level": case "menu": case "at": case "walk": case "wall": case "room":
-            case "kill": case "hurt": case "throw": case "screen":
+            case "save": case "level": case "menu": case "at": case "walk": case "wall": case "door": case "room":
+            case "kill": case "hurt": case "throw": case "colour": case "nomodel": case "screen":
                 EnsureStarted();
-                if (words.Length > 1 && words[0] is "at" or "walk" or "kill") words[1] = PeerOf(words[1]).Actor.ToString();
+                if (words.Length > 1 && words[0] is "at" or "walk" or "kill" or "colour" or "nomodel") words[1] = PeerOf(words[1]).Actor.ToString();
                 string joined = string.Join(' ', words);
                 foreach (var peer in Live) Check(peer.Command(joined));
                 return "";
@@ -253,7 +253,7 @@ public sealed class Peer(string name, int actor)
 
     public string Command(string line) => command(line);
     internal void Step(float deltaTime, double clock) => step(deltaTime, clock);
-    internal void Deliver(string name, int sender, object content) => deliver(name, sender, content);
+    public void Deliver(string name, int sender, object content) => deliver(name, sender, content);
 }
 
 // One peer's own copy of the stand-ins, the plug-in and the world code; Lib.Harmony stays shared in the default context.

@@ -72,7 +72,7 @@ public sealed class World
         }
     }
 
-    // mimic, health, pose, hurts, or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
+    // mimic, health, pose, hurts, grab (aim state, game grab), or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
@@ -82,6 +82,7 @@ public sealed class World
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
+        "grab" => $"{(global::Aim.instance ? global::Aim.instance.currentState : default)} {(PhysGrabber.instance && PhysGrabber.instance.grabbed)}",
         "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
@@ -105,6 +106,7 @@ public sealed class World
             text.Append($"mimic: {Get(mimic, "State")} at {V(mimic.transform.position)} yaw {mimic.transform.eulerAngles.y:0}");
             text.Append($" target {Game.Name(Get(mimic, "target"))} wears {Game.Name(Get(visual, "Source"))} health {Get(mimic, "Health")}");
             text.Append($" renderers {(Get(visual, "renderers") as ICollection)?.Count ?? 0} teeth {(teeth is UnityEngine.Object t && t && Get(teeth, "visible") is true ? "showing" : "hidden")}\n");
+            text.Append("  copy: " + Disguise() + "\n");
             foreach (var field in new[] { "voiceSource", "attackVoiceSource", "robotSource" })
                 if (Get(mimic, field) is AudioSource source && source)
                     text.Append($"  {field}: {(source.isPlaying ? "plays " + source.clip?.name : "silent")}\n");
@@ -120,12 +122,39 @@ public sealed class World
         if (InputManager.instance && InputManager.instance.GetMovement() is var move)
             text.Append(string.Create(CultureInfo.InvariantCulture,
                 $"input: held {string.Join(' ', Enum.GetValues<InputKey>().Where(InputManager.instance.KeyHold))}; move {move.x:0.00} {move.y:0.00}\n"));
+        text.Append($"aim and game grab: {Query("grab")}\n");
         text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
         return text.ToString();
     }
 
+    // The copied look: "owned A/B body R G B health OFFSET R G B jaw DEG leg DEG"; A of the B copied materials are its own.
+    private static string Disguise()
+    {
+        if (Get(Mimic, "Visual") is not { } visual || Get(visual, "renderers") is not IList pairs) return "none";
+        int owned = 0, total = 0;
+        Material body = null, health = null;
+        foreach (var pair in pairs)
+        {
+            Material[] sources = ((Renderer)Get(pair, "Source")).sharedMaterials, copies = ((Renderer)Get(pair, "Copy")).sharedMaterials;
+            for (int i = 0; i < sources.Length; i++, total++)
+            {
+                if (copies[i] && copies[i] != sources[i] && copies[i].shader == sources[i].shader) owned++;
+                if (sources[i].name.StartsWith("Player Avatar - Body")) body = copies[i];
+                if (sources[i].name.StartsWith("Player Avatar - Health")) health = copies[i];
+            }
+        }
+        float Angle(object transform) => transform is Transform t && t ? Mathf.DeltaAngle(0f, t.localEulerAngles.x) : 0f;
+        string C(Color c) => string.Create(CultureInfo.InvariantCulture, $"{c.r:0.00} {c.g:0.00} {c.b:0.00}");
+        var leg = ((Component)visual).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "ANIM LEG L TOP");
+        return string.Create(CultureInfo.InvariantCulture, $"owned {owned}/{total} body {(body ? C(body.GetColor("_AlbedoColor")) : "none")} ")
+            + string.Create(CultureInfo.InvariantCulture, $"health {(health ? health.GetFloat("_OffsetX") : 0f):0.00} {(health ? C(health.GetColor("_AlbedoColor")) : "none")} ")
+            + string.Create(CultureInfo.InvariantCulture, $"jaw {Angle(Get(visual, "jaw")):0.0} leg {Angle(leg):0.0}");
+    }
+
     internal static object Get(object target, string name)
     {
+        int dot = name.IndexOf('.');
+        if (dot > 0) return Get(Get(target, name[..dot]), name[(dot + 1)..]);
         for (var type = target?.GetType(); type != null; type = type.BaseType)
         {
             if (type.GetField(name, Members | BindingFlags.DeclaredOnly) is { } field) return field.GetValue(target);
