@@ -55,6 +55,11 @@ internal static class Game
             case "grab": GameHost.Grab(local, w[1] == "on"); break;
             case "jump": GameHost.Jump(local); break;
             case "follow": GameHost.Follow(local, F(w, 1)); break;
+            case "mute": DataDirector.instance.HostMute(w[1] == "on"); break;
+            case "pushtotalk": DataDirector.instance.SettingValueSet(DataDirector.Setting.PushToTalk, w[1] == "on" ? 1 : 0); break;
+            case "hold": InputManager.instance.HostHold(System.Enum.Parse<InputKey>(w[1], true), w[2] == "on"); break;
+            case "mic": SessionManager.instance.HostSelectMicrophone(w[1] == "none" ? "" : string.Join(' ', w.Skip(1))); break;
+            case "state": GameDirector.instance.currentState = System.Enum.Parse<GameDirector.gameState>(w[1], true); break;
             default: return false;
         }
         return true;

@@ -75,7 +75,7 @@ public sealed class Session
         EnsureStarted();
         var target = PeerOf(words[0]);
         if (words.Length < 2) throw new ScriptException("missing command after " + words[0]);
-        if (words[1] == "say" && words.Length > 2 && !words[2].StartsWith("speech:"))
+        if (words[1] == "say" && words.Length > 2 && !words[2].StartsWith("speech:") && !words[2].StartsWith("tone:"))
             words = [words[0], "say", Path.GetFullPath(Path.Combine(BaseDirectory, string.Join(' ', words.Skip(2))))];
         return Check(target.Command(string.Join(' ', words.Skip(1))));
     }

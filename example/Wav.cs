@@ -77,5 +77,13 @@ public static class Wav
         return samples;
     }
 
+    // A steady 220 Hz tone of the given peak amplitude (0 gives silence).
+    public static float[] Tone(float seconds, int rate, float amplitude)
+    {
+        var samples = new float[(int)(seconds * rate)];
+        for (int i = 0; i < samples.Length; i++) samples[i] = amplitude * MathF.Sin(2f * MathF.PI * 220f * i / rate);
+        return samples;
+    }
+
     private static string Tag(BinaryReader reader) => Encoding.ASCII.GetString(reader.ReadBytes(4));
 }

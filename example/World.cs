@@ -63,6 +63,8 @@ public sealed class World
             case "say":
                 var (samples, rate, channels) = rest.StartsWith("speech:", StringComparison.Ordinal)
                     ? (Wav.Speech(float.Parse(rest[7..], CultureInfo.InvariantCulture), 48000, actor), 48000, 1)
+                    : rest.StartsWith("tone:", StringComparison.Ordinal)
+                    ? (Wav.Tone(F(words[1].Split(':'), 1), 48000, F(words[1].Split(':'), 2)), 48000, 1)
                     : Wav.Read(rest);
                 Game.Say(samples, rate, channels);
                 return "";
@@ -75,9 +77,11 @@ public sealed class World
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
-        _ when what.StartsWith("mimic.") => Get(Mimic, what[6..])?.ToString() ?? "",
-        _ when what.StartsWith("visual.") => Get(Get(Mimic, "Visual"), what[7..])?.ToString() ?? "",
-        _ when what.StartsWith("director.") => Get(Director, what[9..])?.ToString() ?? "",
+        _ when what.StartsWith("mimic.") => Walk(Mimic, what[6..]),
+        _ when what.StartsWith("visual.") => Walk(Get(Mimic, "Visual"), what[7..]),
+        _ when what.StartsWith("director.") => Walk(Director, what[9..]),
+        "phrases" => Get(Get(Director, "Voice"), "phrases") is IDictionary byActor ? string.Join(' ', byActor.Values.Cast<IEnumerable>()
+            .SelectMany(list => list.Cast<VoicePhrase>()).Select(p => $"{p.ActorNumber}:{p.SampleRate}:{p.Channels}:{p.Samples.Length}")) : "",
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
@@ -115,6 +119,9 @@ public sealed class World
         text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
         return text.ToString();
     }
+
+    private static string Walk(object root, string path) =>
+        path.Split('.').Aggregate(root, Get) is { } value ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
 
     internal static object Get(object target, string name)
     {
