@@ -73,7 +73,7 @@ public sealed class World
         }
     }
 
-    // mimic, health, pose, hurts, grab (aim state, game grab), or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
+    // mimic, health, pose, hurts, grab (aim state, game grab), phrases (the capture's), or mimic.PATH / director.PATH / visual.PATH (members, dot-separated) read from the plug-in's objects.
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
@@ -109,6 +109,7 @@ public sealed class World
             text.Append($"mimic: {Get(mimic, "State")} at {V(mimic.transform.position)} yaw {mimic.transform.eulerAngles.y:0}");
             text.Append($" target {Game.Name(Get(mimic, "target"))} wears {Game.Name(Get(visual, "Source"))} health {Get(mimic, "Health")}");
             text.Append($" renderers {(Get(visual, "renderers") as ICollection)?.Count ?? 0} teeth {(teeth is UnityEngine.Object t && t && Get(teeth, "visible") is true ? "showing" : "hidden")}\n");
+            text.Append("  copy: " + Disguise() + "\n");
             foreach (var field in new[] { "voiceSource", "attackVoiceSource", "robotSource" })
                 if (Get(mimic, field) is AudioSource source && source)
                     text.Append($"  {field}: {(source.isPlaying ? "plays " + source.clip?.name : "silent")}\n");
@@ -124,6 +125,30 @@ public sealed class World
 
     private static string Walk(object root, string path) =>
         path.Split('.').Aggregate(root, Get) is { } value ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
+
+    // The copied look: "owned A/B body R G B health OFFSET R G B jaw DEG leg DEG"; A of the B copied materials are its own.
+    private static string Disguise()
+    {
+        if (Get(Mimic, "Visual") is not { } visual || Get(visual, "renderers") is not IList pairs) return "none";
+        int owned = 0, total = 0;
+        Material body = null, health = null;
+        foreach (var pair in pairs)
+        {
+            Material[] sources = ((Renderer)Get(pair, "Source")).sharedMaterials, copies = ((Renderer)Get(pair, "Copy")).sharedMaterials;
+            for (int i = 0; i < sources.Length; i++, total++)
+            {
+                if (copies[i] && copies[i] != sources[i] && copies[i].shader == sources[i].shader) owned++;
+                if (sources[i].name.StartsWith("Player Avatar - Body")) body = copies[i];
+                if (sources[i].name.StartsWith("Player Avatar - Health")) health = copies[i];
+            }
+        }
+        float Angle(object transform) => transform is Transform t && t ? Mathf.DeltaAngle(0f, t.localEulerAngles.x) : 0f;
+        string C(Color c) => string.Create(CultureInfo.InvariantCulture, $"{c.r:0.00} {c.g:0.00} {c.b:0.00}");
+        var leg = ((Component)visual).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "ANIM LEG L TOP");
+        return string.Create(CultureInfo.InvariantCulture, $"owned {owned}/{total} body {(body ? C(body.GetColor("_AlbedoColor")) : "none")} ")
+            + string.Create(CultureInfo.InvariantCulture, $"health {(health ? health.GetFloat("_OffsetX") : 0f):0.00} {(health ? C(health.GetColor("_AlbedoColor")) : "none")} ")
+            + string.Create(CultureInfo.InvariantCulture, $"jaw {Angle(Get(visual, "jaw")):0.0} leg {Angle(leg):0.0}");
+    }
 
     internal static object Get(object target, string name)
     {
