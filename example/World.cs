@@ -55,15 +55,16 @@ public sealed class World
                 Game.Left(Int(words, 1));
                 return "";
             case "key":
-                bool? hold = words.Length > 2 ? words[2] == "on" : null;
-                if (!Enum.TryParse(words[1], true, out KeyCode key)) return Game.Key(words[1], hold) ? "" : "error: no key " + words[1];
-                if (hold is bool down) Input.HostHold(key, down); else Input.HostPress(key);
+                if (!Enum.TryParse(words[1], true, out KeyCode key)) return Game.Key(words[1]) ? "" : "error: no key " + words[1];
+                Input.HostPress(key);
                 return "";
             case "click":
                 return GameHost.Click(rest) ? "" : "error: no button \"" + rest + "\" drawn";
             case "say":
                 var (samples, rate, channels) = rest.StartsWith("speech:", StringComparison.Ordinal)
                     ? (Wav.Speech(float.Parse(rest[7..], CultureInfo.InvariantCulture), 48000, actor), 48000, 1)
+                    : rest.StartsWith("tone:", StringComparison.Ordinal)
+                    ? (Wav.Tone(F(words[1].Split(':'), 1), 48000, F(words[1].Split(':'), 2)), 48000, 1)
                     : Wav.Read(rest);
                 Game.Say(samples, rate, channels);
                 return "";
@@ -72,13 +73,15 @@ public sealed class World
         }
     }
 
-    // mimic, health, pose, hurts, grab (aim state, game grab), or mimic.MEMBER / director.MEMBER / visual.MEMBER read from the plug-in's objects.
+    // mimic, health, pose, hurts, grab (aim state, game grab), phrases (the capture's), or mimic.PATH / director.PATH / visual.PATH (members, dot-separated) read from the plug-in's objects.
     private string Query(string what) => what switch
     {
         "mimic" => Mimic is { } mimic ? Get(mimic, "State")?.ToString() ?? "" : "none",
-        _ when what.StartsWith("mimic.") => Get(Mimic, what[6..])?.ToString() ?? "",
-        _ when what.StartsWith("visual.") => Get(Get(Mimic, "Visual"), what[7..])?.ToString() ?? "",
-        _ when what.StartsWith("director.") => Get(Director, what[9..])?.ToString() ?? "",
+        _ when what.StartsWith("mimic.") => Walk(Mimic, what[6..]),
+        _ when what.StartsWith("visual.") => Walk(Get(Mimic, "Visual"), what[7..]),
+        _ when what.StartsWith("director.") => Walk(Director, what[9..]),
+        "phrases" => Get(Get(Director, "Voice"), "phrases") is IDictionary byActor ? string.Join(' ', byActor.Values.Cast<IEnumerable>()
+            .SelectMany(list => list.Cast<VoicePhrase>()).Select(p => $"{p.ActorNumber}:{p.SampleRate}:{p.Channels}:{p.Samples.Length}")) : "",
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
@@ -126,6 +129,9 @@ public sealed class World
         text.Append($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : " hidden")}\n");
         return text.ToString();
     }
+
+    private static string Walk(object root, string path) =>
+        path.Split('.').Aggregate(root, Get) is { } value ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
 
     // The copied look: "owned A/B body R G B health OFFSET R G B jaw DEG leg DEG"; A of the B copied materials are its own.
     private static string Disguise()

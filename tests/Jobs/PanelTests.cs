@@ -23,7 +23,7 @@ public class PanelTests
         Assert.Contains("panel: Button \"Spawn In Front\" disabled", off);
         Assert.Contains("panel: Button \"Test Auto Spawn: OFF\" disabled", off);
 
-        session.RunScript("p1 key F6\nwait 0.1\nlevel 1\nwait 0.5\np1 grab on\np1 key Slot3 on\nwalk p1 0 10 1\nwait 0.2");
+        session.RunScript("p1 key F6\nwait 0.1\nlevel 1\nwait 0.5\np1 grab on\np1 hold Slot3 on\nwalk p1 0 10 1\nwait 0.2");
         Assert.Contains("input: held Grab Slot3; move 0.00 1.00", session.Status());
         foreach (string close in new[] { "p1 key F6", "p1 key Escape", "p1 click Close" })
         {
