@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 
 namespace Example;
@@ -261,6 +263,23 @@ internal sealed class PeerContext(string name, string directory) : AssemblyLoadC
 {
     private static readonly string[] Own = { "Stubs", "FalseFriend", "Example" };
 
-    protected override Assembly Load(AssemblyName assembly) =>
-        Array.IndexOf(Own, assembly.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(directory, assembly.Name + ".dll")) : null;
+    protected override Assembly Load(AssemblyName assembly)
+    {
+        if (Array.IndexOf(Own, assembly.Name) < 0) return null;
+        string path = Path.Combine(directory, assembly.Name + ".dll");
+        return assembly.Name == "FalseFriend" ? LoadFromStream(new MemoryStream(OwnModule(path))) : LoadFromAssemblyPath(path);
+    }
+
+    // Harmony keeps its patch lists by the patch method's module id, and it is shared by every peer:
+    // each peer's copy of the plug-in gets a module id of its own, as it would on its own machine.
+    private static byte[] OwnModule(string path)
+    {
+        byte[] image = File.ReadAllBytes(path);
+        using var reader = new PEReader(new MemoryStream(image));
+        var metadata = reader.GetMetadataReader();
+        byte[] id = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+        int at = image.AsSpan().IndexOf(id);
+        Guid.NewGuid().ToByteArray().CopyTo(image, at);
+        return image;
+    }
 }

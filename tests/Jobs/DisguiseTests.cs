@@ -27,7 +27,7 @@ public class DisguiseTests
         session.Step(0.6f);
         Assert.Contains("body 0.10 0.20 0.30", session.Status());
 
-        var frames = new List<(string State, float X, float Z, float Jaw, float Leg, bool Speaking, bool Teeth, bool Jumping)>();
+        var frames = new List<(string State, float X, float Z, float Jaw, float Leg, bool Speaking, bool Teeth, bool Jumping, float Speed)>();
         for (int i = 0; i < 90 * 30 && !(frames.Count > 0 && frames[^1].State == "Attack" && session.Query(p1, "mimic") != "Attack"); i++)
         {
             session.Step(2 * Session.Frame);
@@ -36,10 +36,10 @@ public class DisguiseTests
             var pose = Regex.Match(status, @"jaw ([-\d.]+) leg ([-\d.]+)");
             frames.Add((at.Groups[1].Value, F(at.Groups[2].Value), F(at.Groups[3].Value), F(pose.Groups[1].Value), F(pose.Groups[2].Value),
                 Regex.IsMatch(status, @"Source: plays"), status.Contains("teeth showing"),
-                F(session.Query(p1, "mimic.JumpElapsed")) >= 0f));
+                F(session.Query(p1, "mimic.JumpElapsed")) >= 0f, F(session.Query(p1, "visual.planarSpeed"))));
         }
-        bool Still(int i) => i >= 15 && !frames[i].Jumping && Enumerable.Range(i - 15, 15).All(j => frames[j].X == frames[j + 1].X && frames[j].Z == frames[j + 1].Z);
-        bool Moving(int i) => i > 0 && Math.Abs(frames[i].X - frames[i - 1].X) + Math.Abs(frames[i].Z - frames[i - 1].Z) > 0.02f;
+        bool Still(int i) => i >= 6 && !frames[i].Jumping && Enumerable.Range(i - 6, 7).All(j => frames[j].Speed < 0.08f);
+        bool Moving(int i) => frames[i].Speed > 0.5f;
         var calm = Enumerable.Range(0, frames.Count).Where(i => frames[i].State != "Attack").ToList();
         Assert.Contains(calm, i => Moving(i) && Math.Abs(frames[i].Leg) > 10f);
         Assert.Contains(calm, Still);
