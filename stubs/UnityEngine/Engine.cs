@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    internal enum Callback { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationFocus, OnApplicationPause }
+    internal enum Callback { Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy }
 
     // host: the frame loop and its hooks.
     public static class Engine
@@ -51,15 +51,8 @@ namespace UnityEngine
             foreach (var o in Object.Live.Values)
                 if (o is GameObject g && g.transform.parentT is null && !g.asset && !g.keepOnLoad) roots.Add(g);
             foreach (var g in roots) Object.DestroyImmediate(g);
-            SceneManager.Switch(name);
+            SceneManager.Switch();
         }
-
-        public static void SetFocus(bool focused)
-        {
-            Application.isFocused = focused;
-            Each(Callback.OnApplicationFocus, focused);
-        }
-        public static void SetPause(bool paused) => Each(Callback.OnApplicationPause, paused);
 
         internal static void Register(MonoBehaviour mb)
         {
@@ -98,13 +91,13 @@ namespace UnityEngine
             if (mb.destroyed || !mb.gameObject.activeInHierarchy) mb.StopAllCoroutines();
         }
 
-        internal static void Call(MonoBehaviour mb, Callback cb, object arg = null)
+        internal static void Call(MonoBehaviour mb, Callback cb)
         {
             var m = Method(mb.GetType(), cb);
             if (m is null) return;
             try
             {
-                var result = m.Invoke(mb, arg is null ? null : new[] { arg });
+                var result = m.Invoke(mb, null);
                 if (result is IEnumerator routine) mb.StartCoroutine(routine);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
@@ -118,10 +111,9 @@ namespace UnityEngine
                 for (int i = 0; i < callbackCount; i++)
                 {
                     string n = ((Callback)i).ToString();
-                    int args = i >= (int)Callback.OnApplicationFocus ? 1 : 0;
                     for (var t = type; t != typeof(MonoBehaviour) && table[i] is null; t = t.BaseType)
                         foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (m.Name == n && m.GetParameters().Length == args && !m.IsAbstract) { table[i] = m; break; }
+                            if (m.Name == n && m.GetParameters().Length == 0 && !m.IsAbstract) { table[i] = m; break; }
                 }
                 methods[type] = table;
             }
@@ -134,19 +126,19 @@ namespace UnityEngine
                 if (!mb.started && mb.isActiveAndEnabled && mb.awoken) { mb.started = true; Call(mb, Callback.Start); }
         }
 
-        static void Each(Callback cb, object arg = null)
+        static void Each(Callback cb)
         {
             behaviours.RemoveAll(b => b.destroyed);
             foreach (var mb in behaviours.ToArray())
             {
                 if (!mb.isActiveAndEnabled || !mb.awoken) continue;
-                if (!mb.started && cb != Callback.OnApplicationFocus && cb != Callback.OnApplicationPause)
+                if (!mb.started)
                 {
                     mb.started = true;
                     Call(mb, Callback.Start);
                     if (!mb.isActiveAndEnabled) continue;
                 }
-                Call(mb, cb, arg);
+                Call(mb, cb);
             }
         }
 
@@ -226,7 +218,6 @@ namespace UnityEngine
         {
             get { float zz = value * 2 - 1, a = value * 2 * MathF.PI, r = MathF.Sqrt(1 - zz * zz); return new(MathF.Cos(a) * r, MathF.Sin(a) * r, zz); }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
     }
 
     public static class Debug
@@ -237,14 +228,13 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Engine.Log("Exception: " + exception);
     }
 
-    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
+    public enum UserAuthorization { Microphone = 2 }
 
     public static class Application
     {
-        public static bool isFocused { get; internal set; } = true;
-        public static bool isPlaying => true;
+        public static bool isFocused => true;
         public static bool microphoneAuthorized = true; // host: whether the user allowed the microphone
-        public static bool HasUserAuthorization(UserAuthorization mode) => mode != UserAuthorization.Microphone || microphoneAuthorized;
+        public static bool HasUserAuthorization(UserAuthorization mode) => microphoneAuthorized;
     }
 
     public static class Resources
@@ -266,11 +256,4 @@ namespace UnityEngine
         public int order { get; }
     }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0;
-        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-    }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Unity (UnityEngine): LODGroup and LOD as data.
 namespace UnityEngine
 {
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum LODFadeMode { None }
 
     public struct LOD
     {
@@ -26,30 +26,10 @@ namespace UnityEngine
         public float size { get; set; } = 1f;
         public LODFadeMode fadeMode { get; set; }
         public bool animateCrossFading { get; set; }
-        public int lodCount => lods.Length;
 
         public LOD[] GetLODs() => Copy(lods);
 
         public void SetLODs(LOD[] scriptingLODs) => lods = Copy(scriptingLODs);
-
-        public void RecalculateBounds()
-        {
-            bool any = false;
-            Bounds world = default;
-            foreach (LOD lod in lods)
-                foreach (Renderer renderer in lod.renderers ?? new Renderer[0])
-                {
-                    if (!renderer) continue;
-                    if (any) world.Encapsulate(renderer.bounds);
-                    else world = renderer.bounds;
-                    any = true;
-                }
-            if (!any) return;
-            localReferencePoint = transform.InverseTransformPoint(world.center);
-            Vector3 scale = transform.lossyScale;
-            float largestScale = Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
-            size = Mathf.Max(world.size.x, Mathf.Max(world.size.y, world.size.z)) / Mathf.Max(largestScale, 1e-6f);
-        }
 
         private static LOD[] Copy(LOD[] source)
         {

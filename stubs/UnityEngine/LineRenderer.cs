@@ -9,8 +9,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {
@@ -27,15 +25,6 @@ namespace UnityEngine
         {
             Vector3[] next = (Vector3[])points.Clone();
             next[index] = position;
-            points = next;
-        }
-
-        public Vector3 GetPosition(int index) => points[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            Vector3[] next = (Vector3[])points.Clone();
-            System.Array.Copy(positions, next, Mathf.Min(positions.Length, next.Length));
             points = next;
         }
 

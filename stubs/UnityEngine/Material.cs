@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> values = new();
         private Shader shaderValue;
-        private int queue = -1;
 
         public Material(Shader shader) => shaderValue = shader;
 
@@ -15,7 +14,6 @@ namespace UnityEngine
         {
             name = source.name;
             shaderValue = source.shaderValue;
-            queue = source.queue;
             enableInstancing = source.enableInstancing;
             CopyPropertiesFromMaterial(source);
         }
@@ -23,14 +21,6 @@ namespace UnityEngine
         public Shader shader { get => shaderValue; set => shaderValue = value; }
         public bool enableInstancing { get; set; }
 
-        public int renderQueue
-        {
-            get => queue >= 0 ? queue : shaderValue ? shaderValue.renderQueue : 2000;
-            set => queue = value;
-        }
-
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(int nameID) =>
             values.ContainsKey(nameID) || shaderValue && shaderValue.properties.Contains(nameID);
@@ -45,22 +35,18 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetInt(int nameID, int value) => values[nameID] = (float)value;
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 
         public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => PropertyValues.Vector(values, nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
@@ -73,13 +59,9 @@ namespace UnityEngine
         public void Clear() => values.Clear();
 
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         internal void CopyFrom(MaterialPropertyBlock source)
         {

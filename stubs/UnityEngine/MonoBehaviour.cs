@@ -21,11 +21,6 @@ namespace UnityEngine
             co.Advance();
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine is not null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in Engine.coroutines) if (co.owner == this && co.routine == routine) co.done = true;
-        }
         public void StopAllCoroutines()
         {
             foreach (var co in Engine.coroutines) if (co.owner == this) co.done = true;
@@ -33,27 +28,26 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
     public class WaitForSecondsRealtime : YieldInstruction { internal float seconds; public WaitForSecondsRealtime(float time) => seconds = time; }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
         readonly Stack<IEnumerator> stack = new();
         internal bool done;
         int resumeFrame;
-        float resumeTime, resumeRealtime;
+        float resumeRealtime;
         Coroutine waitFor;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
 
-        internal bool Ready => Time.frameCount >= resumeFrame && Time.time >= resumeTime
+        internal bool Ready => Time.frameCount >= resumeFrame
             && Time.realtimeSinceStartup >= resumeRealtime && (waitFor is null || waitFor.done);
 
         internal void Advance()
         {
-            resumeTime = resumeRealtime = 0; waitFor = null;
+            resumeRealtime = 0; waitFor = null;
+
             while (!done)
             {
                 var top = stack.Peek();
@@ -70,7 +64,6 @@ namespace UnityEngine
                 {
                     case IEnumerator nested: stack.Push(nested); continue;
                     case Coroutine c: waitFor = c; break;
-                    case WaitForSeconds w: resumeTime = Time.time + w.seconds; break;
                     case WaitForSecondsRealtime w: resumeRealtime = Time.realtimeSinceStartup + w.seconds; break;
                 }
                 resumeFrame = Time.frameCount + 1;

@@ -5,38 +5,17 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum ForceMode { Force = 0, Impulse = 1 }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { ContinuousSpeculative = 3 }
 
     [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
-
-    public struct ContactPoint
-    {
-        public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
-        public Collider thisCollider { get; internal set; }
-        public Collider otherCollider { get; internal set; }
-    }
+    public enum RigidbodyConstraints { FreezeRotation = 112 }
 
     public class Collision
     {
-        internal ContactPoint contact;
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
-        public Vector3 relativeVelocity { get; internal set; }
-        public Vector3 impulse { get; internal set; }
-        public int contactCount => 1;
-        public ContactPoint[] contacts => new[] { contact };
-        public ContactPoint GetContact(int index) => contact;
     }
 
     public class Rigidbody : Component
@@ -56,7 +35,6 @@ namespace UnityEngine
         public RigidbodyConstraints constraints;
         public CollisionDetectionMode collisionDetectionMode;
         private Vector3? movePosition;
-        private Quaternion? moveRotation;
         private Collider[] touching = Array.Empty<Collider>();
 
         static Rigidbody() { Engine.PhysicsStep += Step; }
@@ -66,12 +44,6 @@ namespace UnityEngine
         public Vector3 worldCenterOfMass => Shape(out Box box) ? box.Center : transform.position;
 
         public void MovePosition(Vector3 position) => movePosition = position;
-        public void MoveRotation(Quaternion rot) => moveRotation = rot;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic) velocity += Change(force, mode);
-        }
 
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
@@ -85,13 +57,7 @@ namespace UnityEngine
         private Vector3 Change(Vector3 force, ForceMode mode)
         {
             float m = Mathf.Max(mass, 1e-4f);
-            return mode switch
-            {
-                ForceMode.Force => force / m * Time.fixedDeltaTime,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / m,
-                _ => force
-            };
+            return mode == ForceMode.Impulse ? force / m : force / m * Time.fixedDeltaTime;
         }
 
         public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
@@ -139,9 +105,7 @@ namespace UnityEngine
         {
             bool moved = movePosition.HasValue;
             if (moved) transform.position = movePosition.Value;
-            if (moveRotation.HasValue) transform.rotation = moveRotation.Value;
             movePosition = null;
-            moveRotation = null;
             if (isKinematic || moved)
             {
                 touching = Array.Empty<Collider>();
@@ -177,7 +141,6 @@ namespace UnityEngine
             List<Collider> parts = detectCollisions ? Parts() : new List<Collider>();
             float travel = Mathf.Abs(delta), sign = Mathf.Sign(delta);
             Collider hit = null, mine = null;
-            Box hitBox = default;
             foreach (Collider own in parts)
             {
                 Box a = own.WorldBox();
@@ -191,14 +154,14 @@ namespace UnityEngine
                     travel = Mathf.Max(0f, gap);
                     hit = other;
                     mine = own;
-                    hitBox = b;
                 }
             }
             transform.position += Box.Set(Vector3.zero, axis, sign * travel);
             if (hit == null) return false;
             now.Add(hit);
-            if (Array.IndexOf(touching, hit) < 0) Enter(mine, hit, hitBox, Box.Set(Vector3.zero, axis, -sign));
-            velocity = Box.Set(velocity, axis, 0f);
+            if (Array.IndexOf(touching, hit) < 0) Enter(mine, hit);
+            velocity
+ = Box.Set(velocity, axis, 0f);
             return axis == 1 && sign < 0f;
         }
 
@@ -209,22 +172,11 @@ namespace UnityEngine
             return true;
         }
 
-        private void Enter(Collider mine, Collider other, Box otherBox, Vector3 normal)
+        private void Enter(Collider mine, Collider other)
         {
             Rigidbody otherBody = other.attachedRigidbody;
-            Vector3 relative = velocity - (otherBody ? otherBody.velocity : Vector3.zero);
-            Vector3 point = otherBox.Clamp(mine.WorldBox().Center);
-            Vector3 impulse = normal * (Mathf.Abs(Vector3.Dot(relative, normal)) * mass);
-            var toOther = new Collision
-            {
-                collider = mine, relativeVelocity = relative, impulse = impulse,
-                contact = new ContactPoint { point = point, normal = -normal, thisCollider = other, otherCollider = mine }
-            };
-            var toSelf = new Collision
-            {
-                collider = other, relativeVelocity = relative, impulse = impulse,
-                contact = new ContactPoint { point = point, normal = normal, thisCollider = mine, otherCollider = other }
-            };
+            var toOther = new Collision { collider = mine };
+            var toSelf = new Collision { collider = other };
             Send(gameObject, toSelf);
             if (mine.gameObject != gameObject) Send(mine.gameObject, toSelf);
             Send(other.gameObject, toOther);
