@@ -1,7 +1,7 @@
 // Stand-in for Unity (UnityEngine): AudioReverbFilter, its settings as data.
 namespace UnityEngine
 {
-    public enum AudioReverbPreset { Off, Generic, Room, Hallway, Cave, Arena, User }
+    public enum AudioReverbPreset { User }
 
     public class AudioReverbFilter : Behaviour
     {

@@ -3,10 +3,6 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = .3f;
-        public float farClipPlane { get; set; } = 1000f;
-
         public static Camera main
         {
             get

@@ -1,7 +1,7 @@
 // Stand-in for Unity (UnityEngine): Cursor lock state and visibility.
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

@@ -175,14 +175,12 @@ namespace UnityEngine
         public static float time => inFixed ? fixedTime : (float)scaledTime;
         public static float deltaTime => inFixed ? fixedDelta : scaledDelta;
         public static float unscaledTime => (float)unscaled;
-        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)unscaled;
         public static float fixedTime => (float)fixedT;
         public static float fixedDeltaTime { get => fixedDelta; set => fixedDelta = value; }
 
         internal static void Advance(float dt)
         {
-            unscaledDeltaTime = dt;
             unscaled += dt;
             scaledDelta = dt * timeScale;
             scaledTime += scaledDelta;
@@ -213,10 +211,6 @@ namespace UnityEngine
         public static Vector2 insideUnitCircle
         {
             get { float a = value * 2 * MathF.PI, r = MathF.Sqrt(value); return new(MathF.Cos(a) * r, MathF.Sin(a) * r); }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get { float zz = value * 2 - 1, a = value * 2 * MathF.PI, r = MathF.Sqrt(1 - zz * zz); return new(MathF.Cos(a) * r, MathF.Sin(a) * r, zz); }
         }
     }
 

@@ -51,15 +51,9 @@ namespace UnityEngine
             return clientRect;
         }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) =>
-            Window(id, clientRect, func, new GUIContent(text), style);
-
         public static void DragWindow(Rect position) { }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text);
-
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
 
         public static bool Button(Rect position, string text, GUIStyle style)
         {

@@ -1,9 +1,9 @@
 // Stand-in for Unity (UnityEngine): IMGUI styles, skin and content as data.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
     public sealed class RectOffset
     {
@@ -18,9 +18,6 @@ namespace UnityEngine
             this.top = top;
             this.bottom = bottom;
         }
-
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
 
         internal RectOffset Copy() => new(left, right, top, bottom);
     }
@@ -67,7 +64,6 @@ namespace UnityEngine
         public GUIStyle window = Styled(TextAnchor.UpperCenter, new RectOffset(8, 8, 18, 8));
         public GUIStyle label = Styled(TextAnchor.UpperLeft, new RectOffset(3, 3, 3, 3));
         public GUIStyle button = Styled(TextAnchor.MiddleCenter, new RectOffset(6, 6, 3, 3));
-        public GUIStyle box = Styled(TextAnchor.UpperCenter, new RectOffset(4, 4, 4, 4));
 
         private static GUIStyle Styled(TextAnchor alignment, RectOffset padding)
         {

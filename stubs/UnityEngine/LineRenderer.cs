@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): LineRenderer as a list of points with widths and colours.
+// Stand-in for Unity (UnityEngine): LineRenderer as a list of points with widths.
 namespace UnityEngine
 {
     public sealed class LineRenderer : Renderer

@@ -21,7 +21,6 @@ namespace UnityEngine
         public Shader shader { get => shaderValue; set => shaderValue = value; }
         public bool enableInstancing { get; set; }
 
-
         public bool HasProperty(int nameID) =>
             values.ContainsKey(nameID) || shaderValue && shaderValue.properties.Contains(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -34,21 +33,13 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 
         public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => PropertyValues.Vector(values, nameID);
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
 
     public sealed class MaterialPropertyBlock
@@ -60,8 +51,6 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => values[nameID] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public float GetFloat(int nameID) => PropertyValues.Float(values, nameID);
-        public Color GetColor(int nameID) => PropertyValues.Color(values, nameID);
 
         internal void CopyFrom(MaterialPropertyBlock source)
         {
@@ -81,13 +70,6 @@ namespace UnityEngine
             if (!values.TryGetValue(id, out object v)) return default;
             if (v is Color c) return c;
             return v is Vector4 x ? new Color(x.x, x.y, x.z, x.w) : default;
-        }
-
-        internal static Vector4 Vector(Dictionary<int, object> values, int id)
-        {
-            if (!values.TryGetValue(id, out object v)) return default;
-            if (v is Vector4 x) return x;
-            return v is Color c ? new Vector4(c.r, c.g, c.b, c.a) : default;
         }
     }
 }

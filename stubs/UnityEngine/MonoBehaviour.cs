@@ -47,7 +47,6 @@ namespace UnityEngine
         internal void Advance()
         {
             resumeRealtime = 0; waitFor = null;
-
             while (!done)
             {
                 var top = stack.Peek();

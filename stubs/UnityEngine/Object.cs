@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -51,11 +51,6 @@ namespace UnityEngine
             if (go) go.transform.root.gameObject.keepOnLoad = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in Live.Values) if (o is T t && Findable(o, false)) return t;
-            return null;
-        }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
@@ -70,12 +65,7 @@ namespace UnityEngine
             return !go.InAsset && (includeInactive || go.activeInHierarchy);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, default);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, position, rotation);
-
-        static T Clone<T>(T original, Transform parent, Vector3? position, Quaternion rotation) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -92,7 +82,6 @@ namespace UnityEngine
                 if (pair.Key is Component c && c is not Transform) CopyFields(c, (Component)pair.Value, map);
             root.name = source.name + "(Clone)";
             if (parent) root.transform.SetParentRaw(parent);
-            if (position.HasValue) root.transform.SetPositionAndRotation(position.Value, rotation);
             foreach (var o in map.Values) if (o is GameObject g) g.asset = false;
             Engine.Sync(root);
             return (T)map[original];

@@ -12,37 +12,18 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => hitCollider;
-        public Transform transform => hitCollider != null ? hitCollider.transform : null;
-        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
     }
 
     public struct LayerMask
     {
         private static readonly string[] Names = new string[32];
-        public int value { get; set; }
 
         static LayerMask()
         {
-            Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water";
-            Names[5] = "UI"; Names[8] = "Player"; Names[9] = "Enemy"; Names[10] = "RoomVolume";
+            Names[0] = "Default"; Names[9] = "Enemy"; Names[10] = "RoomVolume";
         }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         public static int NameToLayer(string layerName) => System.Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer >= 0) mask |= 1 << layer;
-            }
-            return mask;
-        }
     }
 
     public static class Physics
@@ -100,22 +81,8 @@ namespace UnityEngine
             return n;
         }
 
-        private static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
-        {
-            hitInfo = default;
-            bool any = false;
-            foreach (RaycastHit hit in hits)
-                if (!any || hit.distance < hitInfo.distance) { hitInfo = hit; any = true; }
-            return any;
-        }
-
         private static Box CapsuleBox(Vector3 point0, Vector3 point1, float radius) =>
             new Box((point0 + point1) * 0.5f, Collider.Abs(point1 - point0) * 0.5f + Vector3.one * radius);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Nearest(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, true, null, true), out hitInfo);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers,

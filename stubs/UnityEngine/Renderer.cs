@@ -4,12 +4,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
+    public enum SkinQuality { Auto }
 
     public class Renderer : Component
     {
         private Material[] shared = new Material[0];
-        private HashSet<Material> instances = new();
         private MaterialPropertyBlock block;
         private Dictionary<int, MaterialPropertyBlock> indexBlocks = new();
 
@@ -18,7 +17,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public bool forceRenderingOff { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
@@ -38,34 +36,6 @@ namespace UnityEngine
         {
             get => (Material[])shared.Clone();
             set => shared = value == null ? new Material[0] : (Material[])value.Clone();
-        }
-
-        public Material material
-        {
-            get => shared.Length > 0 ? Instance(0) : null;
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < shared.Length; i++) Instance(i);
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
-        }
-
-        private Material Instance(int index)
-        {
-            Material source = shared[index];
-            if (!source || instances.Contains(source)) return source;
-            var copy = new Material(source) { name = source.name + " (Instance)" };
-            instances = new HashSet<Material>(instances) { copy };
-            Material[] next = (Material[])shared.Clone();
-            next[index] = copy;
-            shared = next;
-            return copy;
         }
 
         public virtual Bounds localBounds { get; set; }
@@ -146,9 +116,6 @@ namespace UnityEngine
                 if (weights.Length != count) System.Array.Resize(ref weights, count);
             }
         }
-
-        public override Bounds bounds =>
-            WorldBox(localBounds, (rootBone ? rootBone : transform).localToWorldMatrix);
 
         public float GetBlendShapeWeight(int index) => index >= 0 && index < weights.Length ? weights[index] : 0f;
 

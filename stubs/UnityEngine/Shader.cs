@@ -9,8 +9,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, int> ids = new();
         internal readonly HashSet<int> properties = new();
 
-        public int renderQueue = 2000;
-
         public static Shader Find(string name)
         {
             if (name == null) return null;
