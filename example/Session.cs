@@ -24,7 +24,7 @@ public sealed class Session
     public int MasterActor { get; private set; }
 
     private readonly List<Peer> peers = new();
-    private readonly List<(Peer From, string Name, object Content, int Receivers)> outbox = new();
+    private readonly List<(Peer From, string Name, object Content)> outbox = new();
 
     public void RunScript(string script, string baseDirectory = null)
     {
@@ -112,7 +112,7 @@ public sealed class Session
             var context = new PeerContext(peer.Name, directory);
             var world = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.World");
             Action<string> log = line => Emit(peer.Name + " | " + line);
-            Action<string, object, int> send = (name, content, receivers) => outbox.Add((peer, name, Copy(content), receivers));
+            Action<string, object> send = (name, content) => outbox.Add((peer, name, Copy(content)));
             peer.Bind(Activator.CreateInstance(world, actor, count, log, send));
             peers.Add(peer);
         }
@@ -137,10 +137,9 @@ public sealed class Session
         }
         var sent = outbox.ToList();
         outbox.Clear();
-        foreach (var (from, name, content, receivers) in sent)
+        foreach (var (from, name, content) in sent)
             foreach (var peer in Live)
-                if (receivers == 1 || (receivers == 0 && peer != from) || (receivers == 2 && peer.Actor == MasterActor))
-                    peer.Inbox.Add((name, from.Actor, Copy(content)));
+                if (peer != from) peer.Inbox.Add((name, from.Actor, Copy(content)));
         Mirror();
     }
 

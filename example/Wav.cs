@@ -41,24 +41,6 @@ public static class Wav
         throw new InvalidDataException("no data chunk: " + path);
     }
 
-    public static void Write(string path, float[] samples, int rate, int channels = 1)
-    {
-        using var writer = new BinaryWriter(File.Create(path));
-        writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-        writer.Write(36 + samples.Length * 2);
-        writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-        writer.Write(16);
-        writer.Write((short)1);
-        writer.Write((short)channels);
-        writer.Write(rate);
-        writer.Write(rate * channels * 2);
-        writer.Write((short)(channels * 2));
-        writer.Write((short)16);
-        writer.Write(Encoding.ASCII.GetBytes("data"));
-        writer.Write(samples.Length * 2);
-        foreach (float sample in samples) writer.Write((short)Math.Clamp(MathF.Round(sample * 32767f), -32768, 32767));
-    }
-
     // A voiced buzz with four syllables a second: loud enough to pass for speech, silent at both ends.
     public static float[] Speech(float seconds, int rate, int seed = 1)
     {

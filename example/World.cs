@@ -18,7 +18,7 @@ public sealed class World
     private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     private readonly int actor, count;
 
-    public World(int actor, int count, Action<string> log, Action<string, object, int> send)
+    public World(int actor, int count, Action<string> log, Action<string, object> send)
     {
         this.actor = actor;
         this.count = count;
@@ -27,8 +27,7 @@ public sealed class World
         Chainloader.Load(typeof(REPOLib.Plugin).Assembly, typeof(FalseFriend.Plugin).Assembly);
         if (count > 1)
         {
-            var actors = Enumerable.Range(1, count).ToArray();
-            PhotonNetwork.HostJoin("False Friend", actor, actors, actors.Select(a => "p" + a).ToArray(), 1);
+            PhotonNetwork.HostJoin(actor, Enumerable.Range(1, count).ToArray(), 1);
         }
         Game.Players(count, actor);
     }

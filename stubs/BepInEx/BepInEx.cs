@@ -27,39 +27,24 @@ namespace BepInEx
         public string DependencyGUID { get; }
     }
 
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-    }
-
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        protected BaseUnityPlugin()
-        {
-            var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
-            Logger = new ManualLogSource(metadata?.Name ?? GetType().Name);
-        }
-        public PluginInfo Info { get; }
+        protected BaseUnityPlugin() => Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
         protected ManualLogSource Logger { get; }
     }
 }
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Engine.Log?.Invoke($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -69,7 +54,7 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
+        private static readonly HashSet<string> Loaded = new();
         public static GameObject ManagerObject { get; private set; }
         private static readonly ManualLogSource Log = new("BepInEx");
 
@@ -90,7 +75,7 @@ namespace BepInEx.Bootstrap
 
         private static bool Load(string guid, Dictionary<string, Type> byGuid, HashSet<string> visiting)
         {
-            if (PluginInfos.ContainsKey(guid)) return true;
+            if (Loaded.Contains(guid)) return true;
             if (!byGuid.TryGetValue(guid, out var type) || !visiting.Add(guid)) return false;
             var metadata = type.GetCustomAttribute<BepInPlugin>();
             foreach (var dependency in type.GetCustomAttributes<BepInDependency>())
@@ -100,8 +85,8 @@ namespace BepInEx.Bootstrap
                     return false;
                 }
             Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-            var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);
-            PluginInfos[guid] = plugin.Info;
+            ManagerObject.AddComponent(type);
+            Loaded.Add(guid);
             return true;
         }
     }

@@ -68,7 +68,6 @@ public static partial class GameHost
         avatar.localCamera = vision.AddComponent<PlayerLocalCamera>();
 
         PhysGrabber grabber = go.AddComponent<PhysGrabber>();
-        avatar.physGrabber = grabber;
         grabber.playerAvatar = avatar;
         grabber.isLocal = local;
         grabber.startSound.Sounds = new[] { Clip("Grab Start", 0.15f) };
@@ -82,12 +81,10 @@ public static partial class GameHost
         voice.name = "Voice";
         voice.transform.localPosition = Vector3.up * 1.5f;
         PlayerVoiceChat voiceChat = voice.GetComponent<PlayerVoiceChat>();
-        voiceChat.playerAvatar = avatar;
         GameObject tts = Object.Instantiate(voiceChat.TTSprefab, voice.transform);
         tts.transform.localPosition = Vector3.zero;
-        voiceChat.ttsVoice = tts.GetComponent<TTSVoice>();
         voiceChat.ttsAudioSource = tts.GetComponent<AudioSource>();
-        avatar.VoiceChat = voiceChat;
+        avatar.voiceChat = voiceChat;
 
         avatar.playerAvatarVisuals = BuildVisuals(go, avatar, colours[index % colours.Length]);
         go.AddComponent<HostPlayerMover>();
@@ -145,7 +142,6 @@ public static partial class GameHost
 
         GameObject root = Child(avatarObject, "Player Visuals", Vector3.zero);
         PlayerAvatarVisuals visuals = root.AddComponent<PlayerAvatarVisuals>();
-        visuals.playerAvatar = avatar;
         GameObject tilt = Child(root, "ANIM TILT", Vector3.zero);
         GameObject lean = Child(tilt, "ANIM LEAN", Vector3.zero);
         GameObject mesh = Child(lean, "Mesh", Vector3.zero);

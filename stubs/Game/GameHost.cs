@@ -18,7 +18,6 @@ public static partial class GameHost
     private static bool multiplayer;
 
     public static event Action<int, int> PlayerHurt;
-    public static IReadOnlyList<PlayerAvatar> Players => players;
     public static PlayerAvatar Player(int p) => p >= 1 && p <= players.Count ? players[p - 1] : null;
     public static int LocalPlayer => localIndex + 1;
 
@@ -69,7 +68,7 @@ public static partial class GameHost
         MenuManager.instance.HostOpenPage(null);
 
         level = new GameObject("Level " + ordinal);
-        GameObject floor = Box(level, "Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), false);
+        Box(level, "Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), false);
         NavMesh.AddFloor(new Rect(-20f, -20f, 40f, 40f), 0f);
         Vector3[] points = { new Vector3(-12f, 0f, -12f), new Vector3(12f, 0f, -12f), new Vector3(-12f, 0f, 12f),
             new Vector3(12f, 0f, 12f), new Vector3(0f, 0f, 16f), new Vector3(0f, 0f, -17f) };
@@ -105,22 +104,21 @@ public static partial class GameHost
         MenuManager.instance.HostOpenPage(page);
     }
 
-    public static GameObject Wall(float x1, float z1, float x2, float z2)
+    public static void Wall(float x1, float z1, float x2, float z2)
     {
-        GameObject wall = Box(level, "Wall", new Vector3((x1 + x2) * 0.5f, 1.5f, (z1 + z2) * 0.5f),
+        Box(level, "Wall", new Vector3((x1 + x2) * 0.5f, 1.5f, (z1 + z2) * 0.5f),
             new Vector3(Mathf.Max(0.2f, Mathf.Abs(x2 - x1)), 3f, Mathf.Max(0.2f, Mathf.Abs(z2 - z1))), false);
-        return wall;
     }
 
-    public static RoomVolume Room(string name, float x1, float z1, float x2, float z2)
+    public static void Room(string name, float x1, float z1, float x2, float z2)
     {
         GameObject room = Box(level, name, new Vector3((x1 + x2) * 0.5f, 2f, (z1 + z2) * 0.5f),
             new Vector3(Mathf.Abs(x2 - x1), 4f, Mathf.Abs(z2 - z1)), true);
         room.layer = LayerMask.NameToLayer("RoomVolume");
-        return room.AddComponent<RoomVolume>();
+        room.AddComponent<RoomVolume>();
     }
 
-    public static PhysGrabHinge Door(float x1, float z1, float x2, float z2)
+    public static void Door(float x1, float z1, float x2, float z2)
     {
         GameObject door = Box(level, "Door", new Vector3((x1 + x2) * 0.5f, 1.05f, (z1 + z2) * 0.5f),
             new Vector3(Mathf.Max(0.1f, Mathf.Abs(x2 - x1)), 2.1f, Mathf.Max(0.1f, Mathf.Abs(z2 - z1))), false);
@@ -128,7 +126,7 @@ public static partial class GameHost
         body.mass = 5f;
         body.useGravity = false;
         door.AddComponent<PhysGrabObject>();
-        return door.AddComponent<PhysGrabHinge>();
+        door.AddComponent<PhysGrabHinge>();
     }
 
     public static void At(int p, float x, float z, float yaw)
@@ -188,8 +186,6 @@ public static partial class GameHost
         if (look.sqrMagnitude > 1e-6f) vision.rotation = Quaternion.LookRotation(look);
     }
 
-    public static void Key(KeyCode key) => Input.HostPress(key);
-
     public static bool Click(string buttonText)
     {
         for (int i = GUI.Drawn.Count - 1; i >= 0; i--)
@@ -208,14 +204,7 @@ public static partial class GameHost
         Microphone.HostSay(SessionManager.instance.MicrophoneDevice, samples, rate, channels);
     }
 
-    public static void Say(int p, short[] samples, int rate, int channels)
-    {
-        float[] data = new float[samples.Length];
-        for (int i = 0; i < data.Length; i++) data[i] = samples[i] / 32768f;
-        Say(p, data, rate, channels);
-    }
-
-    public static HurtCollider Hurt(float x, float z, int damage, float stunSeconds, bool kill)
+    public static void Hurt(float x, float z, int damage, float stunSeconds, bool kill)
     {
         GameObject box = Box(level, "Hurt Collider", new Vector3(x, 1f, z), new Vector3(1.5f, 2f, 1.5f), true);
         HurtCollider hurt = box.AddComponent<HurtCollider>();
@@ -224,17 +213,15 @@ public static partial class GameHost
         hurt.enemyStun = stunSeconds > 0f;
         hurt.enemyStunTime = stunSeconds;
         hurt.enemyKill = kill;
-        return hurt;
     }
 
-    public static Rigidbody Throw(float x, float y, float z, float vx, float vy, float vz, float mass)
+    public static void Throw(float x, float y, float z, float vx, float vy, float vz, float mass)
     {
         GameObject prop = Box(level, "Prop", new Vector3(x, y, z), Vector3.one * 0.4f, false);
         Rigidbody body = prop.AddComponent<Rigidbody>();
         body.mass = mass;
         body.velocity = new Vector3(vx, vy, vz);
         prop.AddComponent<PhysGrabObject>();
-        return body;
     }
 
     public static string Status()

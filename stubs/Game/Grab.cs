@@ -89,7 +89,7 @@ public partial class Enemy : MonoBehaviour
 
 public partial class HurtCollider : MonoBehaviour
 {
-    public enum HitType { Player, PhysObject, Enemy, KillWeak }
+    public enum HitType { KillWeak }
 
     public bool enemyLogic = true;
     public Enemy enemyHost;

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum InputKey { Jump, Crouch, Sprint, Grab, Interact, Tumble, Esc, Slot1, Slot2, Slot3, TalkOnPTT }
+public enum InputKey { Jump, Grab, Esc, Slot3, TalkOnPTT }
 
 public partial class InputManager : MonoBehaviour
 {
@@ -103,9 +103,8 @@ public partial class CursorManager : MonoBehaviour
 public partial class MenuCursor : MonoBehaviour
 {
     public static MenuCursor instance;
-    public int shownFrame = -1;
 
-    public void Show() => shownFrame = Time.frameCount;
+    public void Show() { }
 }
 
 public partial class MenuPage : MonoBehaviour
@@ -128,7 +127,7 @@ public partial class CameraAim : MonoBehaviour
 
 public partial class Aim : MonoBehaviour
 {
-    public enum State { Default, Grabbable, Grab, Rotate, Hidden }
+    public enum State { Default, Grabbable, Grab }
 
     public static Aim instance;
     public State currentState;

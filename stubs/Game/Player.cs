@@ -12,19 +12,17 @@ public partial class PlayerAvatar : MonoBehaviour
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PlayerHealth playerHealth;
     public Transform playerTransform;
-    public PhysGrabber physGrabber;
     public PlayerVisionTarget PlayerVisionTarget;
     public PlayerLocalCamera localCamera;
     public RoomVolumeCheck RoomVolumeCheck;
     public Sound jumpSound = new Sound();
     public Sound landSound = new Sound();
-    private PlayerVoiceChat voiceChat;
+    internal PlayerVoiceChat voiceChat;
     private bool deadSet;
     private bool isTumbling;
     private bool isDisabled;
 
     public bool Dead => deadSet;
-    public PlayerVoiceChat VoiceChat { get => voiceChat; set => voiceChat = value; }
 
     public void PlayerDeath(int enemyIndex)
     {

@@ -19,7 +19,7 @@ public partial class RunManager : MonoBehaviour
 
 public partial class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End, EndWait }
+    public enum gameState { Load, Main, Outro }
 
     public static GameDirector instance;
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
@@ -76,13 +76,13 @@ public partial class StatsManager : MonoBehaviour
 
 public partial class DataDirector : MonoBehaviour
 {
-    public enum Setting { PlayerList, PushToTalk, PlayerVoiceGain, MicVolume }
+    public enum Setting { PlayerList, PushToTalk, PlayerVoiceGain }
 
     public static DataDirector instance;
     private bool toggleMute;
     private readonly Dictionary<Setting, int> settings = new Dictionary<Setting, int>
     {
-        [Setting.PlayerList] = 100, [Setting.PushToTalk] = 0, [Setting.PlayerVoiceGain] = 100, [Setting.MicVolume] = 100,
+        [Setting.PlayerList] = 100, [Setting.PushToTalk] = 0, [Setting.PlayerVoiceGain] = 100,
     };
 
     public int SettingValueFetch(Setting setting) => settings.TryGetValue(setting, out int value) ? value : 0;

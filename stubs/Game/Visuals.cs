@@ -3,7 +3,6 @@ using UnityEngine;
 
 public partial class PlayerAvatarVisuals : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
     public GameObject meshParent;
     public Transform leanTransform;
     public Transform tiltTransform;

@@ -5,9 +5,7 @@ using UnityEngine.Audio;
 public partial class PlayerVoiceChat : MonoBehaviour
 {
     public static PlayerVoiceChat instance;
-    public PlayerAvatar playerAvatar;
     public GameObject TTSprefab;
-    public TTSVoice ttsVoice;
     public AudioSource ttsAudioSource;
     public AudioLowPassLogic lowPassLogic;
     public AudioLowPassLogic lowPassLogicTTS;
@@ -16,14 +14,6 @@ public partial class PlayerVoiceChat : MonoBehaviour
     private float voiceGain = 0.5f;
     private float microphoneVolumeMultiplier = 1f;
     private float overrideMuteTimer;
-
-    // host: mutes the voice chat for a while, as the game does in cut scenes.
-    public void OverrideMute(float time) => overrideMuteTimer = time;
-
-    private void Update()
-    {
-        if (overrideMuteTimer > 0f) overrideMuteTimer -= Time.deltaTime;
-    }
 }
 
 public partial class TTSVoice : MonoBehaviour

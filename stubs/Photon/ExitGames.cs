@@ -3,7 +3,6 @@ namespace ExitGames.Client.Photon
 {
     public class EventData
     {
-        public byte Code;
         public int Sender;
         public object CustomData;
     }

@@ -8,23 +8,22 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public static Room CurrentRoom { get; private set; }
-        public static Player LocalPlayer { get; private set; } = new(-1, "");
+        public static Player LocalPlayer { get; private set; } = new(-1);
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient => InRoom && LocalPlayer.IsMasterClient;
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
-        public static string NickName { get => LocalPlayer.NickName; set => LocalPlayer.NickName = value; }
         public static double Time => HostTime;
 
         // host: the clock all peers share, set by the driver each frame.
         public static double HostTime;
-        // host: an event leaving this peer: (event name, content, ReceiverGroup).
-        public static Action<string, object, int> HostSend;
+        // host: an event leaving this peer for the others: (event name, content).
+        public static Action<string, object> HostSend;
 
         // host: this peer joins a room whose members are the actors (the local one included).
-        public static void HostJoin(string room, int localActor, int[] actors, string[] names, int masterActor)
+        public static void HostJoin(int localActor, int[] actors, int masterActor)
         {
-            CurrentRoom = new Room(room) { MasterClientId = masterActor };
-            for (int i = 0; i < actors.Length; i++) CurrentRoom.Add(new Player(actors[i], names[i]));
+            CurrentRoom = new Room { MasterClientId = masterActor };
+            foreach (int actor in actors) CurrentRoom.Add(new Player(actor));
             LocalPlayer = CurrentRoom.GetPlayer(localActor);
         }
 
@@ -43,9 +42,7 @@ namespace Photon.Pun
 
     public class PhotonView : MonoBehaviour
     {
-        public int ViewID;
         public int OwnerActorNr; // host: set by whoever builds the owning object
-        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
         public bool IsMine => !PhotonNetwork.InRoom || OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
     }
 }

@@ -12,7 +12,6 @@ namespace Photon.Voice
 
     public struct DeviceInfo
     {
-        public DeviceInfo(string id) => IDString = id;
         public string IDString { get; }
     }
 

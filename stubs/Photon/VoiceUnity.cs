@@ -5,7 +5,7 @@ namespace Photon.Voice.Unity
 {
     public class Recorder : MonoBehaviour
     {
-        public enum MicType { Unity, Photon }
+        public enum MicType { Unity }
 
         LocalVoice voice;
         AudioClip clip;

@@ -29,17 +29,15 @@ namespace REPOLib.Modules
         public NetworkedEvent(string name, Action<EventData> eventAction)
         {
             Name = name;
-            EventCode = (byte)(1 + Registered.Count);
             this.eventAction = eventAction;
             Registered.Add(this);
         }
 
         public string Name { get; }
-        public byte EventCode { get; }
 
         public void RaiseEvent(object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
-            if (PhotonNetwork.InRoom) PhotonNetwork.HostSend?.Invoke(Name, eventContent, (int)raiseEventOptions.Receivers);
+            if (PhotonNetwork.InRoom) PhotonNetwork.HostSend?.Invoke(Name, eventContent);
         }
 
         // host: hands an event that arrived from another peer to the same-named events here.
@@ -47,7 +45,7 @@ namespace REPOLib.Modules
         {
             foreach (var networked in Registered.ToArray())
                 if (networked.Name == name)
-                    networked.eventAction(new EventData { Code = networked.EventCode, Sender = sender, CustomData = content });
+                    networked.eventAction(new EventData { Sender = sender, CustomData = content });
         }
     }
 }
