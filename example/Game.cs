@@ -15,7 +15,7 @@ internal static class Game
     public static void Players(int count, int actor)
     {
         local = actor;
-        GameHost.SetPlayers(count, actor - 1, count > 1);
+        GameHost.SetPlayers(count, actor - 1);
         GameHost.PlayerHurt += (player, damage) => { if (stepping && player != local) hurts.Add((player, damage)); };
     }
 

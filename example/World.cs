@@ -85,7 +85,7 @@ public sealed class World
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
         "grab" => $"{(global::Aim.instance ? global::Aim.instance.currentState : default)} {(PhysGrabber.instance && PhysGrabber.instance.grabbed)}",
-        "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
+        "components" => string.Join(' ', Director is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
             .Select(HarmonyLib.Harmony.GetPatchInfo).SelectMany(info => info.Prefixes.Concat(info.Postfixes))

@@ -49,12 +49,11 @@ public static partial class GameHost
         Debug.Log($"Run started with save '{save}'.");
     }
 
-    public static void SetPlayers(int count, int local, bool isMultiplayer)
+    public static void SetPlayers(int count, int local)
     {
-        playerCount = Math.Max(1, isMultiplayer ? count : 1);
-        localIndex = Mathf.Clamp(isMultiplayer ? local : 0, 0, playerCount - 1);
-        multiplayer = isMultiplayer && playerCount > 1;
-        if (GameManager.instance) GameManager.instance.gameMode = multiplayer ? 1 : 0;
+        playerCount = count;
+        localIndex = local;
+        multiplayer = count > 1;
     }
 
     public static void LoadLevel(int ordinal)

@@ -91,16 +91,14 @@ public partial class Sound
 {
     public AudioClip[] Sounds = new AudioClip[0];
 
-    public AudioSource Play(Vector3 position, float volumeMultiplier = 1f)
+    public void Play(Vector3 position)
     {
-        if (Sounds.Length == 0) return null;
+        if (Sounds.Length == 0) return;
         var go = new GameObject("Sound One Shot");
         go.transform.position = position;
         AudioSource source = go.AddComponent<AudioSource>();
         source.clip = Sounds[Random.Range(0, Sounds.Length)];
-        source.volume = volumeMultiplier;
         source.Play();
         Object.Destroy(go, source.clip.length + 0.1f);
-        return source;
     }
 }

@@ -27,17 +27,8 @@ namespace Photon.Pun
             LocalPlayer = CurrentRoom.GetPlayer(localActor);
         }
 
-        // host: an actor left the room; the master's role passes to the lowest remaining actor.
-        public static void HostLeave(int actor)
-        {
-            if (CurrentRoom == null) return;
-            if (actor == LocalPlayer.ActorNumber)
-            {
-                CurrentRoom = null;
-                return;
-            }
-            CurrentRoom.Remove(actor);
-        }
+        // host: another actor left the room; the master's role passes to the lowest remaining actor.
+        public static void HostLeave(int actor) => CurrentRoom?.Remove(actor);
     }
 
     public class PhotonView : MonoBehaviour
