@@ -18,7 +18,7 @@ public sealed class World
     private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     private readonly int actor, count;
 
-    public World(int actor, int count, Action<string> log, Action<string, object, int> send)
+    public World(int actor, int count, Action<string> log, Action<string, object> send)
     {
         this.actor = actor;
         this.count = count;
@@ -27,8 +27,7 @@ public sealed class World
         Chainloader.Load(typeof(REPOLib.Plugin).Assembly, typeof(FalseFriend.Plugin).Assembly);
         if (count > 1)
         {
-            var actors = Enumerable.Range(1, count).ToArray();
-            PhotonNetwork.HostJoin("False Friend", actor, actors, actors.Select(a => "p" + a).ToArray(), 1);
+            PhotonNetwork.HostJoin(actor, Enumerable.Range(1, count).ToArray(), 1);
         }
         Game.Players(count, actor);
     }
@@ -86,7 +85,7 @@ public sealed class World
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
         "grab" => $"{(global::Aim.instance ? global::Aim.instance.currentState : default)} {(PhysGrabber.instance && PhysGrabber.instance.grabbed)}",
-        "components" => string.Join(' ', typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null) is Component director
+        "components" => string.Join(' ', Director is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
             .Select(HarmonyLib.Harmony.GetPatchInfo).SelectMany(info => info.Prefixes.Concat(info.Postfixes))

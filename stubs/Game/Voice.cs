@@ -5,9 +5,7 @@ using UnityEngine.Audio;
 public partial class PlayerVoiceChat : MonoBehaviour
 {
     public static PlayerVoiceChat instance;
-    public PlayerAvatar playerAvatar;
     public GameObject TTSprefab;
-    public TTSVoice ttsVoice;
     public AudioSource ttsAudioSource;
     public AudioLowPassLogic lowPassLogic;
     public AudioLowPassLogic lowPassLogicTTS;
@@ -16,14 +14,6 @@ public partial class PlayerVoiceChat : MonoBehaviour
     private float voiceGain = 0.5f;
     private float microphoneVolumeMultiplier = 1f;
     private float overrideMuteTimer;
-
-    // host: mutes the voice chat for a while, as the game does in cut scenes.
-    public void OverrideMute(float time) => overrideMuteTimer = time;
-
-    private void Update()
-    {
-        if (overrideMuteTimer > 0f) overrideMuteTimer -= Time.deltaTime;
-    }
 }
 
 public partial class TTSVoice : MonoBehaviour
@@ -101,16 +91,14 @@ public partial class Sound
 {
     public AudioClip[] Sounds = new AudioClip[0];
 
-    public AudioSource Play(Vector3 position, float volumeMultiplier = 1f)
+    public void Play(Vector3 position)
     {
-        if (Sounds.Length == 0) return null;
+        if (Sounds.Length == 0) return;
         var go = new GameObject("Sound One Shot");
         go.transform.position = position;
         AudioSource source = go.AddComponent<AudioSource>();
         source.clip = Sounds[Random.Range(0, Sounds.Length)];
-        source.volume = volumeMultiplier;
         source.Play();
         Object.Destroy(go, source.clip.length + 0.1f);
-        return source;
     }
 }
