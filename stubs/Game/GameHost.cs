@@ -234,6 +234,9 @@ public static partial class GameHost
                 avatar.playerName, avatar.isLocal ? " (local)" : "", position.x, position.y, position.z,
                 avatar.playerHealth.health, avatar.Dead ? " dead" : ""));
         }
+        foreach (PhysGrabHinge door in Object.FindObjectsOfType<PhysGrabHinge>())
+            text.AppendLine(string.Format(CultureInfo.InvariantCulture, "door at ({0:0.00}, {1:0.00}) yaw {2:0}",
+                door.transform.position.x, door.transform.position.z, door.transform.eulerAngles.y));
         return text.ToString().TrimEnd();
     }
 

@@ -101,6 +101,15 @@ public class HuntTests
     }
 
     [Fact]
+    public void DoorsTheMimicTouchesArePushed()
+    {
+        var s = new Session();
+        s.RunScript("peers 1\nlevel 1\nwait 0.5\ndoor -1 2.2 1 2.3\np1 key F6\nwait 0.2\np1 click Spawn In Front\nwait 0.2\np1 click Close\nwait 2");
+        var door = System.Text.RegularExpressions.Regex.Match(s.Status(), @"door at \(([-\d.]+), ([-\d.]+)\)");
+        Assert.True(Math.Abs(float.Parse(door.Groups[1].Value, CultureInfo.InvariantCulture)) + Math.Abs(float.Parse(door.Groups[2].Value, CultureInfo.InvariantCulture) - 2.25f) > 0.5f);
+    }
+
+    [Fact]
     public void J12_VictimHeldThroughTheGrabWindowAndJumpsBeforeAndAfter()
     {
         var s = new Session();
