@@ -8,36 +8,23 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public struct NavMeshTriangulation
     {
         public Vector3[] vertices;
         public int[] indices;
-        public int[] areas;
     }
 
     public sealed class NavMeshPath
     {
         internal Vector3[] points = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners => (Vector3[])points.Clone();
 
         public void ClearCorners()
         {
             points = new Vector3[0];
             status = NavMeshPathStatus.PathInvalid;
-        }
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Mathf.Min(points.Length, results.Length);
-            System.Array.Copy(points, results, n);
-            return n;
         }
     }
 
@@ -64,9 +51,6 @@ namespace UnityEngine.AI
             Z0 = Mathf.Min(xz.yMin, xz.yMax), Z1 = Mathf.Max(xz.yMin, xz.yMax), Y = y
         });
 
-        // host: forgets every floor.
-        public static void ClearFloors() => floors.Clear();
-
         private static bool Linked(Floor a, Floor b) =>
             a.X0 <= b.X1 + Touch && b.X0 <= a.X1 + Touch && a.Z0 <= b.Z1 + Touch && b.Z0 <= a.Z1 + Touch &&
             Mathf.Abs(a.Y - b.Y) <= Climb;
@@ -89,12 +73,7 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             int floor = Nearest(sourcePosition, maxDistance, out Vector3 nearest);
-            hit = floor < 0
-                ? new NavMeshHit { position = Vector3.one * float.PositiveInfinity, distance = float.PositiveInfinity }
-                : new NavMeshHit
-                {
-                    position = nearest, normal = Vector3.up, distance = Vector3.Distance(nearest, sourcePosition), mask = 1, hit = true
-                };
+            hit = new NavMeshHit { position = floor < 0 ? Vector3.one * float.PositiveInfinity : nearest };
             return floor >= 0;
         }
 
@@ -146,7 +125,7 @@ namespace UnityEngine.AI
         {
             var t = new NavMeshTriangulation
             {
-                vertices = new Vector3[floors.Count * 4], indices = new int[floors.Count * 6], areas = new int[floors.Count * 2]
+                vertices = new Vector3[floors.Count * 4], indices = new int[floors.Count * 6]
             };
             for (int i = 0; i < floors.Count; i++)
             {

@@ -19,7 +19,7 @@ namespace UnityEngine.AI
         private NavMeshPath route = new NavMeshPath();
         private int corner;
         private bool live;
-        private Vector3 simulated, lastTick, destinationPoint, simulatedVelocity;
+        private Vector3 simulated, lastTick, simulatedVelocity;
 
         static NavMeshAgent() { Engine.PhysicsStep += Tick; }
 
@@ -45,15 +45,7 @@ namespace UnityEngine.AI
         public bool isOnOffMeshLink => false;
         public bool pathPending => false;
         public bool hasPath => Live && route.points.Length > 1;
-        public NavMeshPathStatus pathStatus => route.status;
-        public NavMeshPath path => route;
         public Vector3 velocity { get; private set; }
-
-        public Vector3 destination
-        {
-            get => hasPath ? destinationPoint : simulated;
-            set => SetDestination(value);
-        }
 
         public Vector3 nextPosition
         {
@@ -98,7 +90,6 @@ namespace UnityEngine.AI
             if (!NavMesh.CalculatePath(simulated, target, NavMesh.AllAreas, found)) return false;
             route = found;
             corner = 1;
-            destinationPoint = found.points[found.points.Length - 1];
             return true;
         }
 
