@@ -58,7 +58,7 @@ public static partial class GameHost
 
     public static void LoadLevel(int ordinal)
     {
-        Engine.LoadScene("Level " + ordinal);
+        Engine.LoadScene();
         players.Clear();
         RunManager.instance.levelsCompleted = ordinal - 1;
         RunManager.instance.levelIsExpedition = true;
@@ -87,7 +87,7 @@ public static partial class GameHost
 
     public static void LoadMenu()
     {
-        Engine.LoadScene("Main Menu");
+        Engine.LoadScene();
         players.Clear();
         level = null;
         RunManager.instance.levelIsExpedition = false;

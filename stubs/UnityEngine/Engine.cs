@@ -45,7 +45,7 @@ namespace UnityEngine
             Time.frameCount++;
         }
 
-        public static void LoadScene(string name)
+        public static void LoadScene()
         {
             var roots = new List<GameObject>();
             foreach (var o in Object.Live.Values)
