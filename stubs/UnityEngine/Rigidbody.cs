@@ -15,6 +15,7 @@ namespace UnityEngine
     public class Collision
     {
         public Collider collider { get; internal set; }
+        public Vector3 relativeVelocity { get; internal set; }
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
@@ -159,9 +160,9 @@ namespace UnityEngine
             transform.position += Box.Set(Vector3.zero, axis, sign * travel);
             if (hit == null) return false;
             now.Add(hit);
-            if (Array.IndexOf(touching, hit) < 0) Enter(mine, hit);
-            velocity
- = Box.Set(velocity, axis, 0f);
+            Vector3 before = velocity;
+            velocity = Box.Set(velocity, axis, 0f);
+            if (Array.IndexOf(touching, hit) < 0) Enter(mine, hit, before);
             return axis == 1 && sign < 0f;
         }
 
@@ -172,11 +173,13 @@ namespace UnityEngine
             return true;
         }
 
-        private void Enter(Collider mine, Collider other)
+        // Sent once the contact is resolved, as the engine does; relativeVelocity keeps the velocities from before it.
+        private void Enter(Collider mine, Collider other, Vector3 before)
         {
             Rigidbody otherBody = other.attachedRigidbody;
-            var toOther = new Collision { collider = mine };
-            var toSelf = new Collision { collider = other };
+            Vector3 relative = before - (otherBody ? otherBody.velocity : Vector3.zero);
+            var toOther = new Collision { collider = mine, relativeVelocity = relative };
+            var toSelf = new Collision { collider = other, relativeVelocity = -relative };
             Send(gameObject, toSelf);
             if (mine.gameObject != gameObject) Send(mine.gameObject, toSelf);
             Send(other.gameObject, toOther);
