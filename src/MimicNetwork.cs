@@ -298,7 +298,7 @@ public sealed class MimicNetwork : MonoBehaviour
         var mono = new short[count];
         for (var i = 0; i < count; i++)
         {
-            var source16k = i * source.SampleRate / 16000d;
+            var source16k = (long)i * source.SampleRate / 16000d;
             var left = Math.Min(frames - 1, (int)source16k);
             var right = Math.Min(frames - 1, left + 1);
             var fraction = (float)(source16k - left);
