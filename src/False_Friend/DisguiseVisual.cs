@@ -129,6 +129,7 @@ namespace FalseFriend
             foreach (KeyValuePair<Material, Material> pair in ownedMaterials)
                 if (pair.Key && pair.Value && IsHealthMaterial(pair.Key))
                     RefreshMaterial(pair.Key, pair.Value);
+            nextRefresh = 0f; // The renderers' property blocks carry the health too: refresh them next frame.
         }
 
         public void SetSpeechAmplitude(float amplitude)
