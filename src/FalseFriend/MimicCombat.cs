@@ -1,8 +1,4 @@
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Voice.PUN;
-using REPOLib.Modules;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -512,13 +508,13 @@ namespace FalseFriend
 
     // Forwards qualifying enemy hurt-collider hits onto the active mimic,
     // after each hurt collider's own update.
-    [HarmonyLib.HarmonyPatch(typeof(HurtCollider), "Update")]
+    [HarmonyPatch(typeof(HurtCollider), "Update")]
     static class CombatBridge
     {
-        private static readonly System.Reflection.MethodInfo CanHit = HarmonyLib.AccessTools.Method(
+        private static readonly MethodInfo CanHit = AccessTools.Method(
             typeof(HurtCollider), "CanHit", null, null);
 
-        [HarmonyLib.HarmonyPostfix]
+        [HarmonyPostfix]
         private static void AfterUpdate(HurtCollider __instance)
         {
             MimicActor target = Plugin.Director != null ? Plugin.Director.Active : null;
@@ -531,10 +527,10 @@ namespace FalseFriend
             }
 
             Collider source = __instance.GetComponent<Collider>();
-            CapsuleCollider playerShape = target.GetComponent<CapsuleCollider>();
-            if (source == null || playerShape == null || !source.bounds.Intersects(playerShape.bounds)
+            CapsuleCollider mimicShape = target.GetComponent<CapsuleCollider>();
+            if (source == null || mimicShape == null || !source.bounds.Intersects(mimicShape.bounds)
                 || !Physics.ComputePenetration(source, source.transform.position, source.transform.rotation,
-                    playerShape, playerShape.transform.position, playerShape.transform.rotation,
+                    mimicShape, mimicShape.transform.position, mimicShape.transform.rotation,
                     out Vector3 _, out float _))
             {
                 return;

@@ -2,7 +2,6 @@ using System;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace FalseFriend;
 

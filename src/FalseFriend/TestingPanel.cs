@@ -196,7 +196,7 @@ public sealed class TestingPanel : MonoBehaviour
 [HarmonyPatch]
 internal static class TestingPanelButtonInputPatch
 {
-    static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    static IEnumerable<MethodBase> TargetMethods()
     {
         yield return AccessTools.Method(typeof(InputManager), nameof(InputManager.KeyDown));
         yield return AccessTools.Method(typeof(InputManager), nameof(InputManager.KeyHold));
@@ -214,7 +214,7 @@ internal static class TestingPanelButtonInputPatch
 [HarmonyPatch]
 internal static class TestingPanelAxisInputPatch
 {
-    static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    static IEnumerable<MethodBase> TargetMethods()
     {
         foreach (string name in new[] { nameof(InputManager.GetMovementX), nameof(InputManager.GetMovementY),
             nameof(InputManager.GetMouseX), nameof(InputManager.GetMouseY), nameof(InputManager.GetScrollY),

@@ -1,20 +1,13 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Reflection.Emit;
-using BepInEx;
 using Photon.Pun;
-using Photon.Realtime;
-using ExitGames.Client.Photon;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace FalseFriend {
-    [UnityEngine.DisallowMultipleComponent, UnityEngine.DefaultExecutionOrder(30000)]
+    [DisallowMultipleComponent, DefaultExecutionOrder(30000)]
     public sealed class VictimGrabLock : MonoBehaviour {
         const float MaxGripSeconds = 0.85f, FreshnessSeconds = 0.18f, MaxCorrection = .35f, MaxCaptorDistance = 2.2f;
         static VictimGrabLock active;
@@ -24,10 +17,10 @@ namespace FalseFriend {
         bool multiplayer, authority, captorAuthority, holding;
         object room; string save;
         float startedAt, hardEnd, freshUntil;
-        static readonly System.Reflection.FieldInfo JumpImpulse = HarmonyLib.AccessTools.Field(typeof(PlayerController), "JumpImpulse");
-        static readonly System.Reflection.FieldInfo JumpBuffer = HarmonyLib.AccessTools.Field(typeof(PlayerController), "JumpInputBuffer");
-        static readonly System.Reflection.FieldInfo Tumbling = HarmonyLib.AccessTools.Field(typeof(PlayerAvatar), "isTumbling");
-        static readonly System.Reflection.FieldInfo Disabled = HarmonyLib.AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
+        static readonly FieldInfo JumpImpulse = AccessTools.Field(typeof(PlayerController), "JumpImpulse");
+        static readonly FieldInfo JumpBuffer = AccessTools.Field(typeof(PlayerController), "JumpInputBuffer");
+        static readonly FieldInfo Tumbling = AccessTools.Field(typeof(PlayerAvatar), "isTumbling");
+        static readonly FieldInfo Disabled = AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
         static readonly object FalseValue = false, ZeroValue = 0f;
 
         public static void Refresh(MimicActor captor, PlayerAvatar victim, Vector3 anchor, float remainingSeconds) {
@@ -36,7 +29,7 @@ namespace FalseFriend {
                 remainingSeconds <= 0f || remainingSeconds > MaxGripSeconds || !GameBridge.InExpedition ||
                 !IsLocalVictim(local, victim) || captor.State != MimicState.Attack ||
                 captor.AttackTargetActor != GameBridge.Actor(victim) ||
-                captor.AttackElapsed < .5f || captor.AttackElapsed >= 1.3f) {
+                captor.AttackElapsed < BiteAttackCycle.GrabAt || captor.AttackElapsed >= BiteAttackCycle.ReleaseAt) {
                 Release(captor); return;
             }
             Rigidbody body = local.rb ? local.rb : local.GetComponent<Rigidbody>();
@@ -113,7 +106,7 @@ namespace FalseFriend {
                 !IsLocalVictim(controller, victim) ||
                 captor.State != MimicState.Attack || captor.AttackSerial != serial ||
                 captor.AttackTargetActor != GameBridge.Actor(victim) ||
-                captor.AttackElapsed < 0.5f || captor.AttackElapsed >= 1.3f ||
+                captor.AttackElapsed < BiteAttackCycle.GrabAt || captor.AttackElapsed >= BiteAttackCycle.ReleaseAt ||
                 !captor.Director || captor.Director.Active != captor ||
                 captor.Authority != captorAuthority || GameBridge.Authority != authority ||
                 GameBridge.Multiplayer != multiplayer || SceneManager.GetActiveScene().handle != scene ||
@@ -172,9 +165,9 @@ namespace FalseFriend {
     [HarmonyPatch]
     internal static class VictimGrabJumpInputPatch {
         static IEnumerable<MethodBase> TargetMethods() {
-            yield return HarmonyLib.AccessTools.Method(typeof(InputManager), "KeyDown");
-            yield return HarmonyLib.AccessTools.Method(typeof(InputManager), "KeyHold");
-            yield return HarmonyLib.AccessTools.Method(typeof(InputManager), "KeyUp");
+            yield return AccessTools.Method(typeof(InputManager), "KeyDown");
+            yield return AccessTools.Method(typeof(InputManager), "KeyHold");
+            yield return AccessTools.Method(typeof(InputManager), "KeyUp");
         }
         static bool Prefix(InputKey key, ref bool __result) {
             if (key != InputKey.Jump || !VictimGrabLock.BlocksLocalJump) { return true; }

@@ -1,5 +1,3 @@
-using System;
-
 namespace FalseFriend;
 
 /// <summary>One part of a voice phrase as MimicNetwork.Transmit sends it.</summary>
