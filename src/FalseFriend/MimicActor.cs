@@ -1,5 +1,4 @@
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -23,6 +22,7 @@ public sealed class MimicActor : MonoBehaviour
  private float lastImpact, lostSight, nextDoor, nextSourceRefresh, nextNavigationRetry; private Vector3 lureStart;
  private Vector3 remotePosition; private float remoteYaw; private Vector3 previousPosition;
  private const float AttackStartRange = 1.25f;
+ private const float StunSeconds = 1.8f;
  private const float BiteContactRange = 1.8f; private int remoteAttackTarget = -1; private float jumpStartedAt = -100f, remoteJumpElapsed = -1f;
  private static readonly string[] Lures = { "Come this way", "Over here", "Follow me", "I found something", "This way" };
  internal int AttackTargetActor => Authority ? bite.Active ? bite.TargetActor : -1 : remoteAttackTarget;
@@ -38,7 +38,7 @@ public sealed class MimicActor : MonoBehaviour
  internal bool MannerismPaused => Authority ? mannerismPaused : remotePaused;
  internal float JumpElapsed { get { if (!Disguised) return -1f; float elapsed = Authority ? Time.time - jumpStartedAt : remoteJumpElapsed < 0 ? -1f : remoteJumpElapsed + Time.time - remoteJumpReceivedAt; return elapsed >= 0 && elapsed < JumpDuration ? elapsed : -1f; } }
  private bool Disguised => State is MimicState.Approach or MimicState.Lure;
- internal float AttackElapsed => State != MimicState.Attack ? 0f : Authority ? Mathf.Clamp(Time.time - bite.StartedAt, 0, BiteContactRange) : Mathf.Clamp(remoteAttackElapsed + Time.time - remoteAttackReceivedAt, 0, BiteContactRange);
+ internal float AttackElapsed => State != MimicState.Attack ? 0f : Authority ? Mathf.Clamp(Time.time - bite.StartedAt, 0, BiteAttackCycle.Duration) : Mathf.Clamp(remoteAttackElapsed + Time.time - remoteAttackReceivedAt, 0, BiteAttackCycle.Duration);
  private void ClearAttackPose() { if (bite.Active) bite.Cancel(Time.time); VictimGrabLock.Release(this); remoteAttackTarget = -1; if (Visual) Visual.SetAttackPose(-1, transform.position + transform.forward); }
  private bool EligibleTarget(PlayerAvatar candidate) => candidate && MimicTargetPolicy.CanTarget(SourceActor,GameBridge.Actor(candidate),GameBridge.SoloLobby,GameBridge.Alive(candidate));
  internal void ResetLurePolicy() { target=null; targetPolicy.Reset(); targetRecovery.Reset(); nextTargetSearch=0; lureStart=Vector3.zero; }
@@ -61,7 +61,7 @@ public sealed class MimicActor : MonoBehaviour
   motor = gameObject.AddComponent<MimicCollisionMotor>(); motor.Initialize(body, capsule);
   if (!authority) body.interpolation = RigidbodyInterpolation.None;
   if (authority && !TryAttachNavigation(directTestSpawn ? .35f : 1) && !directTestSpawn) return false;
-  var v = new GameObject("Mimic Voice"); v.transform.SetParent(transform, false); v.transform.localPosition = Vector3.up * 1.2f; voiceSource = v.AddComponent<AudioSource>(); ConfigureAudio(voiceSource, source);
+  var voiceObject = new GameObject("Mimic Voice"); voiceObject.transform.SetParent(transform, false); voiceObject.transform.localPosition = Vector3.up * 1.2f; voiceSource = voiceObject.AddComponent<AudioSource>(); ConfigureAudio(voiceSource, source);
   var attackVoice = new GameObject("Mimic Reverberating Attack Voice"); attackVoice.transform.SetParent(transform, false); attackVoice.transform.localPosition = Vector3.up * 1.2f; attackVoiceSource = attackVoice.AddComponent<AudioSource>(); ConfigureAudio(attackVoiceSource, source); AttackVoiceEffects.Configure(attackVoiceSource); MimicVoiceProximity.Configure(attackVoiceSource, source, false, .75f);
   remotePosition = previousPosition = transform.position; remoteYaw = transform.eulerAngles.y; nextSpeech = Time.time + UnityEngine.Random.Range(3f, 6f); recoveryPosition = transform.position;
   grabInteraction = gameObject.AddComponent<MimicGrabInteraction>();
@@ -75,8 +75,8 @@ public sealed class MimicActor : MonoBehaviour
   if (Authority != GameBridge.Authority) TransferAuthority(GameBridge.Authority);
   if (Time.time >= nextSourceRefresh) {
    nextSourceRefresh = Time.time + 1;
-   var fresh = GameBridge.FindActor(SourceActor); var diagnostic=fresh?fresh:Visual.Source;
-   if (diagnostic) identityPolicy.Observe(GameBridge.Dead(diagnostic));
+   var fresh = GameBridge.FindActor(SourceActor); var worn=fresh?fresh:Visual.Source;
+   if (worn) identityPolicy.Observe(GameBridge.Dead(worn));
    if (fresh && fresh != Visual.Source) Visual.Bind(fresh);
    if (Authority && identityPolicy.ReplacementAllowed && Disguised && disguiseWitnesses.CanChange(transform.position, Time.time)) {
     var replacement = Director.ChooseReplacement(SourceActor);
@@ -92,31 +92,31 @@ public sealed class MimicActor : MonoBehaviour
    TickMannerisms(); if (!held) TickBrain(); TickTurning();
    if (NavigationReady && Time.time >= nextDoor) { nextDoor = Time.time + .4f; NudgeDoors(); }
   } else { if (snapshots.TrySample(PhotonNetwork.Time, out var pose)) { var p=new Vector3(pose.X,pose.Y,pose.Z); var r=Quaternion.Euler(0,pose.Yaw,0); if (body) { body.position=p; body.rotation=r; } else transform.SetPositionAndRotation(p,r); } }
-  var calculated = (transform.position - previousPosition) / Mathf.Max(Time.deltaTime, .001f); previousPosition = transform.position;
-  Visual.SetMotion(State is MimicState.Grabbed or MimicState.Stunned ? Vector3.zero : calculated, State is MimicState.Chase or MimicState.Windup or MimicState.Attack);
+  var velocity = (transform.position - previousPosition) / Mathf.Max(Time.deltaTime, .001f); previousPosition = transform.position;
+  Visual.SetMotion(State is MimicState.Grabbed or MimicState.Stunned ? Vector3.zero : velocity, State is MimicState.Chase or MimicState.Windup or MimicState.Attack);
   UpdateJumpPose();
   UpdateAttackPoseAndGrab();
   float level=0f;
   if (attackVoiceSource && attackVoiceSource.isPlaying) {
-   attackVoiceSource.GetOutputData(spectrum,0);
-   foreach(float value in spectrum) level += value * value;
-   level=Mathf.Clamp01(Mathf.Sqrt(level/spectrum.Length)*9);
+   attackVoiceSource.GetOutputData(outputSamples,0);
+   foreach(float value in outputSamples) level += value * value;
+   level=Mathf.Clamp01(Mathf.Sqrt(level/outputSamples.Length)*9);
   } else if (voiceSource && voiceSource.isPlaying) {
-   voiceSource.GetOutputData(spectrum,0);
-   foreach(float value in spectrum) level += value * value;
-   level=Mathf.Clamp01(Mathf.Sqrt(level/spectrum.Length)*9);
+   voiceSource.GetOutputData(outputSamples,0);
+   foreach(float value in outputSamples) level += value * value;
+   level=Mathf.Clamp01(Mathf.Sqrt(level/outputSamples.Length)*9);
   } else if (robotSource && robotSource.isPlaying) {
-   robotSource.GetOutputData(spectrum,0);
-   foreach(float value in spectrum) level += value * value;
-   level=Mathf.Clamp01(Mathf.Sqrt(level/spectrum.Length)*9);
+   robotSource.GetOutputData(outputSamples,0);
+   foreach(float value in outputSamples) level += value * value;
+   level=Mathf.Clamp01(Mathf.Sqrt(level/outputSamples.Length)*9);
   }
   Visual.SetSpeechAmplitude(level);
  }
- private readonly float[] spectrum = new float[64];
+ private readonly float[] outputSamples = new float[64];
  private void FixedUpdate()
  {
   if (!Authority||!motor||!body||!GameBridge.InExpedition) return;
-  if (grabInteraction && grabInteraction.TryGetHoldMotion(Time.fixedDeltaTime,out var held)) { motor.Move(held,Time.fixedDeltaTime,true); return; }
+  if (grabInteraction && grabInteraction.TryGetHoldMotion(Time.fixedDeltaTime,out var holdTarget)) { motor.Move(holdTarget,Time.fixedDeltaTime,true); return; }
   if (!NavigationReady) { motor.Fall(Time.fixedDeltaTime); return; }
   Vector3 desired = body.position;
   if (!agent.isStopped && agent.hasPath) { Vector3 move=agent.desiredVelocity*Time.fixedDeltaTime; move.y=0; desired+=move; if (NavMesh.SamplePosition(desired,out var sample,.45f,NavMesh.AllAreas)) { desired=sample.position; desired.y=Mathf.MoveTowards(body.position.y,sample.position.y,.3f); } else desired=body.position; }
@@ -131,7 +131,7 @@ public sealed class MimicActor : MonoBehaviour
   if (State == MimicState.Attack) { TickBiteAttack(); return; }
   if (!NavigationReady) { if (Time.time>=nextNavigationRetry) { nextNavigationRetry=Time.time+.25f; TryAttachNavigation(.4f); } if (!NavigationReady) { if (target) Face(GameBridge.Position(target)); if (Time.time>=nextSpeech) { nextSpeech=Time.time+UnityEngine.Random.Range(8f,13f); targetPolicy.BeginLure(Time.time); Director.Network.SendSpeech(this,UnityEngine.Random.Range(0,Lures.Length),UnityEngine.Random.value<.55f); } return; } }
   if (Time.time>=nextRecoveryCheck&&EligibleTarget(target)) { nextRecoveryCheck=Time.time+.5f; bool moving=(State is MimicState.Approach or MimicState.Lure or MimicState.Chase)&&!mannerismPaused&&!agent.isStopped&&agent.hasPath&&!agent.pathPending&&agent.remainingDistance>agent.stoppingDistance+.1f; float movedDistance=Vector3.Distance(AuthoritativePosition,recoveryPosition); recoveryPosition=AuthoritativePosition; if (targetRecovery.Observe(Time.time,GameBridge.Actor(target),CanReach(target),moving,movedDistance)) { blockedTargets[GameBridge.Actor(target)]=Time.time+10; ResetLurePolicy(); ClearAttackPose(); if (NavigationReady) { agent.isStopped=true; agent.ResetPath(); } SetState(MimicState.Approach); nextTargetSearch=0; Director.Network.SendState(this,true); return; } }
-  if (State==MimicState.Stunned) { agent.isStopped=true; if (stateTime>BiteContactRange) SetState(MimicState.Chase); return; }
+  if (State==MimicState.Stunned) { agent.isStopped=true; if (stateTime>StunSeconds) SetState(MimicState.Chase); return; }
   var targetPosition=GameBridge.Position(target); float distance=Vector3.Distance(transform.position,targetPosition); bool sees=GameBridge.Visible(transform.position+Vector3.up*1.15f,targetPosition+Vector3.up*.8f); agent.isStopped=false; agent.speed=State==MimicState.Chase?4.3f:2.6f; agent.stoppingDistance=State==MimicState.Chase?1.05f:.2f;
   if ((State==MimicState.Approach||State==MimicState.Lure)&&Time.time>=nextSpeech&&distance<18) { nextSpeech=Time.time+UnityEngine.Random.Range(8f,13f); targetPolicy.BeginLure(Time.time); Director.Network.SendSpeech(this,UnityEngine.Random.Range(0,Lures.Length),UnityEngine.Random.value<.55f); }
   if (Disguised&&mannerismPaused) { agent.isStopped=true; Face(targetPosition); return; }
@@ -139,7 +139,7 @@ public sealed class MimicActor : MonoBehaviour
   {
    case MimicState.Approach:
     if (distance<10 && sees) {lureStart=targetPosition;SetState(MimicState.Lure);PickLureDestination();}
-    else { if (Time.time>=nextDecision) { nextDecision=Time.time+JumpDuration; MoveTo(targetPosition); } }
+    else { if (Time.time>=nextDecision) { nextDecision=Time.time+.7f; MoveTo(targetPosition); } }
     break;
    case MimicState.Lure:
     if (distance>13) { agent.isStopped=true; Face(targetPosition); if (stateTime>16) SetState(MimicState.Approach); }
@@ -165,7 +165,7 @@ public sealed class MimicActor : MonoBehaviour
   bool valid=EligibleTarget(player)&&Vector3.Distance(transform.position,GameBridge.Position(player))<=BiteContactRange&&GameBridge.Visible(transform.position+Vector3.up*1.15f,GameBridge.Position(player)+Vector3.up);
   if (NavigationReady) agent.isStopped=true; if (player) Face(GameBridge.Position(player));
   var result=bite.Tick(Time.time,valid);
-  if (valid&&Time.time-bite.StartedAt>=.5f&&!result.Cancelled&&lastAttackVoiceRequest!=attackSerial&&Director.Network.SendAttackVoice(this,attackSerial)) lastAttackVoiceRequest=attackSerial;
+  if (valid&&Time.time-bite.StartedAt>=BiteAttackCycle.GrabAt&&!result.Cancelled&&lastAttackVoiceRequest!=attackSerial&&Director.Network.SendAttackVoice(this,attackSerial)) lastAttackVoiceRequest=attackSerial;
   if (result.DamageDue&valid) GameBridge.Hurt(player,GameBridge.BiteDamage(player),GameBridge.Position(player));
   if (result.Finished||result.Cancelled||!bite.Active) { target=EligibleTarget(player)?player:null; targetPolicy.SelectTarget(target?GameBridge.Actor(target):-1); SetState(target?MimicState.Chase:MimicState.Approach); Director.Network.SendState(this,true);} }
  private void UpdateAttackPoseAndGrab()
@@ -173,11 +173,11 @@ public sealed class MimicActor : MonoBehaviour
   var victim=State==MimicState.Attack?GameBridge.FindActor(AttackTargetActor):null;
   float elapsed=AttackElapsed;
   bool stateFresh=Authority||Time.time-remoteStateReceivedAt<=.35f;
-  bool pose=State==MimicState.Attack&&EligibleTarget(victim)&&elapsed<BiteContactRange&&stateFresh;
+  bool pose=State==MimicState.Attack&&EligibleTarget(victim)&&elapsed<BiteAttackCycle.Duration&&stateFresh;
   var biter=Authority?AuthoritativePosition:remotePosition;
-  Visual.SetAttackPose(pose?elapsed/BiteContactRange:-1,victim?GameBridge.Position(victim):transform.position+transform.forward);
-  if (!pose||elapsed<.5f||elapsed>=1.3f||!PlayerController.instance||Vector3.Distance(biter,GameBridge.Position(victim))>BiteContactRange||!GameBridge.Visible(biter+Vector3.up*1.15f,GameBridge.Position(victim)+Vector3.up)) VictimGrabLock.Release(this);
-  else VictimGrabLock.Refresh(this,victim,GameBridge.Position(victim),1.3f-elapsed);
+  Visual.SetAttackPose(pose?elapsed/BiteAttackCycle.Duration:-1,victim?GameBridge.Position(victim):transform.position+transform.forward);
+  if (!pose||elapsed<BiteAttackCycle.GrabAt||elapsed>=BiteAttackCycle.ReleaseAt||!PlayerController.instance||Vector3.Distance(biter,GameBridge.Position(victim))>BiteContactRange||!GameBridge.Visible(biter+Vector3.up*1.15f,GameBridge.Position(victim)+Vector3.up)) VictimGrabLock.Release(this);
+  else VictimGrabLock.Refresh(this,victim,GameBridge.Position(victim),BiteAttackCycle.ReleaseAt-elapsed);
  }
  private PlayerAvatar NearestEligible()
  {
@@ -240,9 +240,9 @@ public sealed class MimicActor : MonoBehaviour
   if (faceRequested) direction=facePoint-transform.position;
   else if (NavigationReady&&!agent.isStopped) { direction=agent.desiredVelocity; if (direction.sqrMagnitude<.01f) direction=agent.steeringTarget-transform.position; }
   direction.y=0; if (direction.sqrMagnitude<.01f) return;
-  Quaternion target=Quaternion.LookRotation(direction);
-  if (Disguised&&mannerismFrame.SnapTurn) transform.rotation=target;
-  else { float speed=Disguised?mannerismFrame.TurnRateDegrees:Mathf.Max(260,mannerismFrame.TurnRateDegrees); transform.rotation=Quaternion.RotateTowards(transform.rotation,target,speed*Time.deltaTime); }
+  Quaternion facing=Quaternion.LookRotation(direction);
+  if (Disguised&&mannerismFrame.SnapTurn) transform.rotation=facing;
+  else { float speed=Disguised?mannerismFrame.TurnRateDegrees:Mathf.Max(260,mannerismFrame.TurnRateDegrees); transform.rotation=Quaternion.RotateTowards(transform.rotation,facing,speed*Time.deltaTime); }
  }
  private void UpdateJumpPose()
  {
@@ -254,13 +254,13 @@ public sealed class MimicActor : MonoBehaviour
  private void NudgeDoors() { var colliders=Physics.OverlapSphere(transform.position+Vector3.up*.8f,.8f,~0,QueryTriggerInteraction.Ignore); foreach(var c in colliders) if (c.GetComponentInParent<PhysGrabHinge>()) { var body=c.attachedRigidbody; if (body && !body.isKinematic) body.AddForceAtPosition(transform.forward*5,transform.position+Vector3.up,ForceMode.Impulse); } }
  private void OnCollisionEnter(Collision hit) { if (!Authority||Time.time-lastImpact<.6f||!hit.rigidbody||hit.rigidbody.isKinematic||hit.collider.GetComponentInParent<PlayerAvatar>()||hit.collider.GetComponentInParent<PlayerController>()) return; Vector3 direction=(AuthoritativePosition+Vector3.up*.8f-hit.rigidbody.worldCenterOfMass).normalized; float speed=Vector3.Dot(hit.relativeVelocity,direction); if (speed<2.5f) return; lastImpact=Time.time; TakeDamage(Mathf.Clamp(Mathf.RoundToInt(speed*Mathf.Sqrt(Mathf.Max(.1f,hit.rigidbody.mass))*2),8,40)); }
  internal void TakeDamage(int amount) { if (!Authority||amount<=0) return; health-=Mathf.Clamp(amount,1,1000); if (Visual) Visual.SetHealthFraction(Mathf.Clamp01(health/90f)); if (health<=0) { Plugin.Log.LogInfo("Mimic killed."); Director.RemoveActor(true); } else SetState(MimicState.Stunned); }
- internal void Stun(float duration) { if (!Authority||duration<=0) return; SetState(MimicState.Stunned); stateTime=BiteContactRange-Mathf.Clamp(duration,.1f,5); }
+ internal void Stun(float duration) { if (!Authority||duration<=0) return; SetState(MimicState.Stunned); stateTime=StunSeconds-Mathf.Clamp(duration,.1f,5); }
  internal void ApplyRemote(Vector3 position,float yaw,MimicState state,int attackTarget=-1,float attackElapsed=0,int serial=0,float jumpAge=-1,int newJumpSerial=0,bool paused=false,int authorityActor=0,int pursuitTarget=-1,float lureAge=-1,bool persistentPursuit=false,double sentAt=0,int remoteHealth=90,bool stopped=false)
  {
   bool sameAuthority=authorityActor==remoteAuthorityActor;
   float localAttackElapsed=State==MimicState.Attack&&state==MimicState.Attack&&serial==attackSerial&&attackTarget==remoteAttackTarget&&sameAuthority?AttackElapsed:0;
   float localJumpAge=sameAuthority&&newJumpSerial==jumpSerial&&jumpAge>=0&&remoteJumpElapsed>=0?Mathf.Clamp(remoteJumpElapsed+Time.time-remoteJumpReceivedAt,0,JumpDuration):-1;
-  remotePosition=position;remoteYaw=yaw;State=state;remoteAttackTarget=attackTarget;remoteAttackElapsed=Mathf.Clamp(Mathf.Max(attackElapsed,localAttackElapsed),0,BiteContactRange);remoteAttackReceivedAt=remoteStateReceivedAt=Time.time;attackSerial=serial;remotePaused=paused&&(state==MimicState.Approach||state==MimicState.Lure);remoteJumpElapsed=jumpAge<0?-1:Mathf.Clamp(Mathf.Max(jumpAge,localJumpAge),0,JumpDuration);remoteJumpReceivedAt=Time.time;jumpSerial=newJumpSerial;if(!sameAuthority)lastJumpSound=0;remoteAuthorityActor=authorityActor;snapshots.Push(sentAt,position.x,position.y,position.z,yaw,stopped,authorityActor);
+  remotePosition=position;remoteYaw=yaw;State=state;remoteAttackTarget=attackTarget;remoteAttackElapsed=Mathf.Clamp(Mathf.Max(attackElapsed,localAttackElapsed),0,BiteAttackCycle.Duration);remoteAttackReceivedAt=remoteStateReceivedAt=Time.time;attackSerial=serial;remotePaused=paused&&(state==MimicState.Approach||state==MimicState.Lure);remoteJumpElapsed=jumpAge<0?-1:Mathf.Clamp(Mathf.Max(jumpAge,localJumpAge),0,JumpDuration);remoteJumpReceivedAt=Time.time;jumpSerial=newJumpSerial;if(!sameAuthority)lastJumpSound=0;remoteAuthorityActor=authorityActor;snapshots.Push(sentAt,position.x,position.y,position.z,yaw,stopped,authorityActor);
   health=Mathf.Clamp(remoteHealth,0,90); if (Visual) Visual.SetHealthFraction(health/90f);
   targetPolicy.Restore(pursuitTarget,lureAge,persistentPursuit,Time.time); target=GameBridge.FindActor(targetPolicy.TargetActor);
  }

@@ -2,11 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
-using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Random = System.Random;
 using Photon.Pun;
 
 namespace FalseFriend;
@@ -14,7 +12,7 @@ namespace FalseFriend;
 public sealed class MimicNetwork : MonoBehaviour
 {
     private const string Protocol = "FalseFriend/1";
-    private NetworkedEvent envelope;
+    private NetworkedEvent networkEvent;
     private MimicDirector director;
     private VoiceCaptureService voice;
     private int sequence, lastReceivedSequence = -1, receivedScene = -1, observedMasterActor;
@@ -35,7 +33,7 @@ public sealed class MimicNetwork : MonoBehaviour
     {
         director = owner;
         voice = capture;
-        envelope = new NetworkedEvent(Protocol, Receive);
+        networkEvent = new NetworkedEvent(Protocol, Receive);
         RefreshSession();
         capture.LocalPhraseCaptured += LocalPhrase;
     }
@@ -113,8 +111,8 @@ public sealed class MimicNetwork : MonoBehaviour
 
     private void Raise(object[] packet, bool reliable)
     {
-        if (!RefreshSession() || !GameBridge.Multiplayer || envelope == null) return;
-        envelope.RaiseEvent(packet, NetworkingEvents.RaiseOthers,
+        if (!RefreshSession() || !GameBridge.Multiplayer || networkEvent == null) return;
+        networkEvent.RaiseEvent(packet, NetworkingEvents.RaiseOthers,
             new SendOptions { Reliability = reliable });
     }
 
@@ -215,8 +213,8 @@ public sealed class MimicNetwork : MonoBehaviour
         var active = director.Active;
         if (!active || active.SourceActor != pending.SourceActor || active.AttackSerial < pending.Serial) return;
         if (active.AttackSerial > pending.Serial || active.State != MimicState.Attack
-            || active.AttackElapsed >= 1.8f) { pendingAttackVoice = null; return; }
-        if (active.AttackElapsed >= 0.5f && active.PlayAttackVoice(pending.PhraseId, pending.Serial,
+            || active.AttackElapsed >= BiteAttackCycle.Duration) { pendingAttackVoice = null; return; }
+        if (active.AttackElapsed >= BiteAttackCycle.GrabAt && active.PlayAttackVoice(pending.PhraseId, pending.Serial,
                 pending.AuthorityActor)) pendingAttackVoice = null;
     }
 
@@ -298,10 +296,10 @@ public sealed class MimicNetwork : MonoBehaviour
         var mono = new short[count];
         for (var i = 0; i < count; i++)
         {
-            var source16k = (long)i * source.SampleRate / 16000d;
-            var left = Math.Min(frames - 1, (int)source16k);
+            var position = (long)i * source.SampleRate / 16000d;
+            var left = Math.Min(frames - 1, (int)position);
             var right = Math.Min(frames - 1, left + 1);
-            var fraction = (float)(source16k - left);
+            var fraction = (float)(position - left);
             float a = 0, b = 0;
             for (var channel = 0; channel < source.Channels; channel++)
             { a += source.Samples[left * source.Channels + channel]; b += source.Samples[right * source.Channels + channel]; }
@@ -314,16 +312,16 @@ public sealed class MimicNetwork : MonoBehaviour
     {
         byte[] pcm;
         if (!VoiceWireFormat.TryEncodePcm(phrase, out pcm)) yield break;
-        var total = (pcm.Length + 8192 - 1) / 8192;
+        var total = (pcm.Length + VoiceWireFormat.MaxPartBytes - 1) / VoiceWireFormat.MaxPartBytes;
         for (var part = 0; part < total; part++)
         {
             if (!RefreshSession() || generation != sessionGeneration || !GameBridge.Multiplayer
                 || (relay ? !GameBridge.Authority : phrase.ActorNumber != observedLocalActor)) yield break;
             if (PhotonNetwork.CurrentRoom.GetPlayer(phrase.ActorNumber) == null) yield break;
-            var length = Math.Min(8192, pcm.Length - part * 8192);
+            var length = Math.Min(VoiceWireFormat.MaxPartBytes, pcm.Length - part * VoiceWireFormat.MaxPartBytes);
             var bytes = new byte[length];
-            Array.Copy(pcm, part * 8192, bytes, 0, length);
-            Raise(Packet(relay ? 4 : 2, phrase.ActorNumber, phrase.Id, part, total, phrase.SampleRate, phrase.Channels, bytes), true);
+            Array.Copy(pcm, part * VoiceWireFormat.MaxPartBytes, bytes, 0, length);
+            Raise(Packet(relay ? VoiceWireFormat.RelayKind : VoiceWireFormat.UploadKind, phrase.ActorNumber, phrase.Id, part, total, phrase.SampleRate, phrase.Channels, bytes), true);
             yield return new WaitForSecondsRealtime(0.06f);
         }
     }
@@ -335,7 +333,7 @@ public sealed class MimicNetwork : MonoBehaviour
             if (!RefreshSession() || message == null
                 || message.CustomData is not object[] packet || packet.Length < 3
                 || packet[0] as string != Protocol || packet[1] is not int kind || packet[2] is not int level) return;
-            if (kind == 2 || kind == 4)
+            if (kind == VoiceWireFormat.UploadKind || kind == VoiceWireFormat.RelayKind)
             {
                 ReceiveVoice(message.Sender, packet);
                 return;
@@ -355,7 +353,7 @@ public sealed class MimicNetwork : MonoBehaviour
             switch (kind)
             {
                 case 0:
-                    if ((packet.Length is not (10 or 11 or 14 or 17 or 20 or 24)) || packet[3] is not int a || packet[4] is not float ax || packet[5] is not float ay || packet[6] is not float az || packet[7] is not float yaw || packet[8] is not int state || packet[9] is not int remoteSequence || state is < 0 or > (int)MimicState.Jump || !GameBridge.Finite(yaw)) return;
+                    if ((packet.Length is not (10 or 11 or 14 or 17 or 20 or 24)) || packet[3] is not int sourceActor || packet[4] is not float x || packet[5] is not float y || packet[6] is not float z || packet[7] is not float yaw || packet[8] is not int state || packet[9] is not int remoteSequence || state is < 0 or > (int)MimicState.Jump || !GameBridge.Finite(yaw)) return;
                     if (packet.Length >= 11 && packet[10] is not bool) return;
                     var spawn = packet.Length >= 11 && (bool)packet[10];
                     var target = -1;
@@ -363,27 +361,27 @@ public sealed class MimicNetwork : MonoBehaviour
                     int attackSerial = 0, jumpSerial = 0;
                     if (packet.Length >= 14)
                     {
-                        if (packet[11] is not int target0 || target0 < -1 || packet[12] is not float a0
-                            || !GameBridge.Finite(a0) || a0 < 0f || a0 > 1.8f || packet[13] is not int s0 || s0 < 0) return;
-                        target = target0; attackElapsed = a0; attackSerial = s0;
+                        if (packet[11] is not int target0 || target0 < -1 || packet[12] is not float elapsed0
+                            || !GameBridge.Finite(elapsed0) || elapsed0 < 0f || elapsed0 > BiteAttackCycle.Duration || packet[13] is not int serial0 || serial0 < 0) return;
+                        target = target0; attackElapsed = elapsed0; attackSerial = serial0;
                     }
                     var paused = false;
                     if (packet.Length >= 17)
                     {
                         if (packet[14] is not float jump0
-                            || !GameBridge.Finite(jump0) || jump0 < -1f || jump0 > 0.7f
+                            || !GameBridge.Finite(jump0) || jump0 < -1f || jump0 > MimicActor.JumpDuration
                             || packet[15] is not int jumpSerial0 || jumpSerial0 < 0
                             || packet[16] is not bool paused0) return;
                         jumpElapsed = jump0; jumpSerial = jumpSerial0; paused = paused0;
                     }
-                    var pursuit = -1; var hold = -1f; var tethered = false;
+                    var pursuit = -1; var lure = -1f; var committed = false;
                     if (packet.Length >= 20)
                     {
-                        if (packet[17] is not int pursuit0 || pursuit0 < -1 || packet[18] is not float hold0
-                            || !GameBridge.Finite(hold0) || (hold0 < 0f && hold0 != -1f) || hold0 > 45f
-                            || packet[19] is not bool tethered0 || (pursuit0 < 0 && (hold0 != -1f || tethered0))
-                            || (tethered0 && hold0 < 0f)) return;
-                        pursuit = pursuit0; hold = hold0; tethered = tethered0;
+                        if (packet[17] is not int pursuit0 || pursuit0 < -1 || packet[18] is not float lure0
+                            || !GameBridge.Finite(lure0) || (lure0 < 0f && lure0 != -1f) || lure0 > MimicTargetPolicy.LureTimeoutSeconds
+                            || packet[19] is not bool committed0 || (pursuit0 < 0 && (lure0 != -1f || committed0))
+                            || (committed0 && lure0 < 0f)) return;
+                        pursuit = pursuit0; lure = lure0; committed = committed0;
                     }
                     var incarnation = 0;
                     var hostTime = PhotonNetwork.Time;
@@ -399,22 +397,22 @@ public sealed class MimicNetwork : MonoBehaviour
                         hostTime = remotePhotonClock; incarnation = remoteIncarnation; health = remoteHealth; stopped = remoteStopped;
                     }
                     if (state == (int)MimicState.Attack && target < 0) return;
-                    var position = new Vector3(ax, ay, az);
+                    var position = new Vector3(x, y, z);
                     if (!GameBridge.Finite(position) || position.sqrMagnitude > 100000000f || remoteSequence <= lastReceivedSequence) return;
                     lastReceivedSequence = remoteSequence;
                     if (director.Active && director.Active.Incarnation != incarnation) { pendingAttackVoice = null; director.RemoveActor(false); }
-                    if (!director.Active) director.CreateActor(a, position, yaw, false, spawn, incarnation);
-                    if (director.Active && director.Active.SourceActor != a)
+                    if (!director.Active) director.CreateActor(sourceActor, position, yaw, false, spawn, incarnation);
+                    if (director.Active && director.Active.SourceActor != sourceActor)
                     {
-                        var replacement = GameBridge.FindActor(a);
+                        var replacement = GameBridge.FindActor(sourceActor);
                         if (replacement && director.Active.TryChangeDisguise(replacement)) pendingAttackVoice = null;
                         else break;
                     }
-                    if (director.Active && director.Active.SourceActor == a)
+                    if (director.Active && director.Active.SourceActor == sourceActor)
                     {
                         director.Active.DirectTestSpawn = spawn; director.Active.ApplyRemote(position, yaw,
                             (MimicState)state, target, attackElapsed, attackSerial, jumpElapsed, jumpSerial, paused,
-                            message.Sender, pursuit, hold, tethered, hostTime, health, stopped);
+                            message.Sender, pursuit, lure, committed, hostTime, health, stopped);
                     }
                     break;
                 case 1:
@@ -442,7 +440,7 @@ public sealed class MimicNetwork : MonoBehaviour
         if (phrases.ContainsKey(key)) return;
         if (!incoming.TryGetValue(key, out var upload))
         {
-            var relay = packetKind == 4;
+            var relay = packetKind == VoiceWireFormat.RelayKind;
             if (incoming.Count >= 24 || (!relay && actorRateLimit.TryGetValue(chunk.ActorNumber, out var allowedAt)
                     && Time.unscaledTime - allowedAt < 8f)) return;
             if (!relay) actorRateLimit[chunk.ActorNumber] = Time.unscaledTime;
