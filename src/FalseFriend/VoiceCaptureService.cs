@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
-using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Voice;
@@ -158,8 +157,8 @@ public sealed class VoiceCaptureService : MonoBehaviour
     static bool IsValidPhrase(VoicePhrase phrase)
     {
         if (phrase == null || phrase.ActorNumber < 0 || phrase.SampleRate < 8000 ||
-            phrase.SampleRate > MaxFrameSamples || phrase.Channels is < 1 or > 2 ||
-            phrase.Samples == null || string.IsNullOrEmpty(phrase.Id) || phrase.Id.Length > MaxActors)
+            phrase.SampleRate > 48000 || phrase.Channels is < 1 or > 2 ||
+            phrase.Samples == null || string.IsNullOrEmpty(phrase.Id) || phrase.Id.Length > 64)
         {
             return false;
         }
@@ -421,7 +420,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
         }
 
         VoiceInfo info = voice.Info;
-        if (info.SamplingRate < 8000 || info.SamplingRate > MaxFrameSamples ||
+        if (info.SamplingRate < 8000 || info.SamplingRate > 48000 ||
             info.Channels is not (1 or 2))
         {
             return;
@@ -432,7 +431,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
 
     void Enqueue(short[] pcm, int rate, int channels, int frameGeneration = -1, bool native = false)
     {
-        if (rate < 8000 || rate > MaxFrameSamples || channels is < 1 or > 2 || pcm == null ||
+        if (rate < 8000 || rate > 48000 || channels is < 1 or > 2 || pcm == null ||
             pcm.Length == 0 || pcm.Length > MaxFrameSamples || pcm.Length % channels != 0)
         {
             return;
@@ -503,7 +502,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
         {
             ResetSegment();
             segmentRate = frame.Rate;
-            preRoll = new short[Math.Max(1, frame.Rate * 12 / MaxQueuedFrames)];
+            preRoll = new short[Math.Max(1, frame.Rate * 12 / 100)];
         }
 
         short[] mono = new short[frame.Samples.Length / frame.Channels];
@@ -549,7 +548,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
                 trailingSilence += copy;
             }
             if (segment.Count >= segmentRate * 4 ||
-                trailingSilence >= segmentRate * 35 / MaxQueuedFrames)
+                trailingSilence >= segmentRate * 35 / 100)
             {
                 FinishSegment();
             }
@@ -568,7 +567,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
 
     void FinishSegment()
     {
-        int end = segment.Count - Math.Max(0, trailingSilence - segmentRate * 15 / MaxQueuedFrames);
+        int end = segment.Count - Math.Max(0, trailingSilence - segmentRate * 15 / 100);
         if (segmentRate > 0 && end >= segmentRate / 2 && speechSamples >= segmentRate / 5)
         {
             var clip = new short[end];
@@ -654,7 +653,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
             {
                 rate = Math.Min(rate, maxRate);
             }
-            if (rate < 8000 || rate > MaxFrameSamples)
+            if (rate < 8000 || rate > 48000)
             {
                 return;
             }
@@ -835,7 +834,7 @@ internal sealed class VoiceClipRotation
         this.seed = seed;
     }
 
-    internal VoicePhrase Choose(int actor, System.Collections.Generic.IEnumerable<VoicePhrase> available)
+    internal VoicePhrase Choose(int actor, IEnumerable<VoicePhrase> available)
     {
         var current = new Dictionary<string, VoicePhrase>(StringComparer.Ordinal);
         if (available != null)
@@ -902,11 +901,11 @@ internal sealed class VoiceClipRotation
             bag.Pending[swap] = value;
         }
 
-        string id2 = bag.Pending[index];
+        string chosen = bag.Pending[index];
         bag.Pending.RemoveAt(index);
-        bag.Used.Add(id2);
-        bag.Last = id2;
-        return current[id2];
+        bag.Used.Add(chosen);
+        bag.Last = chosen;
+        return current[chosen];
     }
 
     internal void Clear()
