@@ -174,12 +174,12 @@ namespace FalseFriend
                 else SynchronizeAppearance();
             }
 
-            float smoothedPlanarSpeed = new Vector2(velocity.x, velocity.z).magnitude;
-            planarSpeed = Mathf.Lerp(planarSpeed, smoothedPlanarSpeed,
+            float rawPlanarSpeed = new Vector2(velocity.x, velocity.z).magnitude;
+            planarSpeed = Mathf.Lerp(planarSpeed, rawPlanarSpeed,
                 1f - Mathf.Exp(-16f * Time.deltaTime));
 
             bool hasGait = attackProgress < 0f && planarSpeed > 0.08f;
-            bool useSprintGait = hasGait && aggressive && smoothedPlanarSpeed > 2.4f;
+            bool useSprintGait = hasGait && aggressive && rawPlanarSpeed > 2.4f;
             sprintingGait = useSprintGait;
             gaitBlend = Mathf.MoveTowards(gaitBlend, hasGait ? 1f : 0f, Time.deltaTime * 8f);
             AnimationClip activeGaitClip = useSprintGait && sprintClip ? sprintClip : walkClip;
@@ -217,7 +217,7 @@ namespace FalseFriend
                 if (triggerParameters.Contains(trigger)) animator.SetTrigger(trigger);
             }
             wasSprinting = useSprintGait;
-            animator.speed = hasGait ? Mathf.Clamp(smoothedPlanarSpeed /
+            animator.speed = hasGait ? Mathf.Clamp(rawPlanarSpeed /
                 (useSprintGait ? 4.0f : 2.0f), 0.65f, 1.6f) : 1f;
         }
 
@@ -418,11 +418,11 @@ namespace FalseFriend
             Transform jawBottom = Mapped(sourceVisuals.attachPointJawBottom);
             if (!jawTop || !jawBottom) return;
 
-            MeshFilter teethMesh = MouthMesh("mesh_head_top");
+            MeshFilter jawTopMesh = MouthMesh("mesh_head_top");
             MeshFilter jawBottomMesh = MouthMesh(flatHead
                 ? "mesh_head_bot_flat" : "mesh_head_bot_sphere");
             biteTeeth = visualRoot.AddComponent<BiteTeeth>();
-            if (!biteTeeth.Bind(jawTop, jawBottom, teethMesh, jawBottomMesh))
+            if (!biteTeeth.Bind(jawTop, jawBottom, jawTopMesh, jawBottomMesh))
             {
                 Destroy(biteTeeth);
                 biteTeeth = null;
@@ -703,7 +703,7 @@ namespace FalseFriend
             float pullback = p < 5f / 18f ? Mathf.SmoothStep(0f, 1f, p / (5f / 18f))
                 : p < 13f / 18f ? 1f
                 : Mathf.SmoothStep(1f, 0f, (p - 13f / 18f) / (5f / 18f));
-            float yawWeight = p < 5f / 18f ? pullback * .55f : p < .5555556f
+            float jawWeight = p < 5f / 18f ? pullback * .55f : p < .5555556f
                 ? Mathf.Lerp(.55f, 1f, (p - 5f / 18f) / (5f / 18f))
                 : Mathf.Lerp(1f, 0f, (p - .5555556f) / .045f);
             float lunge = p is >= .5555556f and < 13f / 18f ? .12f *
@@ -731,7 +731,7 @@ namespace FalseFriend
             if (headSide) headSide.localRotation = headRest * Quaternion.Euler(0f, yaw * pullback, 0f);
             if (headUp) headUp.localRotation = Quaternion.Euler(pitch * pullback, 0f, 0f);
             if (jaw) jaw.localRotation = jawRest * Quaternion.Euler(
-                -82f * yawWeight - 38f * speech * (1f - pullback), 0f, 0f);
+                -82f * jawWeight - 38f * speech * (1f - pullback), 0f, 0f);
             LookEyeAt(eyeLeft, target, pullback);
             LookEyeAt(eyeRight, target, pullback);
             if (pupilLeft) pupilLeft.localScale = leftPupilRest * Mathf.Lerp(1f, 0.7f, pullback);
@@ -901,11 +901,11 @@ namespace FalseFriend
                 if (!pair.Source || !pair.Copy) continue;
                 Material[] originals = pair.Source.sharedMaterials;
                 Material[] owned = new Material[originals.Length];
-                bool run = originals.Length > 0;
+                bool allHealth = originals.Length > 0;
                 for (int i = 0; i < originals.Length; i++)
                 {
                     Material original = originals[i];
-                    run &= original && IsHealthMaterial(original);
+                    allHealth &= original && IsHealthMaterial(original);
                     if (!original) continue;
 
                     if (!ownedMaterials.TryGetValue(original, out Material copy) || !copy)
@@ -928,7 +928,7 @@ namespace FalseFriend
 
                 pair.Source.GetPropertyBlock(properties);
                 SanitizeBlock(properties,
-                              run ? FirstMaterial(originals) : null);
+                              allHealth ? FirstMaterial(originals) : null);
                 pair.Copy.SetPropertyBlock(properties);
                 properties.Clear();
                 for (int index = 0; index < originals.Length; index++)

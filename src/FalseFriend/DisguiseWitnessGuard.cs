@@ -41,14 +41,14 @@ namespace FalseFriend
                 if (!GameBridge.Alive(listener))
                     continue;
 
-                RoomVolumeCheck graph = listener.RoomVolumeCheck;
-                if (!graph || graph.CurrentRooms == null || graph.CurrentRooms.Count == 0)
+                RoomVolumeCheck roomCheck = listener.RoomVolumeCheck;
+                if (!roomCheck || roomCheck.CurrentRooms == null || roomCheck.CurrentRooms.Count == 0)
                 {
                     Reset();
                     return false;
                 }
 
-                foreach (RoomVolume room in graph.CurrentRooms)
+                foreach (RoomVolume room in roomCheck.CurrentRooms)
                 {
                     if (room && currentRooms.Contains(room))
                     {

@@ -141,10 +141,10 @@ namespace FalseFriend
                 return 0;
 
             int maximumHealth = 100;
-            if (MaximumHealthField?.GetValue(victim.playerHealth) is int notified &&
-                notified > 0)
+            if (MaximumHealthField?.GetValue(victim.playerHealth) is int stored &&
+                stored > 0)
             {
-                maximumHealth = notified;
+                maximumHealth = stored;
             }
             else if (StatsManager.instance)
             {

@@ -205,7 +205,7 @@ namespace FalseFriend
                     0f,
                     distance);
                 position += direction * travel;
-                Vector3 unused = remaining - direction * travel;
+                Vector3 leftover = remaining - direction * travel;
                 if (pushProps)
                 {
                     Push(contact, remaining, dt);
@@ -213,12 +213,12 @@ namespace FalseFriend
                 if (stepping &&
                     pass == 0 &&
                     contact.Normal.y < 0.35f &&
-                    TryStep(position, unused, out Vector3 stepped))
+                    TryStep(position, leftover, out Vector3 stepped))
                 {
                     return stepped;
                 }
-                remaining = Vector3.ProjectOnPlane(unused, contact.Normal);
-                remaining = Vector3.ClampMagnitude(remaining, unused.magnitude);
+                remaining = Vector3.ProjectOnPlane(leftover, contact.Normal);
+                remaining = Vector3.ClampMagnitude(remaining, leftover.magnitude);
             }
             return position;
         }

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
-using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
@@ -156,12 +153,12 @@ public sealed class MimicDirector : MonoBehaviour
         if (candidates.Count == 0) return false;
 
         // Prefer disguises that at least one other living player can watch.
-        List<PlayerAvatar> victims = new();
+        List<PlayerAvatar> watched = new();
         foreach (var candidate in candidates)
             foreach (var watcher in living)
                 if (GameBridge.SoloLobby || GameBridge.Actor(watcher) != GameBridge.Actor(candidate))
-                { victims.Add(candidate); break; }
-        if (victims.Count > 0) { candidates.Clear(); candidates.AddRange(victims); }
+                { watched.Add(candidate); break; }
+        if (watched.Count > 0) { candidates.Clear(); candidates.AddRange(watched); }
         int start = Random.Range(0, candidates.Count);
         PlayerAvatar target = candidates[start];
         List<PlayerAvatar> avoid = new();
@@ -172,10 +169,10 @@ public sealed class MimicDirector : MonoBehaviour
 
         Vector3 spawn = Vector3.zero;
         bool found = false;
-        int attempts = Random.Range(0, avoid.Count);
+        int offset = Random.Range(0, avoid.Count);
         int budget = 48;
         for (int i = 0; i < avoid.Count && !found && budget > 0; i++)
-            found = TryPreferredPosition(avoid[(attempts + i) % avoid.Count], living, ref budget, out spawn);
+            found = TryPreferredPosition(avoid[(offset + i) % avoid.Count], living, ref budget, out spawn);
         if (!found) found = naturalLocator.TryFind(living, out spawn);
         if (!found)
         {
@@ -232,15 +229,15 @@ public sealed class MimicDirector : MonoBehaviour
         bool directTestSpawn = false, int incarnation = 0)
     {
         if (Active) return;
-        PlayerAvatar master = GameBridge.FindActor(actor);
-        if (!master) return;
+        PlayerAvatar source = GameBridge.FindActor(actor);
+        if (!source) return;
         var go = new GameObject("False Friend — Mimic");
         go.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
         Active = go.AddComponent<MimicActor>();
         Active.Incarnation = authority ? ++nextIncarnation : incarnation;
         nextIncarnation = Mathf.Max(nextIncarnation, Active.Incarnation);
         bool ready = false;
-        try { ready = Active.Initialize(this, master, authority, directTestSpawn); }
+        try { ready = Active.Initialize(this, source, authority, directTestSpawn); }
         catch (System.Exception error)
         {
             Plugin.Log.LogWarning($"Mimic disguise for actor {actor} could not initialize ({error.GetType().Name}).");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 
 namespace FalseFriend
@@ -23,7 +22,7 @@ namespace FalseFriend
         private readonly Dictionary<int, int> sequences = new Dictionary<int, int>();
         private readonly List<int> expired = new List<int>();
         private MimicActor actor;
-        private CapsuleCollider body;
+        private CapsuleCollider capsule;
         private Action<int, bool, Vector3, Vector3> submit;
         private bool localHeld;
         private bool applicationPaused;
@@ -41,7 +40,7 @@ namespace FalseFriend
         internal void Initialize(MimicActor owner, Action<int, bool, Vector3, Vector3> sendRequest)
         {
             actor = owner;
-            body = owner ? owner.GetComponent<CapsuleCollider>() : null;
+            capsule = owner ? owner.GetComponent<CapsuleCollider>() : null;
             submit = sendRequest;
         }
 
@@ -69,7 +68,7 @@ namespace FalseFriend
                 holders.Remove(sender);
                 return true;
             }
-            if (!GameBridge.InExpedition || !GameBridge.Alive(player) || !body ||
+            if (!GameBridge.InExpedition || !GameBridge.Alive(player) || !capsule ||
                 !GameBridge.Finite(gripPoint) || !GameBridge.Finite(pullPoint))
             {
                 holders.Remove(sender);
@@ -102,7 +101,7 @@ namespace FalseFriend
             float pullTolerance = Mathf.Clamp(grabber.maxDistanceFromPlayer, 1f, 8f) + 0.4f;
             if ((muzzle - gripPoint).sqrMagnitude > gripTolerance * gripTolerance ||
                 (muzzle - pullPoint).sqrMagnitude > pullTolerance * pullTolerance ||
-                (body.ClosestPoint(gripPoint) - gripPoint).sqrMagnitude > 0.49f ||
+                (capsule.ClosestPoint(gripPoint) - gripPoint).sqrMagnitude > 0.49f ||
                 !ClearLine(muzzle, gripPoint) || !ClearLine(muzzle, pullPoint))
             {
                 holders.Remove(sender);
@@ -118,7 +117,7 @@ namespace FalseFriend
             }
             lease.Player = player;
             lease.LocalGrip = Quaternion.Inverse(actor.AuthoritativeRotation) *
-                (body.ClosestPoint(gripPoint) - actor.AuthoritativePosition);
+                (capsule.ClosestPoint(gripPoint) - actor.AuthoritativePosition);
             lease.PullPoint = pullPoint;
             lease.RefreshedAt = Time.unscaledTime;
             return true;
@@ -238,7 +237,7 @@ namespace FalseFriend
 
         private void BeginLocalHold(PhysGrabber grabber, RaycastHit hit)
         {
-            if (localHeld || !CurrentActor || !submitAvailable || !grabber || !grabber.isLocal || grabber.grabbed)
+            if (localHeld || !CurrentActor || !SubmitAvailable || !grabber || !grabber.isLocal || grabber.grabbed)
                 return;
             localGrabber = grabber;
             localPlayer = grabber.playerAvatar;
@@ -261,7 +260,7 @@ namespace FalseFriend
                 grabber.startSound.Play(view.position);
         }
 
-        private bool submitAvailable
+        private bool SubmitAvailable
         {
             get { return submit != null || GameBridge.Authority; }
         }
@@ -273,7 +272,7 @@ namespace FalseFriend
                 if (!PlayerController.instance)
                     return true;
                 var value = InputDisableField == null ? null : InputDisableField.GetValue(PlayerController.instance);
-                return value is float && (float)value > 0f;
+                return value is float timer && timer > 0f;
             }
         }
 
@@ -282,7 +281,7 @@ namespace FalseFriend
             if (!player)
                 return false;
             var value = TumblingField == null ? null : TumblingField.GetValue(player);
-            return value is bool && (bool)value;
+            return value is bool tumbling && tumbling;
         }
 
         private void Send(bool held, Vector3 grip, Vector3 pull)

@@ -34,15 +34,15 @@ namespace FalseFriend
         {
             if (!audio) return null;
             // Never attach to the donor's own voice or text-to-speech source.
-            PlayerVoiceChat playerSelf = GameBridge.Voice(sourcePlayer);
-            if (playerSelf && (audio == playerSelf.GetComponent<AudioSource>() ||
-                audio == playerSelf.ttsAudioSource)) return null;
+            PlayerVoiceChat donorVoice = GameBridge.Voice(sourcePlayer);
+            if (donorVoice && (audio == donorVoice.GetComponent<AudioSource>() ||
+                audio == donorVoice.ttsAudioSource)) return null;
             MimicVoiceProximity proximity = audio.GetComponent<MimicVoiceProximity>();
             if (!proximity) proximity = audio.gameObject.AddComponent<MimicVoiceProximity>();
             proximity.source = audio; proximity.donor = sourcePlayer;
             proximity.donorActor = GameBridge.Actor(sourcePlayer); proximity.robot = textToSpeech;
             proximity.volumeScale = Finite(volumeScale) ? Mathf.Clamp(volumeScale, 0f, 2f) : 1f;
-            proximity.nativeVoice = playerSelf;
+            proximity.nativeVoice = donorVoice;
             proximity.ReadProfile();
             // Remember each reverb's own enabled state, keeping the state an
             // earlier call recorded for the same filter.
