@@ -110,10 +110,10 @@ public sealed class Session
         {
             var peer = new Peer("p" + actor, actor);
             var context = new PeerContext(peer.Name, directory);
-            var world = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.World");
+            var worldType = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.World");
             Action<string> log = line => Emit(peer.Name + " | " + line);
             Action<string, object> send = (name, content) => outbox.Add((peer, name, Copy(content)));
-            peer.Bind(Activator.CreateInstance(world, actor, count, log, send));
+            peer.Bind(Activator.CreateInstance(worldType, actor, count, log, send));
             peers.Add(peer);
         }
     }

@@ -24,7 +24,7 @@ public sealed class World
         this.count = count;
         Engine.Log = log;
         PhotonNetwork.HostSend = send;
-        Chainloader.Load(typeof(REPOLib.Plugin).Assembly, typeof(FalseFriend.Plugin).Assembly);
+        Chainloader.Load(typeof(REPOLib.Plugin).Assembly, typeof(Plugin).Assembly);
         if (count > 1)
         {
             PhotonNetwork.HostJoin(actor, Enumerable.Range(1, count).ToArray(), 1);
@@ -84,7 +84,7 @@ public sealed class World
         "health" => Game.Health(actor).ToString(CultureInfo.InvariantCulture),
         "pose" => count > 1 ? Game.PoseOf(actor) : "",
         "hurts" => Game.Hurts(),
-        "grab" => $"{(global::Aim.instance ? global::Aim.instance.currentState : default)} {(PhysGrabber.instance && PhysGrabber.instance.grabbed)}",
+        "grab" => $"{(Aim.instance ? Aim.instance.currentState : default)} {(PhysGrabber.instance && PhysGrabber.instance.grabbed)}",
         "components" => string.Join(' ', Director is Component director
             ? director.GetComponents<Component>().Select(component => component.GetType().Name) : Array.Empty<string>()),
         "patches" => string.Join(' ', HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => method.DeclaringType.Assembly == typeof(Engine).Assembly)
@@ -93,7 +93,7 @@ public sealed class World
         _ => "error: no query " + what,
     };
 
-    private static object Director => typeof(FalseFriend.Plugin).GetField("Director", Members)?.GetValue(null);
+    private static object Director => typeof(Plugin).GetField("Director", Members)?.GetValue(null);
 
     private static MonoBehaviour Mimic => Get(Director, "Active") is MonoBehaviour active && active ? active : null;
 

@@ -11,7 +11,7 @@ public class DisguiseTests
     private const string Spawn = "\nwait 0.5\np{0} key F6\nwait 0.2\np{0} click Spawn In Front\nwait 0.2\np{0} click Close";
 
     [Fact]
-    public void J14_TheMimicWearsItsOwnCopyThatMovesSpeaksBitesAndBleeds()
+    public void TheMimicWearsItsOwnCopyThatMovesSpeaksBitesAndBleeds()
     {
         var refused = new Session();
         refused.RunScript("peers 1\nlevel 1\nnomodel p1" + string.Format(Spawn, 1));
@@ -69,7 +69,7 @@ public class DisguiseTests
         session.Peers.Where(peer => !peer.Left).Select(peer => Regex.Match(session.Query(peer, "mimic") == "none" ? "" : peer.Command("status"), @"wears (p\d)").Groups[1].Value).ToArray();
 
     [Fact]
-    public void J15_AfterTheWornPlayerDiesUnwatchedTheMimicTakesAnotherLivingLookOnEveryPeer()
+    public void AfterTheWornPlayerDiesUnwatchedTheMimicTakesAnotherLivingLookOnEveryPeer()
     {
         var session = Rooms("-8 -12", "0 12");
         session.Step(4f);
@@ -86,7 +86,7 @@ public class DisguiseTests
     }
 
     [Fact]
-    public void J15_ASharedRoomANearbyPlayerOrASightLineEachAloneHoldsTheLook()
+    public void ASharedRoomANearbyPlayerOrASightLineEachAloneHoldsTheLook()
     {
         foreach (var session in new[]
         {

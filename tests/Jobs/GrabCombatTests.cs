@@ -47,7 +47,7 @@ public class GrabCombatTests
     }
 
     [Fact]
-    public void J11_HoldingGrabOnTheMimicPullsItWithATetherAndLettingGoStunsIt()
+    public void HoldingGrabOnTheMimicPullsItWithATetherAndLettingGoStunsIt()
     {
         var s = new Session();
         s.RunScript("peers 1\n" + MimicLevel);
@@ -109,7 +109,7 @@ public class GrabCombatTests
     }
 
     [Fact]
-    public void J13_HurtCollidersDamageTheMimicOnTheirCooldownUntilItDiesAndAnotherComes()
+    public void HurtCollidersDamageTheMimicOnTheirCooldownUntilItDiesAndAnotherComes()
     {
         var s = new Session();
         s.RunScript("peers 1\n" + MimicLevel);

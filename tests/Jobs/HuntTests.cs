@@ -27,7 +27,7 @@ public class HuntTests
     }
 
     [Fact]
-    public void J3_MimicLevelSpawnsOneAwayFromThePlayerAndAnotherAfterItDies()
+    public void MimicLevelSpawnsOneAwayFromThePlayerAndAnotherAfterItDies()
     {
         Assert.True(SpawnSchedule.IsEncounterLevel(2, "solo"));
         Assert.False(SpawnSchedule.IsEncounterLevel(3, "solo"));
@@ -55,7 +55,7 @@ public class HuntTests
     }
 
     [Fact]
-    public void J7_LuredPlayerIsChasedAndBittenForTwoFifthsOfHealthOncePerCooldown()
+    public void LuredPlayerIsChasedAndBittenForTwoFifthsOfHealthOncePerCooldown()
     {
         var s = new Session();
         s.RunScript(Start + "until log Automatic mimic spawned\np1 follow 2.5\nuntil mimic Windup 50");
@@ -86,7 +86,7 @@ public class HuntTests
     }
 
     [Fact]
-    public void J7_WalledOffPlayerIsSkippedForTenSecondsWhileTheMimicPatrols()
+    public void WalledOffPlayerIsSkippedForTenSecondsWhileTheMimicPatrols()
     {
         var s = new Session();
         s.RunScript(Start + "wall -2 -2 2 -2\nwall -2 2 2 2\nwall -2 -2 -2 2\nwall 2 -2 2 2\nuntil log Automatic mimic spawned");
@@ -110,7 +110,7 @@ public class HuntTests
     }
 
     [Fact]
-    public void J12_VictimHeldThroughTheGrabWindowAndJumpsBeforeAndAfter()
+    public void VictimHeldThroughTheGrabWindowAndJumpsBeforeAndAfter()
     {
         var s = new Session();
         s.RunScript(Start + "until log Automatic mimic spawned\np1 jump\nwait 0.15");

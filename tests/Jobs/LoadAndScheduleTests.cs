@@ -7,7 +7,7 @@ using Xunit;
 public class LoadAndScheduleTests
 {
     [Fact]
-    public void J1_PluginLoadsItsComponentsAndEveryPatch()
+    public void PluginLoadsItsComponentsAndEveryPatch()
     {
         var session = new Session();
         session.RunScript("peers 1\nwait 0.1");
@@ -22,7 +22,7 @@ public class LoadAndScheduleTests
     }
 
     [Fact]
-    public void J2_EachExpeditionLogsItsScheduleOnceFromTheSave()
+    public void EachExpeditionLogsItsScheduleOnceFromTheSave()
     {
         foreach (string save in new[] { "alpha", "beta" })
         {

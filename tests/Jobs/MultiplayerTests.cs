@@ -26,7 +26,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void J10a_ClientMirrorsTheHostsMimicSmoothlyWithStatePosesHealthAndDespawn()
+    public void ClientMirrorsTheHostsMimicSmoothlyWithStatePosesHealthAndDespawn()
     {
         s.RunScript("peers 2\nsave duo\nlevel 1\nat p1 -15 -15 45\nat p2 5 5\nwait 0.5\np1 key F6\nwait 0.2\np1 click Spawn In Front");
         Until(() => Q(1, "mimic") != "none", 0.5f, "host spawns");
@@ -76,7 +76,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void J10b_LureSpeechAndAttackVoicePlayTheHostsPhraseOnTheClient()
+    public void LureSpeechAndAttackVoicePlayTheHostsPhraseOnTheClient()
     {
         s.RunScript("peers 2\nsave duo\nlevel 1\nat p1 -15 -15 45\nat p2 5 5\np1 say speech:2\nwait 3.5" + Spawn + "p2 follow 3");
         int recorded = 0;
@@ -97,7 +97,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void J10c_ClientPhraseUploadsInPartsAndTheHostSpeaksItRelayingToAClientWithoutIt()
+    public void ClientPhraseUploadsInPartsAndTheHostSpeaksItRelayingToAClientWithoutIt()
     {
         s.RunScript("peers 3\nsave duo\nlevel 1\np3 menu\np2 say speech:2.5");
         Until(() => Q(1, "director.Network.incoming.Count") == "1", 4, "first part reaches the host");
@@ -116,7 +116,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void J10d_ClientGrabReachesTheHostWhichMovesTheMimic()
+    public void ClientGrabReachesTheHostWhichMovesTheMimic()
     {
         s.RunScript("peers 2\nsave duo\nlevel 1\nat p1 -10 -10 0\nat p2 -10 -5 180\nwait 0.5" + Spawn + "wait 0.2");
         var aim = V(2);
@@ -132,7 +132,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void J10e_WhenTheHostLeavesTheClientsMimicTakesOverAndKeepsHunting()
+    public void WhenTheHostLeavesTheClientsMimicTakesOverAndKeepsHunting()
     {
         s.RunScript("peers 2\nsave duo\nlevel 1\nat p2 6 0 180\nwait 0.5" + Spawn + "wait 2");
         Assert.Equal("False", Q(2, "mimic.Authority"));

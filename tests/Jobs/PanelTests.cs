@@ -12,7 +12,7 @@ public class PanelTests
     private static int Count(Session session, string text) => session.Log.Count(line => line.Contains(text));
 
     [Fact]
-    public void J4_PanelOpensCentredHoldsGameInputAndClosesByF6EscOrClose()
+    public void PanelOpensCentredHoldsGameInputAndClosesByF6EscOrClose()
     {
         var session = new Session();
         session.RunScript("peers 1\nscreen 2560 1440\np1 key F6\nwait 0.1");
@@ -51,7 +51,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void J5_SpawnInFrontPlacesTheMimicOneAndAHalfMetresAheadFacingThePlayer()
+    public void SpawnInFrontPlacesTheMimicOneAndAHalfMetresAheadFacingThePlayer()
     {
         var session = new Session();
         session.RunScript("peers 1\nlevel 1\nat p1 3 4 90\nwait 0.5\np1 key F6\nwait 0.1\np1 click Spawn In Front\nwait 0.02");
@@ -71,7 +71,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void J6_TestAutoSpawnAfterTheSceneDelayThenEveryFifteenSecondsUntilOffButNotOnMimicLevels()
+    public void TestAutoSpawnAfterTheSceneDelayThenEveryFifteenSecondsUntilOffButNotOnMimicLevels()
     {
         var session = new Session();
         // A trap where test mimics appear kills each one, so none stays active.
@@ -97,7 +97,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void J16_NextLevelRemovesTheMimicAndClosesThePanelTheMenuTurnsAutoSpawnOff()
+    public void NextLevelRemovesTheMimicAndClosesThePanelTheMenuTurnsAutoSpawnOff()
     {
         var session = new Session();
         session.RunScript("peers 1\nlevel 1\nwait 0.5\np1 key F6\nwait 0.1\np1 click Spawn In Front\nwait 0.1\np1 click Test Auto Spawn: OFF\nwait 0.1");

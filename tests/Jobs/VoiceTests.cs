@@ -13,13 +13,13 @@ public class VoiceTests
 
     // The local capture's phrases as (actor, rate, channels, samples), oldest first.
     internal static List<int[]> Phrases(Session session, int peer = 0) =>
-        session.Query(session.Peers[peer], "phrases").Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
+        session.Query(session.Peers[peer], "phrases").Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(phrase => phrase.Split(':').Select(int.Parse).ToArray()).ToList();
 
     static string Mimic(Session session, string member) => session.Query(session.Peers[0], "mimic." + member);
 
     [Fact]
-    public void J8_AnUtteranceBecomesOnePhraseInMemory()
+    public void AnUtteranceBecomesOnePhraseInMemory()
     {
         var session = new Session();
         var files = Directory.GetFiles(session.BaseDirectory, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.GetLastWriteTimeUtc);
@@ -53,7 +53,7 @@ public class VoiceTests
     }
 
     [Fact]
-    public void J9_TheMimicLuresWithTheWornPlayersPhrasesOrTheRobotVoiceAndBitesWithAPhrase()
+    public void TheMimicLuresWithTheWornPlayersPhrasesOrTheRobotVoiceAndBitesWithAPhrase()
     {
         var robotOnly = new Session();
         robotOnly.RunScript("peers 1\nlevel 1\nwait 0.5" + Spawn + "\nuntil log TTS voice says:");
@@ -121,7 +121,7 @@ public class VoiceTests
     }
 
     [Fact]
-    public void J16_GoingBackToTheMenuClearsTheCapturedPhrases()
+    public void GoingBackToTheMenuClearsTheCapturedPhrases()
     {
         var session = new Session();
         session.RunScript("peers 1\nlevel 1\nwait 2.3\np1 say speech:1\nwait 1.5");
