@@ -69,7 +69,7 @@ namespace UnityEngine
         {
             if (!values.TryGetValue(id, out object v)) return default;
             if (v is Color c) return c;
-            return v is Vector4 x ? new Color(x.x, x.y, x.z, x.w) : default;
+            return v is Vector4 vector ? new Color(vector.x, vector.y, vector.z, vector.w) : default;
         }
     }
 }

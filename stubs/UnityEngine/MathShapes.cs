@@ -106,14 +106,14 @@ namespace UnityEngine
 
     public class AnimationCurve
     {
-        Keyframe[] k;
+        Keyframe[] keyframes;
         public WrapMode preWrapMode = WrapMode.ClampForever, postWrapMode = WrapMode.ClampForever;
         public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
         public Keyframe[] keys
         {
-            get => (Keyframe[])k.Clone();
-            set { k = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(k, (p, q) => p.time.CompareTo(q.time)); }
+            get => (Keyframe[])keyframes.Clone();
+            set { keyframes = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(keyframes, (p, q) => p.time.CompareTo(q.time)); }
         }
-        public int length => k.Length;
+        public int length => keyframes.Length;
     }
 }
