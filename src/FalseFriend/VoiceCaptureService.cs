@@ -172,9 +172,9 @@ public sealed class VoiceCaptureService : MonoBehaviour
             }
         }
         int samples = phrase.Samples.Length;
-        int sourceSamples = phrase.SampleRate * phrase.Channels;
-        return samples % phrase.Channels == 0 && samples >= sourceSamples / 2 &&
-               samples <= sourceSamples * 4;
+        int samplesPerSecond = phrase.SampleRate * phrase.Channels;
+        return samples % phrase.Channels == 0 && samples >= samplesPerSecond / 2 &&
+               samples <= samplesPerSecond * 4;
     }
 
     static VoicePhrase NormalizePhrase(VoicePhrase phrase)
