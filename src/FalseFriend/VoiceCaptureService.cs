@@ -24,6 +24,8 @@ public sealed class VoiceCaptureService : MonoBehaviour
     const int MaxQueuedFrames = 100;
     const int MaxQueuedSamples = 48000 * 4;
     const int MaxFrameSamples = 48000;
+    const int MinSampleRate = 8000;
+    const int MaxSampleRate = 48000;
     const double EnergyThreshold = 0.010;
     const float NativeGraceSeconds = 2f;
 
@@ -156,8 +158,8 @@ public sealed class VoiceCaptureService : MonoBehaviour
 
     static bool IsValidPhrase(VoicePhrase phrase)
     {
-        if (phrase == null || phrase.ActorNumber < 0 || phrase.SampleRate < 8000 ||
-            phrase.SampleRate > 48000 || phrase.Channels is < 1 or > 2 ||
+        if (phrase == null || phrase.ActorNumber < 0 || phrase.SampleRate < MinSampleRate ||
+            phrase.SampleRate > MaxSampleRate || phrase.Channels is < 1 or > 2 ||
             phrase.Samples == null || string.IsNullOrEmpty(phrase.Id) || phrase.Id.Length > 64)
         {
             return false;
@@ -420,7 +422,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
         }
 
         VoiceInfo info = voice.Info;
-        if (info.SamplingRate < 8000 || info.SamplingRate > 48000 ||
+        if (info.SamplingRate < MinSampleRate || info.SamplingRate > MaxSampleRate ||
             info.Channels is not (1 or 2))
         {
             return;
@@ -431,7 +433,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
 
     void Enqueue(short[] pcm, int rate, int channels, int frameGeneration = -1, bool native = false)
     {
-        if (rate < 8000 || rate > 48000 || channels is < 1 or > 2 || pcm == null ||
+        if (rate < MinSampleRate || rate > MaxSampleRate || channels is < 1 or > 2 || pcm == null ||
             pcm.Length == 0 || pcm.Length > MaxFrameSamples || pcm.Length % channels != 0)
         {
             return;
@@ -653,7 +655,7 @@ public sealed class VoiceCaptureService : MonoBehaviour
             {
                 rate = Math.Min(rate, maxRate);
             }
-            if (rate < 8000 || rate > 48000)
+            if (rate < MinSampleRate || rate > MaxSampleRate)
             {
                 return;
             }
